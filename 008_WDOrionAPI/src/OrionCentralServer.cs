@@ -43,7 +43,7 @@ namespace WDOrionAPI
             KeyValueConfigurationCollection config  = new KeyValueConfigurationCollection();
             // The helper must exist before the log properties are set below, because their setters
             // forward to it only when it is not null.
-            _httpHelper						= new HttpHelper(config: config, caName: null, checkCertificates: Orion.Certificate, validateWANCertificates: Orion.ValidateWAN, validateLANCertificates: Orion.ValidateLAN);
+            _httpHelper						= new HttpHelper(config, null, Orion.Certificate, Orion.ValidateWAN, Orion.ValidateLAN);
 
 			// The static Orion log actions are captured once, so reassigning them later does not
 			// reach this instance.
@@ -194,8 +194,8 @@ namespace WDOrionAPI
                 parameters.Add("brand", _brand);
 
 			String url				= String.Format("{0}?{1}", "client_communication", _httpHelper.GetParameters(parameters));
-			HttpWebRequest request	= _httpHelper.GetRequest(serverUrl: GetOrionServer(CENTRAL_SERVER_API_VERSION), page: url, session: null);
-			retValue				= _httpHelper.GetResponseObject(request, typeof(ClientCommunication), doAccept: true, isSoap: false) as ClientCommunication;
+			HttpWebRequest request	= _httpHelper.GetRequest(GetOrionServer(CENTRAL_SERVER_API_VERSION), url);
+			retValue				= _httpHelper.GetResponseObject(request, typeof(ClientCommunication)) as ClientCommunication;
 
 			return retValue;
 		}
@@ -216,8 +216,8 @@ namespace WDOrionAPI
 			// The activation code is a path segment, e.g.
 			// device_user_activation/{code}?format=json.
 			String url		= String.Format("{0}/{1}?{2}", "device_user_activation", deviceActivationCode, _httpHelper.GetParameters(parameters));
-			HttpWebRequest request	= _httpHelper.GetRequest(serverUrl: GetOrionServer(CENTRAL_SERVER_API_VERSION), page: url, session: null);
-			DeviceUserActivationRoot parentObject		= _httpHelper.GetResponseJsonObject(request, responseType: typeof(DeviceUserActivationRoot), doAccept: true, isSoap: false) as DeviceUserActivationRoot;
+			HttpWebRequest request	= _httpHelper.GetRequest(GetOrionServer(CENTRAL_SERVER_API_VERSION), url);
+			DeviceUserActivationRoot parentObject		= _httpHelper.GetResponseJsonObject(request, typeof(DeviceUserActivationRoot)) as DeviceUserActivationRoot;
 			// Returns null when the response did not deserialize or carried no
 			// DeviceUserActivation.
 			if (parentObject != null && parentObject.DeviceUserActivation != null)
@@ -243,8 +243,8 @@ namespace WDOrionAPI
                 parameters.Add("brand", _brand);
 
 			String url									= String.Format("{0}/{1}?{2}", "device_user", deviceUserID, _httpHelper.GetParameters(parameters));
-			HttpWebRequest request						= _httpHelper.GetRequest(serverUrl: GetOrionServer(CENTRAL_SERVER_API_VERSION), page: url, session: null);
-			DeviceUserRoot parentObject					= _httpHelper.GetResponseJsonObject(request, responseType: typeof(DeviceUserRoot), doAccept: true, isSoap: false) as DeviceUserRoot;
+			HttpWebRequest request						= _httpHelper.GetRequest(GetOrionServer(CENTRAL_SERVER_API_VERSION), url);
+			DeviceUserRoot parentObject					= _httpHelper.GetResponseJsonObject(request, typeof(DeviceUserRoot)) as DeviceUserRoot;
 			if (parentObject != null && parentObject.DeviceUser != null)
 				retValue = parentObject.DeviceUser;
 
@@ -269,8 +269,8 @@ namespace WDOrionAPI
                 parameters.Add("brand", _brand);
 
 			String url									= String.Format("{0}?{1}", "device_users", _httpHelper.GetParameters(parameters));
-			HttpWebRequest request						= _httpHelper.GetRequest(serverUrl: GetOrionServer(CENTRAL_SERVER_API_VERSION_2), page: url, session: null);
-			WD2GoDeviceUserList parentObject			= _httpHelper.GetResponseJsonObject(request, responseType: typeof(WD2GoDeviceUserList), doAccept: true, isSoap: false) as WD2GoDeviceUserList;
+			HttpWebRequest request						= _httpHelper.GetRequest(GetOrionServer(CENTRAL_SERVER_API_VERSION_2), url);
+			WD2GoDeviceUserList parentObject			= _httpHelper.GetResponseJsonObject(request, typeof(WD2GoDeviceUserList)) as WD2GoDeviceUserList;
 			if (parentObject != null)
 				retValue = parentObject.WD2GoDeviceUsers.OrderByDescending(x => x.Device.UserSubDomain).Distinct(new WD2GoDeviceUserComparer()).ToArray();
 
@@ -353,8 +353,8 @@ namespace WDOrionAPI
                 parameters.Add("brand", _brand);
 
             String url = String.Format("{0}?{1}", "user_auth", _httpHelper.GetParameters(parameters));
-            HttpWebRequest request = _httpHelper.GetRequest(serverUrl: GetOrionServer(CENTRAL_SERVER_API_VERSION), page: url, session: null);
-            _httpHelper.GetResponseObject(request, null, doAccept: true, isSoap: false);
+            HttpWebRequest request = _httpHelper.GetRequest(GetOrionServer(CENTRAL_SERVER_API_VERSION), url);
+            _httpHelper.GetResponseObject(request, null);
         }
 	}
 }

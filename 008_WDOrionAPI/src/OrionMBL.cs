@@ -67,7 +67,7 @@ namespace WDOrionAPI
             urlLastPart = _httpHelper.GetParameters(parametersToReplace);
             AddRequestContent(request, urlLastPart);
 
-            HttpWebResponse httpResponse = _httpHelper.GetResponse(request) as HttpWebResponse;
+            HttpWebResponse httpResponse = _httpHelper.GetResponse(request, true) as HttpWebResponse;
 
             // The check uses the helper's last status code, so it reflects only this request if no
             // other call runs on the same helper in between.
@@ -194,7 +194,7 @@ namespace WDOrionAPI
             urlLastPart = _httpHelper.GetParameters(parametersToReplace);
             AddRequestContent(request, urlLastPart);
 
-            HttpWebResponse httpResponse = _httpHelper.GetResponse(request) as HttpWebResponse;
+            HttpWebResponse httpResponse = _httpHelper.GetResponse(request, true) as HttpWebResponse;
         }
 
         /// <summary>
