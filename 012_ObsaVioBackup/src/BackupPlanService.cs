@@ -94,6 +94,8 @@ namespace ObsaVio.Backup
             InitializeLogger("");
         }
 
+        internal static readonly BackupPlanService Instance = new BackupPlanService();
+
         internal static T GetObjectJson<T>(Stream json)
         {
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
@@ -779,6 +781,7 @@ namespace ObsaVio.Backup
                 // we create the schedule here in order to check and then set
                 // MissedBackup.
                 IBackupSchedule schedule = LoadSchedule(plan.ID);
+                schedule.ID = plan.ID;
                 schedule.MissedBackup = DateTime.Now;
                 // Saves go through the shared BackupServices instance rather than this object, so
                 // its own scheduleSync lock is the one held.
@@ -1009,7 +1012,7 @@ namespace ObsaVio.Backup
             {
                 // The event name must match the one the running job sets. Its non-word characters
                 // are removed the same way as in LaunchGuestRestore.
-                String statusEventName = String.Format("PrileVia-{0}", planID);
+                String statusEventName = String.Format("ZaldeLix-plan-{0}", planID);
 
                 // https://msdn.microsoft.com/en-us/library/system.threading.eventwaithandle.aspx 
                 // "The backslash character (\) is one exception; named system events cannot use it, and automatically replace it with the question mark character (?)..."

@@ -96,7 +96,7 @@ namespace ObsaVio.Backup
 
         public void TargetIsFullPrune(string device)
         {
-            Channel.TargetIsFull(device);
+            Channel.TargetIsFullPrune(device);
         }
 
 		public void EngineInitError(string device)

@@ -1,0 +1,7 @@
+namespace ObsaVio.Backup
+{
+    public interface IBackupSettings
+    {
+        bool IsPaused { get; set; }
+    }
+}
