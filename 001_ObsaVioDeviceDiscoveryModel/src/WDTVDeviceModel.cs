@@ -123,6 +123,11 @@ namespace ObsaVio.DeviceDiscoveryModel
             return obj.DeviceUniqueID.GetHashCode();
         }
 
+        public override int GetHashCode()
+        {
+            return GetHashCode(this);
+        }
+
         #endregion IEqualityComparer<IDeviceModel> Interface Methods
     }
 

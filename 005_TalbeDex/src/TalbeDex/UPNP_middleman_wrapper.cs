@@ -219,6 +219,11 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
     }
 
     /// <summary>
+    /// Where the M-SEARCH is sent (the broadcast address, SSDP port 1900, unless set)
+    /// </summary>
+    public IPEndPoint SearchEndPoint { get; set; } = new IPEndPoint(IPAddress.Broadcast, 1900);
+
+    /// <summary>
     /// Is device type included?
     /// </summary>
     /// <param name="type"></param>
@@ -653,7 +658,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
                     socket.ReceiveTimeout = time_out;
 
                     byte[] requestbytes = Encoding.ASCII.GetBytes(discovery_request);
-                    IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Broadcast, 1900);
+                    IPEndPoint RemoteIpEndPoint = SearchEndPoint;
                     
                     // while using random local port to bind
                     byte[] RecvBuffer = new byte[4096];
