@@ -37,18 +37,5 @@ namespace WDLocale
             lock (_tables)
                 _tables[component] = table;
         }
-
-        /// <summary>The text a loaded table holds for tuid, or tuid itself when none holds it.</summary>
-        public static string LookupString(string tuid)
-        {
-            lock (_tables)
-                foreach (var table in _tables.Values)
-                {
-                    string text;
-                    if (table.TryGetValue(tuid, out text))
-                        return text;
-                }
-            return tuid;
-        }
     }
 }

@@ -14,14 +14,13 @@ namespace WDLog
     {
         private readonly object _syncRoot = new object();
         private readonly long _maxBytes;
+        private readonly string _path;
         private StreamWriter _writer;
-
-        public string LogFilePath { get; private set; }
 
         public Logger(NameValueCollection settings)
         {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), settings["AppName"] ?? string.Empty);
-            LogFilePath = Path.Combine(folder, settings["LogFileName"] ?? "log.txt");
+            _path = Path.Combine(folder, settings["LogFileName"] ?? "log.txt");
             int maxSize;
             _maxBytes = (int.TryParse(settings["LogFileMaxSize"], out maxSize) && maxSize > 0 ? maxSize : 16) * 1024L * 1024L;
         }
@@ -69,8 +68,8 @@ namespace WDLog
                 {
                     if (_writer == null)
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(LogFilePath));
-                        var stream = new FileStream(LogFilePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+                        Directory.CreateDirectory(Path.GetDirectoryName(_path));
+                        var stream = new FileStream(_path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
                         stream.Seek(0, SeekOrigin.End);
                         _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
                     }

@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using WDHttpHelper;
+using WDLog;
+using WDOrionAPI;
+using WDOrionAPI.Serializable;
+using Xunit;
+
+namespace Tests
+{
+    // The device stand-in (stubs/OrionDevice) on 127.0.0.1 with its files in a temporary folder; Orion logs there too.
+    public class OrionDevice : IDisposable
+    {
+        public const string User = "u1", AuthCode = "a1", Urn = "urn:schemas-upnp-org:device:WdNAS:1";
+        public readonly int Port;
+        public readonly string Folder = Run.TempFolder();
+        readonly Process _process;
+
+        public OrionDevice() : this(Run.FreePort(), "") { }
+
+        protected OrionDevice(int port, string options)
+        {
+            Port = port;
+            Directory.CreateDirectory(Path.Combine(Folder, "Public"));
+            _process = Run.Python(Path.Combine(Run.RepoRoot, "stubs", "OrionDevice", "orion_device.py"),
+                string.Format("{0} \"{1}\" {2} {3} {4}", port, Folder, User, AuthCode, options));
+            var settings = new NameValueCollection { { "AppName", Run.TempFolder() }, { "LogFileName", "Orion.log" } };
+            Orion.Logger = new Logger(settings);
+        }
+
+        public Uri Url { get { return new Uri("http://127.0.0.1:" + Port + "/"); } }
+
+        // As the transport plug-in makes its client.
+        public Orion Connect(string user = User, string authCode = AuthCode)
+        {
+            return Orion.CreateInstanceById(Urn, Url, user, authCode, 300000);
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+        }
+    }
+
+    public class WDOrionAPITests : IClassFixture<OrionDevice>
+    {
+        readonly OrionDevice _device;
+
+        public WDOrionAPITests(OrionDevice device)
+        {
+            _device = device;
+        }
+
+        static byte[] Bytes(string s)
+        {
+            return Encoding.ASCII.GetBytes(s);
+        }
+
+        [Fact]
+        public void LogsInAndOut_AndAWrongAuthCodeFailsTheLogin()
+        {
+            using (Orion orion = _device.Connect())
+            {
+                Assert.Equal("admin", orion.Login((TextWriter)null));
+                Assert.True(orion.LoginSuccess);
+                orion.Logout();
+                Assert.False(orion.LoginSuccess);
+            }
+            using (Orion orion = _device.Connect(authCode: "wrong"))
+            {
+                var e = Assert.Throws<WebException>(() => orion.Login((TextWriter)null));
+                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)e.Response).StatusCode);
+                Assert.False(orion.LoginSuccess);
+            }
+        }
+
+        [Fact]
+        public void ReadsTheFirmwareVersionAndTheStorageUsage()
+        {
+            using (Orion orion = _device.Connect())
+            {
+                orion.PutRange("/Usage/a.mp3", 0, Bytes("0123456789"), 10);
+
+                Assert.Equal(new Version(1, 2, 3, 104), orion.GetFirmwareVersion());
+                StorageUsage usage = orion.GetStorageUsage();
+                ShareUsageEntry share = usage.Shares.Single(s => s.ShareName == "Usage");
+                Assert.Equal(10ul, share.Usage);
+                Assert.Equal(10ul, share.Music);
+                Assert.True(usage.Size > usage.Usage && usage.Usage >= 10);
+            }
+        }
+
+        [Fact]
+        public void CreatesListsMovesAndDeletesFoldersAndFiles()
+        {
+            using (Orion orion = _device.Connect())
+            {
+                orion.CreateDirectory("/Public/docs/sub/");
+                orion.CreateDirectory("/Public/docs/sub/"); // exists: the 403 is ignored
+                orion.PutRange("/Public/docs/a.txt", 0, Bytes("abc"), 3);
+                orion.UpdateDirectoryModifiedTime("/Public/docs/sub", 1500000000);
+                Assert.Equal(1500000100u, orion.UpdateFileModifiedTime("/Public/docs/a.txt", 1500000100));
+
+                var listing = orion.GetDirListing("/Public/docs");
+                Assert.Equal("/Public/docs/sub/", listing.Directories.Single().FullPath);
+                Assert.Equal(1500000000u, listing.Directories.Single().ModifiedTime);
+                Assert.Equal("/Public/docs/a.txt", listing.Files.Single().FullPath);
+                Assert.Equal(1500000000u, orion.GetDirInfo("/Public/docs/sub/").Modified);
+
+                orion.MoveFile("/Public/docs/a.txt", "/Public/docs/sub/b.txt", false, null, 1500000200);
+                orion.MoveDirectory("/Public/docs/sub", "\\Public\\moved\\");
+                Assert.Null(orion.GetFileInfo("/Public/docs/sub/b.txt"));
+                var moved = orion.GetFileInfo("/Public/moved/b.txt");
+                Assert.Equal(3ul, moved.Size);
+                Assert.Equal(1500000200u, moved.Modified);
+                Assert.Equal("b.txt", moved.Name);
+
+                orion.DeleteFile("/Public/moved/b.txt");
+                orion.DeleteFile("/Public/moved/b.txt"); // gone: the 404 is ignored
+                orion.DeleteDirectory("/Public/moved/");
+                orion.DeleteDirectory("/Public/docs/");
+                Assert.Null(orion.GetDirInfo("/Public/moved/"));
+                Assert.Null(orion.GetDirListing("/Public/docs"));
+            }
+        }
+
+        [Fact]
+        public void WritesAFileInRangesAndReadsItBackInRanges()
+        {
+            using (Orion orion = _device.Connect())
+            {
+                orion.PutRange("/Public/r.bin", 0, Bytes("hello "), 6);
+                orion.PutRange("/Public/r.bin", 6, Bytes("world"), 5, 1500000000);
+                orion.PutRange("/Public/r.bin", 0, Bytes("J"), 1);
+
+                var chunk = new byte[8];
+                Assert.Equal(5, orion.GetRange("/Public/r.bin", 3, chunk, 5));
+                Assert.Equal("lo wo", Encoding.ASCII.GetString(chunk, 0, 5));
+                Assert.Equal(3, orion.GetRange("/Public/r.bin", 8, chunk, 8));
+                Assert.Equal("rld", Encoding.ASCII.GetString(chunk, 0, 3));
+                Assert.Equal(0, orion.GetRange("/Public/r.bin", 11, chunk, 8)); // past the end: the 416 means no more
+                Assert.Equal(11ul, orion.GetFileInfo("/Public/r.bin").Size);
+                Assert.Equal("Jello world", File.ReadAllText(Path.Combine(_device.Folder, "Public", "r.bin")));
+            }
+        }
+
+        [Fact]
+        public void ListsChangesFromTheMetadataSinceATime()
+        {
+            using (Orion orion = _device.Connect())
+            {
+                orion.PutRange("/Meta/old/a.bin", 0, Bytes("a"), 1);
+                orion.PutRange("/Meta/old/b.bin", 0, Bytes("bb"), 2);
+                orion.CreateDirectory("/Meta/gone");
+                Thread.Sleep(1100); // the cursor is in seconds: these were made before it
+                var all = Changes(orion, 0, out uint cursor);
+                Assert.Equal(new[] { "/Meta/old/a.bin", "/Meta/old/b.bin", "/Meta/gone", "/Meta/old" }, all.Select(i => i.FullPath));
+
+                orion.PutRange("/Meta/old/c.bin", 0, Bytes("ccc"), 3);
+                orion.DeleteDirectory("/Meta/gone");
+                var changes = Changes(orion, cursor, out cursor);
+                Assert.Equal(new[] { "/Meta/old/c.bin:False", "/Meta/gone:True", "/Meta/old:False" }, changes.Select(i => i.FullPath + ":" + i.IsDeleted));
+                Assert.Equal(3ul, ((MetaDbInfoFile)changes[0]).Size);
+            }
+        }
+
+        // Pages through metadb_info one row of each kind at a time, as the transport's listing does.
+        static List<MetaDbInfoItem> Changes(Orion orion, uint since, out uint cursor)
+        {
+            var context = new MetaDbInfoContext(1, 1);
+            var items = new List<MetaDbInfoItem>();
+            var dirs = new List<MetaDbInfoItem>();
+            while (context.MoreMetaDbInfo)
+            {
+                MetaDbInfo info = orion.GetInfo("/Meta/", ref context, since);
+                items.AddRange(info.Files);
+                dirs.AddRange(info.Directories);
+            }
+            cursor = (uint)context.LastDbUpdateTime.Value;
+            return items.Concat(dirs).ToList();
+        }
+
+        [Fact]
+        public void HttpHelperTurnsAnIgnored404IntoNull()
+        {
+            var helper = new HttpHelper();
+            Uri api = new Uri(_device.Url, "/api/1.0/rest/");
+            string call = "file/Public%2Fnone.txt?device_user_id=u1&device_user_auth_code=a1";
+
+            Assert.Null(helper.GetResponseObject(helper.GetRequest(api, call), typeof(OrionFileInfo), new[] { HttpStatusCode.NotFound }));
+            Assert.Equal(HttpStatusCode.NotFound, helper.LastHttpStatusCode);
+            Assert.Throws<WebException>(() => helper.GetResponseObject(helper.GetRequest(api, call), typeof(OrionFileInfo)));
+        }
+    }
+}
