@@ -201,3 +201,186 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    // The stand-in on the fixed addresses: the device on http port 80 (a MyBookLive) and the central server on https port 443.
+    public class OrionDeviceOnFixedPorts : OrionDevice
+    {
+        public const string Email = "owner@mail.example", Password = "secret";
+
+        public OrionDeviceOnFixedPorts() : base(80, "--central 443 --model MyBookLive --account " + Email + ":" + Password) { }
+    }
+
+    // One test for each purpose of the API beyond files: through Orion.Create (OrionMBL here), Orion, OrionLite and OrionCentralServer.
+    public class WDOrionAPIPurposeTests : IClassFixture<OrionDeviceOnFixedPorts>
+    {
+        const string Owner = "admin", OwnerPassword = "";
+        static readonly Uri Device = new Uri("http://127.0.0.1/");
+
+        public WDOrionAPIPurposeTests(OrionDeviceOnFixedPorts device) { }
+
+        static Orion DeviceUser()
+        {
+            return Orion.CreateInstanceById("default", Device, OrionDevice.User, OrionDevice.AuthCode);
+        }
+
+        [Fact]
+        public void ReadsAndChangesTheDeviceInformationAndSettings()
+        {
+            using (Orion orion = Orion.Create("127.0.0.1"))
+            {
+                Assert.IsType<OrionMBL>(orion);
+                SystemInformation info = orion.GetSystemInformation();
+                Assert.Equal(info.SerialNumber, new OrionLiteFactory { RestCallTimeout = 10000 }.Create("127.0.0.1").GetSystemInformation().SerialNumber);
+                Assert.Equal(info.Uuid, orion.GetDeviceID(Device));
+                Assert.Equal("admin", orion.GetOwnerConfiguration().OwnerName);
+                Assert.False(orion.GetInternetAccess()); // the tests' network namespace has no route out
+
+                orion.RenameHostname(Owner, OwnerPassword, "nas2", "the NAS");
+                Assert.Equal("nas2", orion.GetDeviceDescription(Owner, OwnerPassword).MachineName);
+                DateTimeConfiguration time = orion.GetDateTimeConfiguration(Owner, OwnerPassword);
+                Assert.Equal("true", time.NtpService);
+                time.NtpService = "false";
+                time.TimeZoneName = "UTC";
+                orion.SetDateTimeConfiguration(time, Owner, OwnerPassword);
+                Assert.Equal("false", orion.GetDateTimeConfiguration(Owner, OwnerPassword).NtpService);
+                Assert.Contains(orion.GetTimeZones(Owner, OwnerPassword), z => z.Name == "UTC");
+
+                orion.AcceptEULA(); // asks first: the 404 of a device whose licence is not accepted yet means "no"
+                using (Orion other = Orion.Create("127.0.0.1"))
+                    Assert.True(other.IsEULAAccepted());
+                orion.SetRemoteAccess(true);
+                Assert.True(orion.IsRemoteAccessEnabled());
+                Assert.True(orion.ClearAlert("1"));
+                Assert.Equal(1, orion.GetUpdateCounts().AlertCount);
+                orion.Shutdown(Owner, OwnerPassword);
+                Assert.Equal("halt", orion.GetSystemState().Status);
+            }
+        }
+
+        [Fact]
+        public void MakesChangesAndDeletesDeviceUsers()
+        {
+            using (Orion orion = DeviceUser())
+            {
+                DeviceUserDAC dac = orion.GetDAC();
+                Assert.Matches("^[0-9]{12}$", dac.Dac);
+                using (Orion phone = Orion.CreateInstanceById("default", Device, dac.DeviceUserId, dac.DeviceUserAuth))
+                {
+                    Assert.Equal(dac.Dac, phone.GetDeviceUserInfo().DAC);
+                    phone.SetDeviceUser(2, "phone", "photos");
+                    Assert.Contains(orion.GetDeviceUserInfoList(), u => u.Name == "phone" && u.Application == "photos");
+                    Assert.Contains(orion.GetDeviceUsers(), u => u.DeviceUserId == dac.DeviceUserId);
+                    phone.DeleteDeviceUser();
+                    Assert.Throws<WebException>(() => phone.Login((TextWriter)null));
+                }
+            }
+            using (Orion orion = Orion.Create("127.0.0.1"))
+            {
+                Assert.Equal(Orion.CreateRemoteUserAccountResult.NewAccountCreated, orion.CreateWD2goDeviceUser("friend@mail.example"));
+                Assert.Equal(Orion.CreateRemoteUserAccountResult.AccountAlreadyExists, orion.CreateWD2goDeviceUser("friend@mail.example"));
+            }
+        }
+
+        [Fact]
+        public void CreatesAndRenamesLocalUsers()
+        {
+            using (Orion orion = Orion.Create("127.0.0.1"))
+            {
+                Assert.Equal(Orion.CreateOrRenameUserResult.Successful, orion.CreateUser("bob", "Bob"));
+                Assert.Equal(Orion.CreateOrRenameUserResult.FailedBecauseUsernameAlreadyExists, orion.CreateUser("bob", "Bob"));
+                Assert.Equal(Orion.CreateOrRenameUserResult.Successful, orion.UpdateUser("bob", "robert", "Robert"));
+                Assert.Equal(Orion.CreateOrRenameUserResult.FailedBecauseUsernameAlreadyExists, orion.UpdateUser("robert", "admin", "Robert"));
+                Assert.Equal("Robert", orion.GetUserInfo("robert").FullName);
+                Assert.Equal(new[] { "admin", "robert" }, orion.GetUsers().Select(u => u.UserName));
+            }
+        }
+
+        [Fact]
+        public void CreatesSharesGrantsAccessAndLinksThem()
+        {
+            using (Orion orion = Orion.Create("127.0.0.1"))
+            {
+                orion.CreateShare("Media", "admin", false, "films", "RW");
+                Share media = orion.GetShare("Media");
+                Assert.Equal("films", media.Description);
+                Assert.Equal("RW", media.ShareAccess.Access);
+                Assert.Equal("admin", orion.GetShareAccess("Media").ShareAccess.UserName);
+                Assert.Contains(orion.GetShareNames(), s => s.ShareName == "Media");
+                Assert.Contains(orion.GetShares(), s => s.ShareName == "Public" && s.PublicAccess);
+
+                Assert.Matches("^[0-9a-f]{64}$", orion.CreatePublicLinkShare("Album", "admin"));
+                orion.CreateLinks(new MemoryStream(Encoding.UTF8.GetBytes("{\"links\":[]}")));
+                orion.DeleteShare("Media");
+                orion.DeleteShare("Media"); // gone: the 404 is ignored
+                Assert.Null(orion.GetShare("Media"));
+            }
+        }
+
+        [Fact]
+        public void ReadsAndStartsFirmwareUpdates()
+        {
+            using (Orion orion = Orion.Create("127.0.0.1"))
+            {
+                FirmwareUpdateInformation info = orion.GetCachedFirmwareUpdateInformation();
+                Assert.Equal("1.02.03-104", info.CurrentFirmware.Package.Version);
+                Assert.Equal("false", info.FirmwareUpdateAvailable.Available);
+                Assert.True(orion.RetrieveFirmwareUpdateInformationFromUpdateServer());
+                Assert.True(orion.StartFirmwareUpdate("http://127.0.0.1/firmware.deb"));
+                Assert.Equal("downloading", orion.GetFirmwareUpdateProgress().Status);
+                orion.SetAutoUpdateFirmware(true, Owner, OwnerPassword, "2", "4");
+                FirmwareUpdateConfig config = orion.GetAutoUpdateFirmware();
+                Assert.Equal("enable", config.AutoInstall);
+                Assert.Equal(4ul, config.AutoInstallHour);
+            }
+        }
+
+        [Fact]
+        public void ReadsAndChangesTheRaidConfiguration()
+        {
+            using (Orion orion = Orion.Create("127.0.0.1"))
+            {
+                Assert.Equal("ready", orion.GetRaidConfiguration().Stage);
+                Assert.True(orion.SetRaidConfiguration(0));
+                Assert.Equal(new[] { "0", "0" }, orion.GetRaidDrivesStatus().Drives.Select(d => d.RaidMode));
+                Assert.Equal("configuring", orion.GetUserRaidStatus().Stage);
+            }
+        }
+
+        [Fact]
+        public void RegistersTheDeviceOnce()
+        {
+            using (Orion orion = Orion.Create("127.0.0.1"))
+            {
+                var form = new List<string> { "JP", "ja", "Hana", "Sato", "hana@mail.example", "no" };
+                Assert.False(orion.IsDeviceRegistered());
+                orion.RegisterDevice(form);
+                Assert.True(orion.IsDeviceRegistered());
+                orion.RegisterDevice(form); // "Device already registered" is no error
+            }
+        }
+
+        [Fact]
+        public void TheCentralServerActivatesAndListsDeviceUsers()
+        {
+            string serial;
+            DeviceUserDAC dac;
+            using (Orion orion = DeviceUser())
+            {
+                serial = orion.GetSystemInformation().SerialNumber;
+                dac = orion.GetDAC();
+                orion.CreateWD2goDeviceUser(OrionDeviceOnFixedPorts.Email);
+            }
+            using (var central = new OrionCentralServer())
+            {
+                Assert.Equal(250000000ul, central.GetClientCommunication().Relay.FileSizeLimit);
+                Assert.Equal(dac.DeviceUserId, central.ActivateDevice(dac.Dac).DeviceUserId);
+                Assert.Equal(serial, central.DeviceUser(dac.DeviceUserId, dac.DeviceUserAuth).Device.SerialNo);
+                Assert.Equal(serial, central.GetWD2goDeviceUsers(OrionDeviceOnFixedPorts.Email, OrionDeviceOnFixedPorts.Password).Single().Device.SerialNumber);
+                central.AuthenticateWD2goAccount(OrionDeviceOnFixedPorts.Email, OrionDeviceOnFixedPorts.Password);
+                Assert.Throws<WebException>(() => central.AuthenticateWD2goAccount(OrionDeviceOnFixedPorts.Email, "wrong"));
+            }
+        }
+    }
+}

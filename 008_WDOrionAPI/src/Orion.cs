@@ -561,10 +561,19 @@ namespace WDOrionAPI
 
             try
             {
-                _httpHelper.GetResponseXmlDocument(request);
+                _httpHelper.GetResponseXmlDocument(request, null, null, false);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                string response;
+                HttpStatusCode statusCode;
+                _httpHelper.GetWebExceptionResponse(ex, out response, out statusCode);
+                if (response.StartsWith("<"))
+                {
+                    doc = new XmlDocument();
+                    doc.LoadXml(response);
+                }
+
                 if (doc != null)
                 {
                     XmlNode result = doc.SelectSingleNode("/device_registration/error_message");
