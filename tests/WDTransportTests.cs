@@ -17,7 +17,7 @@ namespace Tests
     // The transport core with the plug-ins the test build lays out in Plugins/ beside WDTransport.dll.
     public class WDTransportTests
     {
-        static string[] Names(IItems<IItem> items)
+        internal static string[] Names(IItems<IItem> items)
         {
             var names = new List<string>();
             using (items)

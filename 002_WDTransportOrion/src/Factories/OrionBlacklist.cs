@@ -9,7 +9,7 @@ namespace WDTransportOrion.Factories
 	[ExportMetadata("BlacklistType", "^(?i)(orion:){1}\\w+[\\\\|/]+.*$")]
 	public class OrionBlacklist : BaseBlacklist
 	{
-		public static string BlacklistType = "orion:12345678-1234-1234-1234-123456789abc\\orion\\";
+		public static string BlacklistType = "orion:12345678123412341234123456789abc\\orion\\";
 		/// <summary>
 		/// Resolved through the factory on first access and cached in instance after that.
 		/// </summary>

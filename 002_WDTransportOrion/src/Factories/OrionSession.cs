@@ -234,7 +234,7 @@ namespace WDTransportOrion.Factories
 						// if not use central server
 						try
 						{
-							using(OrionCentralServer central = new OrionCentralServer("www.central-server.example", null))
+							using(OrionCentralServer central = new OrionCentralServer(OrionServer, null))
 							{
 								// Routes the central server's logging through this session's log
 								// as well.
@@ -330,7 +330,7 @@ namespace WDTransportOrion.Factories
 			{
 				if(BaseFolder == null)
 				{
-					BaseFolder = new OrionFolder(this, string.Empty);
+					BaseFolder = new Functions.OrionFolder(this, string.Empty);
 				}
 				return BaseFolder;
 			}

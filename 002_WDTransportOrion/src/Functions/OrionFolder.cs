@@ -8,6 +8,7 @@ using WDOrionAPI.Serializable;
 using WDTransport.Functions;
 using WDTransport.Factories;
 using WDOrionAPI.Concrete;
+using WDTransportOrion.Factories;
 
 namespace WDTransportOrion.Functions
 {

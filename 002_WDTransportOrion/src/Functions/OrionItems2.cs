@@ -378,8 +378,8 @@ namespace WDTransportOrion.Functions
             var now = new PosixDateTime(DateTime.Now);
             string parentPath =
                 Path.GetDirectoryName(file.ParentPath)
-                    .Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
-                    .TrimEnd(Path.AltDirectorySeparatorChar);
+                    .Replace('\\', '/')
+                    .TrimEnd('/');
             string name = Path.GetFileName(file.ParentPath);
             var item = new MetaDbInfoDir
             {

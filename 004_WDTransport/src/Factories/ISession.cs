@@ -53,10 +53,16 @@ namespace WDTransport.Factories
     }
 
     /// <summary>
-    /// A network storage device session; it signs in like any ISessionAuthentication.
+    /// A network storage device session; it signs in like any ISessionAuthentication. Its
+    /// settings file holds the credentials and names the device (the device's type and URL).
     /// </summary>
     public interface ISessionMyCloud : ISessionAuthentication
     {
+        System.Configuration.Configuration SessionConfiguration { get; set; }
+
+        string DeviceTypeUrn { get; set; }
+
+        Uri Url { get; set; }
     }
 
     /// <summary>
