@@ -8,7 +8,6 @@ namespace ManifestDedupEngineDotNet
     using System.Security;
     using System.IO;
 
-    using WDUtilities;
     using WDTransport.Factories;
     using WDTransport.Functions;
 
@@ -61,12 +60,13 @@ namespace ManifestDedupEngineDotNet
         }
 
         /// <summary>
-        /// This keeps loading blocks until count bytes are copied. It returns count unless it
-        /// throws.
+        /// This keeps loading blocks until count bytes, or all bytes up to Size, are copied, and
+        /// returns how many were copied (0 at the end of the file).
         /// </summary>
         public int Read(byte[] data, int count)
         {
             int bytesRead = 0;
+            count = (int)Math.Min(count, Math.Max(0, Size - Position));
 
             while (bytesRead < count)
             {

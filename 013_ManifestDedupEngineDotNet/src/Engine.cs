@@ -10,8 +10,6 @@ namespace ManifestDedupEngineDotNet
     using ObsaVio.Backup;
     using ObsaVio.Backup.BackupServices;
 
-    using WDUtilities;
-
     using WDTransport;
     using WDTransport.Factories;
     using WDTransport.Functions;
@@ -257,6 +255,8 @@ namespace ManifestDedupEngineDotNet
                     FolderContents contents = new FolderContents();
                     FileLister lister = new FileLister(InData, FileIO, contents);
 
+                    // The lister keeps this InData, so Cleanup below must not free it.
+                    InData = null;
                     return lister;
                 }
                 catch (Exception e)

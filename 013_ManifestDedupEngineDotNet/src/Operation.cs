@@ -18,5 +18,9 @@ namespace ManifestDedupEngineDotNet
         listdatestr = 9,
         startDiskCleanup = 10,
         forceConsistency = 11,
+        /// <summary>
+        /// Frees what the call before it allocated (the date list).
+        /// </summary>
+        none = -1,
     }
 }

@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using ManifestDedupEngineDotNet;
+using ObsaVio.Backup;
+using Xunit;
+using BackupPlanService = ObsaVio.Backup.BackupServices.BackupPlanService;
+using Status = ManifestDedupEngineDotNet.BackupRestoreStatus;
+
+namespace Tests
+{
+    // The engine with its native stand-in, over the local transport and the tests' cloud transport (tests/TestCloud),
+    // with plans kept by 012 under a temporary XDG_CONFIG_HOME. The status events go to Log.
+    public class ManifestDedupEngineTests : IDisposable
+    {
+        readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        readonly string dir = Run.TempFolder();
+        readonly List<string> Log = new List<string>();
+        long progress;
+        Action<string> fileStarted = name => { };
+        Status.FileStartedDelegate onFileStarted;
+
+        public ManifestDedupEngineTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(dir, "config"));
+            Environment.SetEnvironmentVariable("TESTCLOUD_ROOT", Directory.CreateDirectory(Path.Combine(dir, "cloud")).FullName);
+            Write("src1/a.txt", 10);
+            Write("src1/sub/b.txt", 20);
+            Write("src2/c.bin", 100000);
+            onFileStarted = (name, size) => { Log.Add("file " + name.Replace('\\', '/').Substring(dir.Length)); fileStarted(name); };
+            Status.BackupStartedEvent += OnStarted;
+            Status.FileStartedEvent += onFileStarted;
+            Status.FileEndedEvent += OnFileEnded;
+            Status.ProgressEvent += OnProgress;
+            Status.ErrorEvent += OnError;
+            // A job that was cancelled leaves the flag set (nothing resets it; a backup process runs one job).
+            Status.CancelJob = false;
+        }
+
+        public void Dispose()
+        {
+            Status.BackupStartedEvent -= OnStarted;
+            Status.FileStartedEvent -= onFileStarted;
+            Status.FileEndedEvent -= OnFileEnded;
+            Status.ProgressEvent -= OnProgress;
+            Status.ErrorEvent -= OnError;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", savedConfigHome);
+            Directory.Delete(dir, true);
+        }
+
+        void OnStarted(long size) { Log.Add("started " + size); }
+        void OnFileEnded() { Log.Add("ended"); }
+        void OnProgress(long job, long file) { progress = job; }
+        int OnError(Status.ErrorCode code, string message) { Log.Add("error " + code); return 0; }
+
+        void Write(string name, int size)
+        {
+            string path = Path.Combine(dir, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, Enumerable.Range(0, size).Select(i => (byte)(i * 7 + name.Length)).ToArray());
+        }
+
+        void AssertSame(string name, string copy)
+        {
+            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, name)), File.ReadAllBytes(copy));
+        }
+
+        BackupPlan SavedPlan(string target)
+        {
+            var plan = new BackupPlan();
+            plan.Target.Path = target;
+            plan.Target.DeviceInfo = new DeviceInfo { Name = "Disk" };
+            plan.Source.Set(new BackupFolder { Path = dir + "/src1/", Included = true });
+            plan.Source.Set(new BackupFolder { Path = dir + "/src2/", Included = true });
+            BackupPlanService.Save(plan);
+            return plan;
+        }
+
+        BackupPlan BackedUp(string target = null)
+        {
+            BackupPlan plan = SavedPlan(target ?? dir + "/target/");
+            using (var engine = new Engine())
+                engine.PerformBackup(plan.ID);
+            return plan;
+        }
+
+        class RestorePlan : IRestorePlan
+        {
+            public string BackupStorePath { get; set; }
+            public int BackupDateIndex { get; set; }
+            public IBackupSource Source { get; set; }
+            public bool IsIncluded(string path, string file) { return ((BackupSource)Source).IsIncluded(path, file); }
+            public string RestoreTo { get; set; }
+            public bool IsPreview { get; set; }
+        }
+
+        [DllImport("libc")]
+        static extern int symlink(string target, string link);
+
+        [Fact]
+        public void BackupRaisesItsEventsAndIsListed()
+        {
+            BackupPlan plan = BackedUp();
+
+            Assert.Equal("started 100030", Log[0]);
+            Assert.Equal(new[] { "file /src1/a.txt", "file /src1/sub/b.txt", "file /src2/c.bin" }, Log.Where((l, i) => i % 2 == 1).OrderBy(l => l, StringComparer.Ordinal));
+            Assert.Equal(new[] { "ended", "ended", "ended" }, Log.Where((l, i) => i > 0 && i % 2 == 0));
+            Assert.Equal(100030, progress);
+            var engine = new Engine();
+            Assert.InRange(Assert.Single(engine.ListDates(plan)), DateTime.Now.AddMinutes(-1), DateTime.Now);
+
+            FileLister lister = engine.GetFileLister(plan, 0);
+            lister.ListFiles(dir + "/src1/");
+            Assert.Equal(new[] { dir + "/src1/a.txt 10", dir + "/src1/sub\\ folder" },
+                lister.FileList.Select(f => f.Name + (f.IsFolder ? " folder" : " " + f.Size)).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void EachRestoreFormPutsTheFilesBack()
+        {
+            BackupPlan plan = BackedUp();
+            var engine = new Engine();
+
+            engine.PerformRestore(plan, 0, dir + "/r1");
+            AssertSame("src1/sub/b.txt", dir + "/r1/src1/sub/b.txt");
+            AssertSame("src2/c.bin", dir + "/r1/src2/c.bin");
+
+            var restorePlan = new RestorePlan { BackupStorePath = plan.Target.Path, Source = plan.Source, RestoreTo = dir + "/r2/" };
+            Log.Clear();
+            engine.PerformRestore(restorePlan);
+            Assert.Equal("started 100030", Log[0]);
+            AssertSame("src1/a.txt", dir + "/r2" + dir + "/src1/a.txt");
+
+            File.Delete(dir + "/src1/sub/b.txt");
+            restorePlan.RestoreTo = "";
+            engine.PerformRestore(restorePlan);
+            Assert.True(File.Exists(dir + "/src1/sub/b.txt"));
+        }
+
+        [Fact]
+        public void ASecondBackupAddsADateThatDiskCleanupRemoves()
+        {
+            BackupPlan plan = BackedUp();
+            using (var engine = new Engine())
+                engine.PerformBackup(plan.ID);
+            var engine2 = new Engine();
+            List<DateTime> dates = engine2.ListDates(plan);
+            Assert.Equal(2, dates.Count);
+
+            engine2.StartDiskCleanup(plan, new PruningData { BeginDate = dates[1], EndDate = dates[1] });
+            Assert.Equal(new[] { dates[0] }, engine2.ListDates(plan));
+        }
+
+        [Fact]
+        public void ACloudTargetKeepsBlockFilesThatRestore()
+        {
+            BackupPlan plan = BackedUp("cloud:store/");
+            Assert.True(File.Exists(Directory.GetDirectories(dir + "/cloud/cloud:store")[0] + "/1/.c.bin/metadata.json"));
+
+            new Engine().PerformRestore(plan, 0, dir + "/r");
+            AssertSame("src2/c.bin", dir + "/r/src2/c.bin");
+            AssertSame("src1/sub/b.txt", dir + "/r/src1/sub/b.txt");
+        }
+
+        [Fact]
+        public void AMissingTargetReportsErrorTargetMissingAndCancelsTheJob()
+        {
+            BackedUp("cloud:missing/store/");
+            Assert.Equal(new[] { "error " + Status.ErrorCode.ErrorTargetMissing }, Log);
+        }
+
+        [Fact]
+        public void AFileThatCannotBeReadRaisesItsOwnErrorAndTheBackupGoesOn()
+        {
+            fileStarted = name => { if (name.EndsWith("a.txt")) File.Delete(name); };
+            BackedUp();
+            Assert.Equal(new[] { "file /src1/a.txt", "error ErrorFileRead", "ended" }, Log.SkipWhile(l => l != "file /src1/a.txt").Take(3));
+            Assert.Equal(8, Log.Count);
+        }
+
+        [Fact]
+        public void AFullDiskIsErrorTargetFullAndCancelsTheJob()
+        {
+            BackupPlan plan = BackedUp();
+            Directory.CreateDirectory(dir + "/r/src1");
+            symlink("/dev/full", dir + "/r/src1/a.txt");
+            Log.Clear();
+
+            new Engine().PerformRestore(plan, 0, dir + "/r");
+            Assert.Equal(new[] { "file /r/src1/a.txt", "error " + Status.ErrorCode.ErrorTargetFull, "error ErrorFileWrite", "ended" }, Log.SkipWhile(l => l != "file /r/src1/a.txt"));
+            Assert.False(Directory.Exists(dir + "/r/src2"));
+        }
+
+        [Fact]
+        public void BreakupFileWritesReadsSeeksRenamesAndRemoves()
+        {
+            byte[] data = Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray(), read = new byte[data.Length];
+            using (var file = new BreakupFile("cloud:x.dat"))
+                file.Write(data, data.Length);
+            Assert.True(Directory.Exists(dir + "/cloud/.cloud:x.dat"));
+
+            using (var file = new BreakupFile("cloud:x.dat"))
+            {
+                Assert.Equal(data.Length, file.Read(read, read.Length + 10));
+                Assert.Equal(data, read);
+                Assert.Equal(data.Length - 10, file.Seek(-10, 2));
+                Assert.Equal(10, file.Read(read, 100));
+                Assert.Equal(data.Skip(data.Length - 10), read.Take(10));
+            }
+
+            BreakupFile.Rename("cloud:x.dat", "cloud:y.dat");
+            Assert.True(BreakupFile.Exists("cloud:y.dat") && !BreakupFile.Exists("cloud:x.dat"));
+            BreakupFile.Remove("cloud:y.dat");
+            Assert.False(BreakupFile.Exists("cloud:y.dat"));
+        }
+    }
+}
