@@ -9,11 +9,9 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Collections.Specialized;
 
-using BackupServices;
 using ObsaVio.Backup;
 using ObsaVio.Backup.Events;
 using System.Text.RegularExpressions;
-using ObsaVio.BackupConfig;
 
 using ManifestDedupEngineDotNet;
 using System.Xml.Linq;
@@ -50,7 +48,7 @@ namespace ObsaVio.Backup
         private static void OnBackupStarted(long totalSize)
         {
             jobSize = totalSize;
-            BackupPlanService.BeginJob(Plan.ID, totalSize);
+            BackupServices.BackupPlanService.BeginJob(Plan.ID, totalSize);
 
         }
 
@@ -70,7 +68,7 @@ namespace ObsaVio.Backup
             if ((lastProgress == null) || (lastProgress.Value != progress))
             {
                 lastProgress = progress;
-                BackupPlanService.Status(Plan.ID, backupBytes, fileBytes);
+                BackupServices.BackupPlanService.Status(Plan.ID, backupBytes, fileBytes);
             }
         }
 
@@ -100,7 +98,7 @@ namespace ObsaVio.Backup
                     Success = false;
                     if (errorTargetMissingTriggered == false)
                     {
-                        BackupPlanService.TargetIsMissing(Plan.Target.DeviceInfo.Name);
+                        BackupServices.BackupPlanService.TargetIsMissing(Plan.Target.DeviceInfo.Name);
                         ErrorCode = code;
                         errorTargetMissingTriggered = true;
                     }
@@ -109,7 +107,7 @@ namespace ObsaVio.Backup
                     Success = false;
                     if (errorEngineInit == false)
                     {
-                        BackupPlanService.EngineInitError(Plan.Target.DeviceInfo.Name);
+                        BackupServices.BackupPlanService.EngineInitError(Plan.Target.DeviceInfo.Name);
                         ErrorCode = code;
                         errorEngineInit = true;
                     }
@@ -120,7 +118,7 @@ namespace ObsaVio.Backup
                     Success = false;
                     if (errorTargetMissingTriggered == false)
                     {
-                        BackupPlanService.TargetIsMissing(Plan.Target.DeviceInfo.Name);
+                        BackupServices.BackupPlanService.TargetIsMissing(Plan.Target.DeviceInfo.Name);
                         ErrorCode = code;
                         errorTargetMissingTriggered = true;
                     }
@@ -130,7 +128,7 @@ namespace ObsaVio.Backup
                     Success = false;
                     if (errorTargetSourceAuthenticationFailedTriggered == false)
                     {
-                        BackupPlanService.AuthenticationFailed(Plan.Target.DeviceInfo.Name);
+                        BackupServices.BackupPlanService.AuthenticationFailed(Plan.Target.DeviceInfo.Name);
                         ErrorCode = code;
                         errorTargetSourceAuthenticationFailedTriggered = true;
                     }
@@ -139,7 +137,7 @@ namespace ObsaVio.Backup
                     Success = false;
                     if (errorTargetLockedTriggered == false)
                     {
-                        BackupPlanService.TargetIsLocked(Plan.Target.DeviceInfo.Name);
+                        BackupServices.BackupPlanService.TargetIsLocked(Plan.Target.DeviceInfo.Name);
                         ErrorCode = code;
                         errorTargetLockedTriggered = true;
                     }
@@ -148,7 +146,7 @@ namespace ObsaVio.Backup
                     Success = false;
                     if (errorTargetFullTriggered == false)
                     {
-                        BackupPlanService.TargetIsFull(Plan.Target.DeviceInfo.Name);
+                        BackupServices.BackupPlanService.TargetIsFull(Plan.Target.DeviceInfo.Name);
                         ErrorCode = code;
                         errorTargetFullTriggered = true;
                     }
@@ -159,7 +157,7 @@ namespace ObsaVio.Backup
                     Success = false;
                     if (errorTargetFullTriggered == false)
                     {
-                        BackupPlanService.TargetIsFullPrune(Plan.Target.DeviceInfo.Name);
+                        BackupServices.BackupPlanService.TargetIsFullPrune(Plan.Target.DeviceInfo.Name);
                         ErrorCode = code;
                         errorTargetFullTriggered = true;
                     }
@@ -171,6 +169,7 @@ namespace ObsaVio.Backup
                     {
                         Success = false;
                         FileCopyErrors = true;
+                        ErrorCode = code;
                         string name = lastfile.Item1;
                         long size = lastfile.Item2;
 
@@ -229,7 +228,7 @@ namespace ObsaVio.Backup
         /// </summary>
         private static void WriteError()
         {
-            var info = BackupPlanService.LoadSchedule(Plan.ID);
+            var info = BackupServices.BackupPlanService.LoadSchedule(Plan.ID);
 
             // If no schedule was saved yet, the loaded record has no ID, so the plan's ID is used.
             if (string.IsNullOrEmpty(info.ID))
@@ -251,7 +250,7 @@ namespace ObsaVio.Backup
                 info.MissedBackup = DateTime.Now;
             }
 
-            BackupPlanService.SaveSchedule(info);
+            BackupServices.BackupPlanService.SaveSchedule(info);
         }
 
         private static IBackupErrors BackupErrors { get; set; }
@@ -369,7 +368,7 @@ namespace ObsaVio.Backup
                     DASDeviceModel dasDevice = LocalDiscoveryDAS();
                     if (dasDevice != null) {
                         IDeviceViewModel viewModel = null;
-                        if (PluginManager.TryCreateDasDeviceViewModel(dasDevice, dasDevice.VendorID, dasDevice.ProductID, ref viewModel)) {
+                        if (PluginManager.TryCreateDasDeviceViewModel(dasDevice, dasDevice.VendorID, dasDevice.ProductID, out viewModel)) {
                             if (viewModel != null) {
                                 DeviceViewModel = viewModel;
                             }
@@ -429,7 +428,7 @@ namespace ObsaVio.Backup
             EventWaitHandle eventObject = null;
 
             try {
-                Plan = BackupPlanService.Load(args[0]);
+                Plan = BackupServices.BackupPlanService.Load(args[0]);
 
                 // Named kernel objects are built from the plan ID with non-word characters and
                 // underscores removed.
@@ -447,11 +446,11 @@ namespace ObsaVio.Backup
                 // message and returns 0.
                 using (Mutex mutex = new Mutex(true, szMutexName, out init)) {
                     if (init) {
-                        BackupPlanService.BackupStarted(Plan.Target.DeviceInfo.Name);
+                        BackupServices.BackupPlanService.BackupStarted(Plan.Target.DeviceInfo.Name);
 
                         // The errors writer must stay open until the finally block, because
                         // per-file errors keep being written up to the end of the run.
-                        using (var errorsWriter = BackupErrors = BackupPlanService.OpenErrorsWrite(Plan.ID)) {
+                        using (var errorsWriter = BackupErrors = BackupServices.BackupPlanService.OpenErrorsWrite(Plan.ID)) {
                             try {
                                 if (!PreBackupCheck(Plan)) {
                                     // Returning here still runs the finally below, so the failure
@@ -475,7 +474,7 @@ namespace ObsaVio.Backup
                                 try {
                                     eventObject.Set();
 
-                                    BackupPlanService.InitializingJob(Plan.ID);
+                                    BackupServices.BackupPlanService.InitializingJob(Plan.ID);
 
                                     Engine engine = new Engine();
                                     engine.PerformBackup(Plan.ID);
@@ -496,16 +495,16 @@ namespace ObsaVio.Backup
                             finally {
                                 // When an interrupted backup is found, the schedule and completion
                                 // are left untouched.
-                                bool found = BackupPlanService.CheckForInterruptedBackup(Plan);
+                                bool found = BackupServices.BackupPlanService.CheckForInterruptedBackup(Plan);
 
                                 if (!found) {
 
                                     if (Success == true) {
 
-                                        BackupPlanService.EndJob(Plan.ID, String.Empty);
-                                        BackupPlanService.BackupComplete(Plan.Target.DeviceInfo.Name);
+                                        BackupServices.BackupPlanService.EndJob(Plan.ID, String.Empty);
+                                        BackupServices.BackupPlanService.BackupComplete(Plan.Target.DeviceInfo.Name);
 
-                                        var schedule = BackupPlanService.LoadSchedule(Plan.ID);
+                                        var schedule = BackupServices.BackupPlanService.LoadSchedule(Plan.ID);
 
                                         if (string.IsNullOrEmpty(schedule.ID)) {
                                             schedule.ID = Plan.ID;
@@ -515,7 +514,7 @@ namespace ObsaVio.Backup
                                         schedule.MissedBackup = null;
                                         schedule.ErrorCode = 0;
 
-                                        BackupPlanService.SaveSchedule(schedule);
+                                        BackupServices.BackupPlanService.SaveSchedule(schedule);
 
                                         // Old history copies are pruned only after a successful
                                         // run.
@@ -531,7 +530,7 @@ namespace ObsaVio.Backup
                                     // File errors also set Success to false, so this is only
                                     // reached on the failure path.
                                     if (FileCopyErrors) {
-                                        BackupPlanService.BackupFailed(Plan.Target.DeviceInfo.Name);
+                                        BackupServices.BackupPlanService.BackupFailed(Plan.Target.DeviceInfo.Name);
                                     }
                                 }
 
