@@ -25,7 +25,7 @@ namespace Tests
         }
 
         // A session config file as the device's set-up leaves it: which device, where, and as whom.
-        internal static string ConfigFile(string path, Uri url, string authCode = OrionDevice.AuthCode)
+        static string ConfigFile(string path, Uri url, string authCode = OrionDevice.AuthCode)
         {
             File.WriteAllText(path, string.Format("<configuration><appSettings><add key=\"Url\" value=\"{0}\" />" +
                 "<add key=\"DeviceTypeUrn\" value=\"{1}\" /><add key=\"DeviceUser\" value=\"{2}\" />" +
@@ -149,6 +149,31 @@ namespace Tests
                 journal.NotifyChanges((item, reasons) => changes.Add(item.Name + ":" + reasons), CancellationToken.None);
                 Assert.Contains("a.bin:FileDelete", changes);
             }
+        }
+
+        [Fact]
+        public void ZaldeLixBacksUpAFolderToAnOrionTargetAndTheVersionLandsOnTheDevice()
+        {
+            string dir = Run.TempFolder(), plans = Path.Combine(dir, "config", "ObsaVio", "WD Backup");
+            Directory.CreateDirectory(dir + "/src/sub");
+            File.WriteAllText(dir + "/src/sub/b.txt", "second");
+            Directory.CreateDirectory(plans);
+            File.WriteAllText(Path.Combine(plans, "plan1.backup_plan"), @"{
+  ""planID"": ""plan1"",
+  ""target"": {
+    ""targetID"": ""target1"",
+    ""path"": ""orion:u1/Public/Backups/"",
+    ""deviceInfo"": { ""__type"": ""DeviceInfo:#ObsaVio.Backup"", ""name"": ""Storage device"", ""deviceUniqueID"": ""device1"" }
+  },
+  ""source"": { ""sources"": [ { ""__type"": ""BackupFolder:#ObsaVio.Backup"", ""included"": true, ""path"": """ + dir + @"/src/"" } ] }
+}");
+            ConfigFile(Path.Combine(plans, "target1.config"), _device.Url);
+
+            string output;
+            Assert.Equal(0, Run.Mono(Path.Combine(Run.Out, "ZaldeLix.exe"), "plan1 unscheduled", out output, dir, 120000, "XDG_CONFIG_HOME", dir + "/config"));
+            string version = Directory.GetDirectories(Path.Combine(_device.Folder, "Public", "Backups")).Single();
+            Assert.True(File.Exists(Path.Combine(version, "manifest")), output);
+            Assert.Equal("second", File.ReadAllText(Path.Combine(version, "0", "sub", "b.txt")));
         }
     }
 }
