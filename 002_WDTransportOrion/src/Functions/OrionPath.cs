@@ -11,9 +11,6 @@ namespace WDTransportOrion.Functions
     /// </summary>
     public class OrionPath : BasePath
     {
-        private static readonly Regex _isRootedExpression = new Regex(@"(?i)(^orion:\w+[\\/])|(^[\\/])|(^https?://[^/]+/)", RegexOptions.Compiled);
-        private static readonly Regex _isRootedExpressionAbstract = new Regex(@"(?i)^orion:\w+[\\/]", RegexOptions.Compiled);
-        private static readonly Regex _isRootedExpressionAbsolute = new Regex(@"(?i)(^[\\/])|(^https?://[^/]+/)", RegexOptions.Compiled);
         private static readonly Regex _tokenizeExpression = new Regex(@"(?i)(^orion:\w+[\\/]+)|(^https?://[^/]+/)|(^[\\/])|([^\\/]+[\\/]+)", RegexOptions.Compiled);
         private static readonly Regex _replaceAbstractRootExpression = new Regex(@"(?i)^orion:\w+[\\/]+", RegexOptions.Compiled);
         private static readonly Regex _replaceAbsoluteRootExpression = new Regex(@"(?i)^(https?://[^/]+)?[\\/]+", RegexOptions.Compiled);
@@ -23,9 +20,9 @@ namespace WDTransportOrion.Functions
         private static readonly Regex _parentExpression = new Regex(@"([\\/])\1", RegexOptions.Compiled);
         private static readonly Regex _filenameExpression = new Regex(@"[^\\/]*$", RegexOptions.Compiled);
 
-        protected override Regex IsRootedExpression { get { return _isRootedExpression; } }
-        protected override Regex IsRootedExpressionAbstract { get { return _isRootedExpressionAbstract; } }
-        protected override Regex IsRootedExpressionAbsolute { get { return _isRootedExpressionAbsolute; } }
+        protected override Regex IsRootedExpression { get { return _rootExpression; } }
+        protected override Regex IsRootedExpressionAbstract { get { return _rootExpressionAbstract; } }
+        protected override Regex IsRootedExpressionAbsolute { get { return _rootExpressionAbsolute; } }
         protected override Regex ParentExpression { get { return _parentExpression; } }
         protected override Regex FileNameExpression { get { return _filenameExpression; } }
         protected override Regex TokenizeExpression { get { return _tokenizeExpression; } }
