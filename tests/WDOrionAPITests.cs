@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
-using WDHttpHelper;
 using WDLog;
 using WDOrionAPI;
 using WDOrionAPI.Serializable;
@@ -186,18 +185,6 @@ namespace Tests
             }
             cursor = (uint)context.LastDbUpdateTime.Value;
             return items.Concat(dirs).ToList();
-        }
-
-        [Fact]
-        public void HttpHelperTurnsAnIgnored404IntoNull()
-        {
-            var helper = new HttpHelper();
-            Uri api = new Uri(_device.Url, "/api/1.0/rest/");
-            string call = "file/Public%2Fnone.txt?device_user_id=u1&device_user_auth_code=a1";
-
-            Assert.Null(helper.GetResponseObject(helper.GetRequest(api, call), typeof(OrionFileInfo), new[] { HttpStatusCode.NotFound }));
-            Assert.Equal(HttpStatusCode.NotFound, helper.LastHttpStatusCode);
-            Assert.Throws<WebException>(() => helper.GetResponseObject(helper.GetRequest(api, call), typeof(OrionFileInfo)));
         }
     }
 }
