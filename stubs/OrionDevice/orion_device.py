@@ -193,14 +193,16 @@ class Device:
     def share_names(self):
         return sorted(n for n in os.listdir(self.root) if os.path.isdir(os.path.join(self.root, n)))
 
+    def acl_json(self, name):
+        return [{'user_id': u, 'username': u, 'access': a} for u, a in sorted(self.share(name)['access'].items())]
+
     def share_json(self, name):
         s = self.share(name)
-        acl = [{'user_id': u, 'username': u, 'access': a} for u, a in sorted(s['access'].items())]
         return {'share_name': name, 'description': s['description'], 'size': self.usage(self.local(name))['usage'],
                 'remote_access': s['remote_access'], 'public_access': s['public_access'],
                 'media_serving': s['media_serving'], 'volume_id': '1', 'dynamic_volume': 'false',
                 'capacity': str(self.size()), 'read_only': 'false', 'usb_handle': '', 'file_system_type': 'ext4',
-                'share_access': acl}
+                'share_access': self.acl_json(name)}
 
     def size(self):
         st = os.statvfs(self.root)
@@ -548,8 +550,7 @@ class Device:
             acl[user] = r.q.get('access', 'RW')
             self.counts['share'] += 1
             return xml('share_access', fields(('status', 'success')), 201 if r.method == 'POST' else 200)
-        return js({'share_access_list': {'share_name': name, 'share_access': [
-            {'user_id': u, 'username': u, 'access': a} for u, a in sorted(acl.items())]}})
+        return js({'share_access_list': {'share_name': name, 'share_access': self.acl_json(name)}})
 
     def ep_hmac(self, r):
         if r.path not in self.share_names():
