@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using ManifestDedupEngineDotNet;
 using ObsaVio.Backup;
 using Xunit;
-using BackupPlanService = ObsaVio.Backup.BackupServices.BackupPlanService;
 using Status = ManifestDedupEngineDotNet.BackupRestoreStatus;
 
 namespace Tests
@@ -15,6 +14,7 @@ namespace Tests
     // with plans kept by 012 under a temporary XDG_CONFIG_HOME. The status events go to Log.
     public class ManifestDedupEngineTests : IDisposable
     {
+        static readonly ObsaVio.Backup.BackupPlanService BackupPlanService = ObsaVio.Backup.BackupPlanService.Instance;
         readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         readonly string dir = Run.TempFolder();
         readonly List<string> Log = new List<string>();

@@ -5,13 +5,13 @@ using System.Linq;
 using System.Threading;
 using ObsaVio.Backup;
 using Xunit;
-using BackupPlanService = ObsaVio.Backup.BackupServices.BackupPlanService;
 
 namespace Tests
 {
-    // The plan service as ZaldeLix and the engine call it, with its plan folder under a temporary XDG_CONFIG_HOME.
+    // The plan service's one instance, with its plan folder under a temporary XDG_CONFIG_HOME.
     public class ObsaVioBackupTests : IDisposable
     {
+        static readonly ObsaVio.Backup.BackupPlanService BackupPlanService = ObsaVio.Backup.BackupPlanService.Instance;
         readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
         public ObsaVioBackupTests()

@@ -5,13 +5,13 @@ using System.Runtime.InteropServices;
 using ManifestDedupEngineDotNet;
 using ObsaVio.Backup;
 using Xunit;
-using BackupPlanService = ObsaVio.Backup.BackupServices.BackupPlanService;
 
 namespace Tests
 {
     // ZaldeLix.exe started with mono as a process, its plan written as the README shows, in a temporary XDG_CONFIG_HOME.
     public class ZaldeLixTests : IDisposable
     {
+        static readonly ObsaVio.Backup.BackupPlanService BackupPlanService = ObsaVio.Backup.BackupPlanService.Instance;
         static readonly string Exe = Path.Combine(Run.Out, "ZaldeLix.exe");
         readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         readonly string dir = Run.TempFolder();

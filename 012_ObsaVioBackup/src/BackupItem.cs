@@ -8,7 +8,6 @@ namespace ObsaVio.Backup
     {
         string ID { get; }
         IEnumerable<string> IncludedPaths { get; }
-        bool IsIncluded(string path, string file = null);
     }
 
     /// <summary>
