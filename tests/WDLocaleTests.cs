@@ -9,8 +9,8 @@ namespace Tests
         [Fact]
         public void LoadsTheShippedStringTable()
         {
-            LocaleMgr.AppName = "ZaldeLix";
             LocaleMgr.LoadLocale("WDUtilities", "WD Backup", "WDUtilities.tmx");
+            Assert.Equal("Dropbox", LocaleMgr.LookupString("GENERIC_DEVICE_DROPBOX"));
 
             Assert.Throws<FileNotFoundException>(() => LocaleMgr.LoadLocale("WDUtilities", "WD Backup", "None.tmx"));
         }
