@@ -108,35 +108,38 @@ namespace Tests
             Assert.Equal(new[] { "file /src1/a.txt", "file /src1/sub/b.txt", "file /src2/c.bin" }, Log.Where((l, i) => i % 2 == 1).OrderBy(l => l, StringComparer.Ordinal));
             Assert.Equal(new[] { "ended", "ended", "ended" }, Log.Where((l, i) => i > 0 && i % 2 == 0));
             Assert.Equal(100030, progress);
-            var engine = new Engine();
-            Assert.InRange(Assert.Single(engine.ListDates(plan)), DateTime.Now.AddMinutes(-1), DateTime.Now);
+            using (var engine = new Engine())
+            {
+                Assert.InRange(Assert.Single(engine.ListDates(plan)), DateTime.Now.AddMinutes(-1), DateTime.Now);
 
-            FileLister lister = engine.GetFileLister(plan, 0);
-            lister.ListFiles(dir + "/src1/");
-            Assert.Equal(new[] { dir + "/src1/a.txt 10", dir + "/src1/sub\\ folder" },
-                lister.FileList.Select(f => f.Name + (f.IsFolder ? " folder" : " " + f.Size)).OrderBy(n => n, StringComparer.Ordinal));
+                FileLister lister = engine.GetFileLister(plan, 0);
+                lister.ListFiles(dir + "/src1/");
+                Assert.Equal(new[] { dir + "/src1/a.txt 10", dir + "/src1/sub\\ folder" },
+                    lister.FileList.Select(f => f.Name + (f.IsFolder ? " folder" : " " + f.Size)).OrderBy(n => n, StringComparer.Ordinal));
+            }
         }
 
         [Fact]
         public void EachRestoreFormPutsTheFilesBack()
         {
             BackupPlan plan = BackedUp();
-            var engine = new Engine();
+            using (var engine = new Engine())
+            {
+                engine.PerformRestore(plan, 0, dir + "/r1");
+                AssertSame("src1/sub/b.txt", dir + "/r1/src1/sub/b.txt");
+                AssertSame("src2/c.bin", dir + "/r1/src2/c.bin");
 
-            engine.PerformRestore(plan, 0, dir + "/r1");
-            AssertSame("src1/sub/b.txt", dir + "/r1/src1/sub/b.txt");
-            AssertSame("src2/c.bin", dir + "/r1/src2/c.bin");
+                var restorePlan = new RestorePlan { BackupStorePath = plan.Target.Path, Source = plan.Source, RestoreTo = dir + "/r2/" };
+                Log.Clear();
+                engine.PerformRestore(restorePlan);
+                Assert.Equal("started 100030", Log[0]);
+                AssertSame("src1/a.txt", dir + "/r2" + dir + "/src1/a.txt");
 
-            var restorePlan = new RestorePlan { BackupStorePath = plan.Target.Path, Source = plan.Source, RestoreTo = dir + "/r2/" };
-            Log.Clear();
-            engine.PerformRestore(restorePlan);
-            Assert.Equal("started 100030", Log[0]);
-            AssertSame("src1/a.txt", dir + "/r2" + dir + "/src1/a.txt");
-
-            File.Delete(dir + "/src1/sub/b.txt");
-            restorePlan.RestoreTo = "";
-            engine.PerformRestore(restorePlan);
-            Assert.True(File.Exists(dir + "/src1/sub/b.txt"));
+                File.Delete(dir + "/src1/sub/b.txt");
+                restorePlan.RestoreTo = "";
+                engine.PerformRestore(restorePlan);
+                Assert.True(File.Exists(dir + "/src1/sub/b.txt"));
+            }
         }
 
         [Fact]
@@ -145,12 +148,14 @@ namespace Tests
             BackupPlan plan = BackedUp();
             using (var engine = new Engine())
                 engine.PerformBackup(plan.ID);
-            var engine2 = new Engine();
-            List<DateTime> dates = engine2.ListDates(plan);
-            Assert.Equal(2, dates.Count);
+            using (var engine2 = new Engine())
+            {
+                List<DateTime> dates = engine2.ListDates(plan);
+                Assert.Equal(2, dates.Count);
 
-            engine2.StartDiskCleanup(plan, new PruningData { BeginDate = dates[1], EndDate = dates[1] });
-            Assert.Equal(new[] { dates[0] }, engine2.ListDates(plan));
+                engine2.StartDiskCleanup(plan, new PruningData { BeginDate = dates[1], EndDate = dates[1] });
+                Assert.Equal(new[] { dates[0] }, engine2.ListDates(plan));
+            }
         }
 
         [Fact]
@@ -159,7 +164,8 @@ namespace Tests
             BackupPlan plan = BackedUp("cloud:store/");
             Assert.True(File.Exists(Directory.GetDirectories(dir + "/cloud/cloud:store")[0] + "/1/.c.bin/metadata.json"));
 
-            new Engine().PerformRestore(plan, 0, dir + "/r");
+            using (var engine = new Engine())
+                engine.PerformRestore(plan, 0, dir + "/r");
             AssertSame("src2/c.bin", dir + "/r/src2/c.bin");
             AssertSame("src1/sub/b.txt", dir + "/r/src1/sub/b.txt");
         }
@@ -188,7 +194,8 @@ namespace Tests
             symlink("/dev/full", dir + "/r/src1/a.txt");
             Log.Clear();
 
-            new Engine().PerformRestore(plan, 0, dir + "/r");
+            using (var engine = new Engine())
+                engine.PerformRestore(plan, 0, dir + "/r");
             Assert.Equal(new[] { "file /r/src1/a.txt", "error " + Status.ErrorCode.ErrorTargetFull, "error ErrorFileWrite", "ended" }, Log.SkipWhile(l => l != "file /r/src1/a.txt"));
             Assert.False(Directory.Exists(dir + "/r/src2"));
         }

@@ -69,7 +69,8 @@ namespace Tests
             Assert.Contains("Finished backup plan plan1.", File.ReadAllText(Path.Combine(Config, "WD Backup", Environment.UserName, "plan1.log")));
 
             IBackupPlan plan = BackupPlanService.Load("plan1");
-            new Engine().PerformRestore(plan, 0, dir + "/restored");
+            using (var engine = new Engine())
+                engine.PerformRestore(plan, 0, dir + "/restored");
             Assert.Equal("second", File.ReadAllText(dir + "/restored/src1/sub/b.txt"));
             Assert.Equal("third", File.ReadAllText(dir + "/restored/src2/c.txt"));
         }
