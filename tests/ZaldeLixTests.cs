@@ -5,13 +5,13 @@ using System.Runtime.InteropServices;
 using ManifestDedupEngineDotNet;
 using ObsaVio.Backup;
 using Xunit;
-using BackupPlanService = ObsaVio.Backup.BackupServices.BackupPlanService;
 
 namespace Tests
 {
     // ZaldeLix.exe started with mono as a process, its plan written as the README shows, in a temporary XDG_CONFIG_HOME.
     public class ZaldeLixTests : IDisposable
     {
+        static readonly ObsaVio.Backup.BackupPlanService BackupPlanService = ObsaVio.Backup.BackupPlanService.Instance;
         static readonly string Exe = Path.Combine(Run.Out, "ZaldeLix.exe");
         readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         readonly string dir = Run.TempFolder();
@@ -69,7 +69,8 @@ namespace Tests
             Assert.Contains("Finished backup plan plan1.", File.ReadAllText(Path.Combine(Config, "WD Backup", Environment.UserName, "plan1.log")));
 
             IBackupPlan plan = BackupPlanService.Load("plan1");
-            new Engine().PerformRestore(plan, 0, dir + "/restored");
+            using (var engine = new Engine())
+                engine.PerformRestore(plan, 0, dir + "/restored");
             Assert.Equal("second", File.ReadAllText(dir + "/restored/src1/sub/b.txt"));
             Assert.Equal("third", File.ReadAllText(dir + "/restored/src2/c.txt"));
         }
