@@ -35,8 +35,6 @@ namespace Tests
             Status.FileEndedEvent += OnFileEnded;
             Status.ProgressEvent += OnProgress;
             Status.ErrorEvent += OnError;
-            // A job that was cancelled leaves the flag set (nothing resets it; a backup process runs one job).
-            Status.CancelJob = false;
         }
 
         public void Dispose()
@@ -67,20 +65,22 @@ namespace Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(dir, name)), File.ReadAllBytes(copy));
         }
 
-        BackupPlan SavedPlan(string target)
+        BackupPlan SavedPlan(string target, params IBackupItem[] items)
         {
             var plan = new BackupPlan();
             plan.Target.Path = target;
             plan.Target.DeviceInfo = new DeviceInfo { Name = "Disk" };
             plan.Source.Set(new BackupFolder { Path = dir + "/src1/", Included = true });
             plan.Source.Set(new BackupFolder { Path = dir + "/src2/", Included = true });
+            foreach (IBackupItem item in items)
+                plan.Source.Set(item);
             BackupPlanService.Save(plan);
             return plan;
         }
 
-        BackupPlan BackedUp(string target = null)
+        BackupPlan BackedUp(string target = null, params IBackupItem[] items)
         {
-            BackupPlan plan = SavedPlan(target ?? dir + "/target/");
+            BackupPlan plan = SavedPlan(target ?? dir + "/target/", items);
             using (var engine = new Engine())
                 engine.PerformBackup(plan.ID);
             return plan;
@@ -116,7 +116,26 @@ namespace Tests
                 lister.ListFiles(dir + "/src1/");
                 Assert.Equal(new[] { dir + "/src1/a.txt 10", dir + "/src1/sub\\ folder" },
                     lister.FileList.Select(f => f.Name + (f.IsFolder ? " folder" : " " + f.Size)).OrderBy(n => n, StringComparer.Ordinal));
+
+                // src1, src2 and src1/sub
+                lister.ListBaseFolders();
+                Assert.Equal(3, lister.FileList.Count(f => f.IsFolder));
             }
+        }
+
+        [Fact]
+        public void ABackupLeavesOutWhatThePlanExcludesAndTheBlacklistNames()
+        {
+            Write("src1/x.tmp", 1);
+            Write("src1/sub/keep.txt", 1);
+            Write("src2/Thumbs.db", 1);
+            Write("src2/~$c.docx", 1);
+            BackedUp(null, new BackupFolder { Path = dir + "/src1/sub/", Included = false },
+                new BackupFile { Path = dir + "/src1/sub/", Name = "keep.txt", Included = true },
+                new BackupFile { Path = dir + "/src2/", Name = "c.bin", Included = false });
+
+            Assert.Equal("started 11", Log[0]);
+            Assert.Equal(new[] { "file /src1/a.txt", "file /src1/sub/keep.txt" }, Log.Where(l => l.StartsWith("file")).OrderBy(l => l, StringComparer.Ordinal));
         }
 
         [Fact]
@@ -143,7 +162,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ASecondBackupAddsADateThatDiskCleanupRemoves()
+        public void ASecondBackupAddsADateThatDiskCleanupOrPruneRemoves()
         {
             BackupPlan plan = BackedUp();
             using (var engine = new Engine())
@@ -155,6 +174,13 @@ namespace Tests
 
                 engine2.StartDiskCleanup(plan, new PruningData { BeginDate = dates[1], EndDate = dates[1] });
                 Assert.Equal(new[] { dates[0] }, engine2.ListDates(plan));
+
+                // With no range, prune removes the oldest backup while more than one is kept.
+                engine2.Prune(plan);
+                Assert.Equal(new[] { dates[0] }, engine2.ListDates(plan));
+                engine2.PerformBackup(plan.ID);
+                engine2.Prune(plan);
+                Assert.NotEqual(dates[0], Assert.Single(engine2.ListDates(plan)));
             }
         }
 
@@ -187,7 +213,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AFullDiskIsErrorTargetFullAndCancelsTheJob()
+        public void AFullDiskIsErrorTargetFullAndCancelsOnlyItsJob()
         {
             BackupPlan plan = BackedUp();
             Directory.CreateDirectory(dir + "/r/src1");
@@ -198,6 +224,13 @@ namespace Tests
                 engine.PerformRestore(plan, 0, dir + "/r");
             Assert.Equal(new[] { "file /r/src1/a.txt", "error " + Status.ErrorCode.ErrorTargetFull, "error ErrorFileWrite", "ended" }, Log.SkipWhile(l => l != "file /r/src1/a.txt"));
             Assert.False(Directory.Exists(dir + "/r/src2"));
+
+            // The next job in the same process runs.
+            using (var engine = new Engine())
+            {
+                engine.PerformBackup(plan.ID);
+                Assert.Equal(2, engine.ListDates(plan).Count);
+            }
         }
 
         [Fact]

@@ -83,16 +83,17 @@ namespace Tests
         }
 
         [Fact]
-        public void WrittenErrorsReadBack()
+        public void EachRunsErrorsStartAnewAndReadBackWhileItRuns()
         {
             Assert.Empty(BackupPlanService.OpenErrorsRead("p1").Errors);
             using (IBackupErrors errors = BackupPlanService.OpenErrorsWrite("p1"))
                 errors.Write(new BackupError { Name = "/home/u/a", Code = 5, Size = 3 });
             using (IBackupErrors errors = BackupPlanService.OpenErrorsWrite("p1"))
+            {
                 errors.Write(new BackupError { Name = "/home/u/b", Code = 6, Size = 4 });
-
-            Assert.Equal(new[] { "/home/u/a 5 3", "/home/u/b 6 4" },
-                BackupPlanService.OpenErrorsRead("p1").Errors.Select(e => e.Name + " " + e.Code + " " + e.Size));
+                Assert.Equal(new[] { "/home/u/b 6 4" },
+                    BackupPlanService.OpenErrorsRead("p1").Errors.Select(e => e.Name + " " + e.Code + " " + e.Size));
+            }
         }
 
         [Fact]

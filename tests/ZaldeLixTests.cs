@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -41,6 +43,12 @@ namespace Tests
 
         int BackUp(string target, out string output)
         {
+            WritePlan(target);
+            return Run.Mono(Exe, "plan1 unscheduled", out output, dir, 120000, "XDG_CONFIG_HOME", Config);
+        }
+
+        void WritePlan(string target)
+        {
             File.WriteAllText(Path.Combine(PlanFolder, "plan1.backup_plan"), @"{
   ""planID"": ""plan1"",
   ""target"": {
@@ -55,7 +63,6 @@ namespace Tests
     ]
   }
 }");
-            return Run.Mono(Exe, "plan1 unscheduled", out output, dir, 120000, "XDG_CONFIG_HOME", Config);
         }
 
         [Fact]
@@ -64,6 +71,7 @@ namespace Tests
             Assert.Equal(0, BackUp(dir + "/target/", out _));
 
             IBackupSchedule schedule = BackupPlanService.LoadSchedule("plan1");
+            Assert.Equal("plan1", schedule.ID);
             Assert.Equal(0, schedule.ErrorCode);
             Assert.Null(schedule.MissedBackup);
             Assert.Contains("Finished backup plan plan1.", File.ReadAllText(Path.Combine(Config, "WD Backup", Environment.UserName, "plan1.log")));
@@ -86,6 +94,44 @@ namespace Tests
             using (IBackupErrors errors = BackupPlanService.OpenErrorsRead("plan1"))
                 Assert.Equal(dir + "/src2/broken.txt", errors.Errors.Single().Name.Replace('\\', '/'));
             Assert.NotEqual(0, BackupPlanService.LoadSchedule("plan1").ErrorCode);
+        }
+
+        [Fact]
+        public void ABackupThatDoesNotFitAsksForACleanupOfTheOldestBackupThatMakesRoom()
+        {
+            string target = Directory.CreateDirectory(dir + "/full").FullName + "/";
+            File.WriteAllBytes(dir + "/src1/big", new byte[200000]);
+            Process.Start("mount", "-t tmpfs -o size=600k tmpfs " + target).WaitForExit();
+            try
+            {
+                WritePlan(target);
+                IBackupPlan plan = BackupPlanService.Load("plan1");
+                using (var engine = new Engine())
+                {
+                    engine.PerformBackup(plan.ID);
+                    engine.PerformBackup(plan.ID);
+                }
+
+                Assert.Equal(0, Run.Mono(Exe, "plan1 unscheduled", out _, dir, 120000, "XDG_CONFIG_HOME", Config));
+
+                IBackupSchedule schedule = BackupPlanService.LoadSchedule("plan1");
+                using (var engine = new Engine())
+                {
+                    List<DateTime> dates = engine.ListDates(plan);
+                    Assert.Equal(2, dates.Count);
+                    Assert.Equal((int)BackupRestoreStatus.ErrorCode.ErrorTargetFullPrune, schedule.ErrorCode);
+                    Assert.Equal(new[] { dates[0], dates[0] }, new[] { schedule.PruningBeginDate, schedule.PruningEndDate });
+
+                    engine.StartDiskCleanup(plan, new PruningData { BeginDate = schedule.PruningBeginDate, EndDate = schedule.PruningEndDate, NextBkpSize = schedule.NextBkpSize });
+                    engine.PerformBackup(plan.ID);
+                    Assert.Equal(dates[1], engine.ListDates(plan)[0]);
+                    Assert.Equal(2, engine.ListDates(plan).Count);
+                }
+            }
+            finally
+            {
+                Process.Start("umount", target).WaitForExit();
+            }
         }
 
         [Fact]

@@ -30,8 +30,9 @@ namespace ObsaVio.Backup
     }
 
     /// <summary>
-    /// A plan's errors file, one JSON record a line. Opened to write, each record is appended as it comes;
-    /// opened to read, every record is loaded in the constructor, so the file may go as soon as it returns.
+    /// A plan's errors file, one JSON record a line, for the running or last backup. Opened to write, the file
+    /// starts anew and each record is appended as it comes; opened to read, every record is loaded in the
+    /// constructor, so the file may go as soon as it returns.
     /// </summary>
     public class BackupErrors : IBackupErrors
     {
@@ -41,7 +42,7 @@ namespace ObsaVio.Backup
         public BackupErrors(string path, bool readOnly)
         {
             if (!readOnly)
-                writer = new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
+                writer = new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
             else if (File.Exists(path))
             {
                 foreach (string line in File.ReadAllLines(path))

@@ -13,6 +13,7 @@ namespace ObsaVio.Backup
         bool? IsGuestRestorePlan { get; }
         DateTime? LastBackup { get; }
         ISchedule Schedule { get; }
+        bool IsIncluded(string path, string file);
     }
 
     /// <summary>
@@ -63,6 +64,8 @@ namespace ObsaVio.Backup
         public DateTime? LastBackup { get; set; }
 
         public IEnumerable<string> IncludedPaths { get { return Source.IncludedPaths; } }
+
+        public bool IsIncluded(string path, string file) { return Source.IsIncluded(path, file); }
 
         IBackupTarget IBackupPlan.Target { get { return Target; } }
 

@@ -5,6 +5,8 @@ namespace ManifestDedupEngineDotNet
     using System;
     using System.Runtime.InteropServices;
 
+    using WDTransport.Functions;
+
     #endregion
 
     /// <summary>
@@ -65,6 +67,13 @@ namespace ManifestDedupEngineDotNet
 
         public delegate int ErrorWithDataDelegate(ErrorCode code, PruningData pruningData);
 
+        /// <summary>
+        /// How the native engine raises ErrorWithDataEvent: the first and last backup a cleanup
+        /// removes (POSIX times), the files they hold and the size the next backup needs.
+        /// </summary>
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        public delegate int PruningErrorDelegate(ErrorCode code, uint beginDate, uint endDate, ulong numberOfFiles, ulong nextBkpSize);
+
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         public delegate void MessageDelegate(int code, [MarshalAs(UnmanagedType.LPWStr)] string message);
 
@@ -92,7 +101,7 @@ namespace ManifestDedupEngineDotNet
         #region Properties
 
         /// <summary>
-        /// Set to stop the job; the native engine stops before the next file.
+        /// Set to stop the job; the native engine stops before the next file. EndJob clears it.
         /// </summary>
         public static bool CancelJob { get; set; }
 
@@ -104,12 +113,25 @@ namespace ManifestDedupEngineDotNet
 
         public static void BeginJob(long totalSize)
         {
-            BackupStartedEvent?.Invoke(totalSize);
+            var handler = BackupStartedEvent;
+            if (handler != null)
+            {
+                handler(totalSize);
+            }
         }
 
+        /// <summary>
+        /// The job has ended: a cancelled one no longer stops the next.
+        /// </summary>
         public static void EndJob(string message)
         {
-            BackupEndedEvent?.Invoke(message);
+            CancelJob = false;
+
+            var handler = BackupEndedEvent;
+            if (handler != null)
+            {
+                handler(message);
+            }
         }
 
         /// <summary>
@@ -121,24 +143,56 @@ namespace ManifestDedupEngineDotNet
             return handler == null ? 0 : handler(code, message);
         }
 
+        /// <summary>
+        /// Returns what the handler returns, 0 when there is none. The dates are given in local
+        /// time, as Engine.ListDates gives them.
+        /// </summary>
+        internal static int ErrorWithData(ErrorCode code, uint beginDate, uint endDate, ulong numberOfFiles, ulong nextBkpSize)
+        {
+            var handler = ErrorWithDataEvent;
+            return handler == null ? 0 : handler(code, new PruningData
+            {
+                BeginDate = ((DateTime)new PosixDateTime(beginDate)).ToLocalTime(),
+                EndDate = ((DateTime)new PosixDateTime(endDate)).ToLocalTime(),
+                NumberOfFilesBeingDeleted = numberOfFiles,
+                NextBkpSize = nextBkpSize,
+            });
+        }
+
         public static void Message(int code, string message)
         {
-            MessageEvent?.Invoke(code, message);
+            var handler = MessageEvent;
+            if (handler != null)
+            {
+                handler(code, message);
+            }
         }
 
         internal static void Progress(long backupBytes, long fileBytes)
         {
-            ProgressEvent?.Invoke(backupBytes, fileBytes);
+            var handler = ProgressEvent;
+            if (handler != null)
+            {
+                handler(backupBytes, fileBytes);
+            }
         }
 
         internal static void FileStarted(string filename, long fileSize)
         {
-            FileStartedEvent?.Invoke(filename, fileSize);
+            var handler = FileStartedEvent;
+            if (handler != null)
+            {
+                handler(filename, fileSize);
+            }
         }
 
         internal static void FileEnded()
         {
-            FileEndedEvent?.Invoke();
+            var handler = FileEndedEvent;
+            if (handler != null)
+            {
+                handler();
+            }
         }
 
         internal static int Cancelled()

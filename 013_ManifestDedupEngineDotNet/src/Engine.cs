@@ -85,6 +85,7 @@ namespace ManifestDedupEngineDotNet
                 {
                     BackupRestoreStatus.BackupStartedEvent += OnBackupStarted;
                     BackupRestoreStatus.JobStatus = BackupRestoreStatus.FileOp.NOTHING;
+                    WDTransportFileIO.BackupPlan = BackupPlan;
                     // The return value is ignored. Finish is reached only if this call does not
                     // throw.
                     abskdop(InData.InData, FileIO);
@@ -154,9 +155,16 @@ namespace ManifestDedupEngineDotNet
         /// </summary>
         public void PerformRestore(IBackupPlan plan, int index, string restoreFolder)
         {
-            foreach (string path in plan.IncludedPaths)
+            try
             {
-                PerformRestore(plan, index, path, restoreFolder);
+                foreach (string path in plan.IncludedPaths)
+                {
+                    PerformRestore(plan, index, path, restoreFolder);
+                }
+            }
+            finally
+            {
+                BackupRestoreStatus.EndJob("ENDED");
             }
         }
 

@@ -67,6 +67,7 @@ namespace ManifestDedupEngineDotNet
         public BackupRestoreStatus.ProgressDelegate progress;
         public BackupRestoreStatus.FileEndedDelegate fileended;
         public BackupRestoreStatus.ErrorDelegate error;
+        public BackupRestoreStatus.PruningErrorDelegate errorwithdata;
         public BackupRestoreStatus.MessageDelegate message;
         public BackupRestoreStatus.CancelledDelegate cancelled;
 
@@ -99,6 +100,7 @@ namespace ManifestDedupEngineDotNet
                 progress = BackupRestoreStatus.Progress,
                 fileended = BackupRestoreStatus.FileEnded,
                 error = BackupRestoreStatus.Error,
+                errorwithdata = BackupRestoreStatus.ErrorWithData,
                 message = BackupRestoreStatus.Message,
                 cancelled = BackupRestoreStatus.Cancelled,
             };

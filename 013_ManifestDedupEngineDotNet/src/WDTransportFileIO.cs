@@ -5,7 +5,9 @@ namespace ManifestDedupEngineDotNet
     using System;
     using System.Linq;
     using System.Runtime.InteropServices;
+    using System.Text.RegularExpressions;
 
+    using ObsaVio.Backup;
     using WDTransport.Extensions;
     using WDTransport.Factories;
     using WDTransport.Functions;
@@ -16,7 +18,8 @@ namespace ManifestDedupEngineDotNet
     /// The FileIO set over transport sessions (from SessionCache), for targets that are not
     /// cloud devices: files are transport streams. Open files and folder listings get handles
     /// from ContextHandleManager. A failure hands its exception, as a transport exception, to
-    /// ExceptionHandler (a full disk ends the job as a full target) and returns -1.
+    /// ExceptionHandler (a full disk ends the job as a full target) and returns -1. While a
+    /// backup runs, the listings of its source folders leave out what it does not back up.
     /// </summary>
     public class WDTransportFileIO
     {
@@ -31,10 +34,21 @@ namespace ManifestDedupEngineDotNet
 
         #endregion
 
-        public static FileIO FileIO { get; } = new WDTransportFileIO().Create();
+        private static readonly FileIO fileIO = new WDTransportFileIO().Create();
+
+        public static FileIO FileIO
+        {
+            get { return fileIO; }
+        }
 
         /// <summary>
-        /// Engine.Cleanup has disposed every open file and listing; their handles are freed here.
+        /// The plan whose backup runs, set by Engine.PerformBackup for its native call.
+        /// </summary>
+        internal static IBackupPlan BackupPlan { get; set; }
+
+        /// <summary>
+        /// Engine.Cleanup has disposed every open file and listing; their handles are freed here,
+        /// and the job's backup plan goes.
         /// </summary>
         public static void Cleanup()
         {
@@ -44,6 +58,7 @@ namespace ManifestDedupEngineDotNet
             }
 
             ErrorNumber = ErrNo.NOERROR;
+            BackupPlan = null;
         }
 
         protected static uint ErrorNumber { get; set; }
@@ -438,13 +453,37 @@ namespace ManifestDedupEngineDotNet
 
         private bool Next(Listing listing, IntPtr fileInfo)
         {
-            if (!listing.Items.MoveNext())
+            do
             {
-                return false;
+                if (!listing.Items.MoveNext())
+                {
+                    return false;
+                }
             }
+            while (!IsBackedUp(listing.FolderPath, listing.Items.Current));
 
             Marshal.StructureToPtr(FindData(listing.FolderPath, listing.Items.Current), fileInfo, false);
             return true;
+        }
+
+        /// <summary>
+        /// In a source folder of the running backup, an entry that the plan excludes or the
+        /// blacklist names is not backed up; anything else (the store, a restore, a listing) is.
+        /// The plan is asked with its own form of the path: the source folder's separator.
+        /// </summary>
+        private static bool IsBackedUp(string folderPath, IItem item)
+        {
+            IBackupPlan plan = BackupPlan;
+            string source = plan == null ? null : plan.IncludedPaths.FirstOrDefault(p => folderPath.StartsWith(p, StringComparison.Ordinal));
+            if (source == null)
+            {
+                return true;
+            }
+
+            string separator = source[source.LastIndexOfAny(new[] { '\\', '/' })].ToString();
+            string path = source + Regex.Replace(folderPath.Substring(source.Length), @"[\\/]", separator);
+
+            return !item.IsBlacklisted && (item is IFolder ? plan.IsIncluded(path + item.Name + separator, null) : plan.IsIncluded(path, item.Name));
         }
 
         /// <summary>

@@ -10,10 +10,13 @@
  *                             finish.
  * Strings are UTF-16 (char16_t). '/' and '\' both separate; a folder path ends with a separator, and the folders
  * this engine names end with '\'.
+ * The free space of a local target (a path on this machine) is read with statvfs: a backup that does not fit asks for
+ * a cleanup of the oldest backups (ErrorTargetFullPrune) instead of starting.
  */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/statvfs.h>
 #include <time.h>
 #include <uchar.h>
 
@@ -28,7 +31,7 @@ enum { OP_BACKUP = 0, OP_RESTORE = 1, OP_LISTDATES = 3, OP_LISTFILESWIDTH = 4, O
        OP_STARTDISKCLEANUP = 10, OP_FORCECONSISTENCY = 11, OP_NONE = -1 };
 
 /* BackupRestoreStatus.ErrorCode */
-enum { ERROR_TARGET_MISSING = 2, ERROR_FILE_READ = 9, ERROR_FILE_WRITE = 10 };
+enum { ERROR_TARGET_MISSING = 2, ERROR_TARGET_FULL_PRUNE = 4, ERROR_FILE_READ = 9, ERROR_FILE_WRITE = 10 };
 
 /* C runtime open flags and modes */
 enum { CRT_RDONLY = 0, CRT_WRONLY = 1, CRT_CREAT = 0x100, CRT_TRUNC = 0x200, CRT_READWRITE = 0x180 };
@@ -80,6 +83,7 @@ typedef struct {
     void (*progress)(int64_t jobBytes, int64_t fileBytes);
     void (*fileended)(void);
     int (*error)(int code, const char16_t *message);
+    int (*errorwithdata)(int code, uint32_t begin, uint32_t end, uint64_t files, uint64_t nextsize);
     void (*message)(int code, const char16_t *message);
     int (*cancelled)(void);
     void (*listentry)(const char16_t *name, int64_t filetime, int64_t size);
@@ -92,7 +96,7 @@ typedef struct {
     char16_t store[PATHMAX];
     const char16_t *src, *dst;
     int recurse, restoring;
-    int64_t total, done, time;
+    int64_t total, files, done, time;
 } Job;
 
 typedef int (*visit_fn)(Job *j, const char16_t *path, const finddata *entry);
@@ -314,7 +318,10 @@ static void copy(Job *j, const char16_t *from, const char16_t *to, int64_t size)
 
 static int add_size(Job *j, const char16_t *path, const finddata *entry)
 {
-    if (!(entry->attrib & A_SUBDIR)) j->total += entry->size;
+    if (!(entry->attrib & A_SUBDIR)) {
+        j->total += entry->size;
+        j->files++;
+    }
     return 0;
 }
 
@@ -341,6 +348,51 @@ static int list_entry(Job *j, const char16_t *path, const finddata *entry)
     return 0;
 }
 
+/* The free bytes of the file system that holds path when it is a path on this machine; -1 otherwise. */
+static int64_t freespace(const char16_t *path)
+{
+    char local[PATHMAX * 3], *out = local;
+    struct statvfs fs;
+    for (; *path && out < local + sizeof local - 3; path++) {
+        unsigned c = *path == '\\' ? '/' : *path;
+        if (c < 0x80) {
+            *out++ = (char)c;
+        } else if (c < 0x800) {
+            *out++ = (char)(0xC0 | c >> 6);
+            *out++ = (char)(0x80 | (c & 0x3F));
+        } else {
+            *out++ = (char)(0xE0 | c >> 12);
+            *out++ = (char)(0x80 | (c >> 6 & 0x3F));
+            *out++ = (char)(0x80 | (c & 0x3F));
+        }
+    }
+    *out = 0;
+    return local[0] == '/' && statvfs(local, &fs) == 0 ? (int64_t)fs.f_bavail * (int64_t)fs.f_frsize : -1;
+}
+
+/* A backup of j->total bytes that does not fit in the target asks for a cleanup of the oldest backups whose removal
+   makes room: their first and last time, the files they hold and the size it needs. Non-zero when it asked. */
+static int ask_cleanup(Job *j)
+{
+    char16_t folder[PATHMAX];
+    int64_t *list, room = freespace(j->store);
+    int n = versions(j, 1, &list), i, asked = 0;
+    Job old = *j;
+
+    old.total = old.files = 0;
+    old.recurse = 1;
+    for (i = 0; room >= 0 && room < j->total && i < n && !asked; i++) {
+        version(folder, j, list[i]);
+        walk(&old, folder, add_size);
+        if (room + old.total >= j->total) {
+            j->in->errorwithdata(ERROR_TARGET_FULL_PRUNE, (uint32_t)list[0], (uint32_t)list[i], (uint64_t)old.files, (uint64_t)j->total);
+            asked = 1;
+        }
+    }
+    free(list);
+    return asked;
+}
+
 /* backup: a new backup of the source folders. */
 static int backup(Job *j)
 {
@@ -353,6 +405,7 @@ static int backup(Job *j)
     if (j->in->cancelled()) return -1;
     j->recurse = 1;
     for (i = 0; line(source, j->in->srcfiles, i); i++) walk(j, source, add_size);
+    if (ask_cleanup(j)) return -1;
     j->in->started(j->total);
 
     j->io->mkdir(j->store);
@@ -442,7 +495,9 @@ static int list(Job *j)
             j->recurse = 1;
             for (; line(base, manifest, i); i++) {
                 num16(name, i);
-                j->in->listentry(base, j->time * 10000000 + FILETIME_1970, 0);
+                join(from, base, u"", u"");
+                from[len16(from) - 1] = '\\';
+                j->in->listentry(from, j->time * 10000000 + FILETIME_1970, 0);
                 if (join(from, folder, name, u"\\") == 0) {
                     j->src = from;
                     j->dst = base;
@@ -475,13 +530,16 @@ static int remove_version(Job *j, int64_t seconds)
     return j->io->remove(folder);
 }
 
-/* prune and startDiskCleanup: remove the backups from DeleteBackup_Start to DeleteBackup_End. */
+/* prune and startDiskCleanup: remove the backups from DeleteBackup_Start to DeleteBackup_End; prune with no range
+   removes the oldest backup while more than one is kept. */
 static int prune(Job *j)
 {
     int64_t *list;
     int n = versions(j, 1, &list), i, result = 0;
+    int64_t start = j->in->DeleteBackup_Start, end = j->in->DeleteBackup_End;
+    if (j->in->op == OP_PRUNE && !start && !end && n > 1) start = end = list[0];
     for (i = 0; i < n && !j->in->cancelled(); i++) {
-        if (list[i] >= j->in->DeleteBackup_Start && list[i] <= j->in->DeleteBackup_End && remove_version(j, list[i]) != 0) result = -1;
+        if (list[i] >= start && list[i] <= end && remove_version(j, list[i]) != 0) result = -1;
     }
     free(list);
     return result;
