@@ -2,11 +2,13 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace WDLog
 {
     /// <summary>
-    /// Appends timestamped lines to &lt;ApplicationData&gt;\&lt;AppName&gt;\&lt;LogFileName&gt;. When a line would
+    /// Appends timestamped lines to &lt;ApplicationData&gt;\&lt;AppName&gt;\&lt;LogFileName&gt;, each at the end
+    /// the file has when it is written, so several processes may write one file. When a line would
     /// take the file past LogFileMaxSize MB, the file starts anew. One instance may be shared by
     /// several threads; a failure to write is dropped, never thrown.
     /// </summary>
@@ -69,18 +71,50 @@ namespace WDLog
                     if (_writer == null)
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(_path));
-                        var stream = new FileStream(_path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
-                        stream.Seek(0, SeekOrigin.End);
-                        _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
+                        _writer = new StreamWriter(new FileStream(_path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite), new UTF8Encoding(false)) { AutoFlush = true };
                     }
-                    if (_writer.BaseStream.Length + Encoding.UTF8.GetByteCount(line) > _maxBytes)
+                    // Other processes may write the file too: while this one holds the lock on its
+                    // first byte, they wait.
+                    var stream = (FileStream)_writer.BaseStream;
+                    Lock(stream);
+                    try
                     {
-                        _writer.BaseStream.SetLength(0);
+                        if (stream.Length + Encoding.UTF8.GetByteCount(line) > _maxBytes)
+                        {
+                            stream.SetLength(0);
+                        }
+                        stream.Seek(0, SeekOrigin.End);
+                        _writer.Write(line);
                     }
-                    _writer.Write(line);
+                    finally
+                    {
+                        stream.Unlock(0, 1);
+                    }
                 }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }
+            }
+        }
+
+        /// <summary>
+        /// Takes the lock on the file's first byte, waiting up to a second for another process to
+        /// let it go.
+        /// </summary>
+        private static void Lock(FileStream stream)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    stream.Lock(0, 1);
+                    return;
+                }
+                catch (IOException)
+                {
+                    if (attempt == 1000)
+                        throw;
+                    Thread.Sleep(1);
+                }
             }
         }
     }

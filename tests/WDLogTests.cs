@@ -27,5 +27,19 @@ namespace Tests
             Assert.InRange(new FileInfo(path).Length, 1, 1024 * 1024);
             Assert.DoesNotContain("first", File.ReadAllText(path));
         }
+
+        [Fact]
+        public void TwoLoggersOfOneFileKeepAllTheirLines()
+        {
+            string folder = Run.TempFolder();
+            var settings = new NameValueCollection { { "AppName", folder }, { "LogFileName", "t.log" } };
+            Logger first = new Logger(settings), second = new Logger(settings);
+            for (int i = 0; i < 3; i++)
+            {
+                first.Log("first " + i, "A");
+                second.Log("second " + i, "B");
+            }
+            Assert.Equal(6, File.ReadAllLines(Path.Combine(folder, "t.log")).Length);
+        }
     }
 }

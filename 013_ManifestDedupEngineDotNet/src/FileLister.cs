@@ -60,6 +60,11 @@ namespace ManifestDedupEngineDotNet
 
     public class FolderContents
     {
-        public List<FileData> Items { get; } = new List<FileData>();
+        public FolderContents()
+        {
+            Items = new List<FileData>();
+        }
+
+        public List<FileData> Items { get; private set; }
     }
 }

@@ -36,12 +36,17 @@ namespace ManifestDedupEngineDotNet
             }
         }
 
+        private SessionCache()
+        {
+            Sessions = new List<KeyValuePair<string, ISession>>();
+        }
+
         #endregion
 
         /// <summary>
         /// Each session with the root (as its own path helper gives it) it stands for.
         /// </summary>
-        protected List<KeyValuePair<string, ISession>> Sessions { get; } = new List<KeyValuePair<string, ISession>>();
+        protected List<KeyValuePair<string, ISession>> Sessions { get; private set; }
 
         /// <summary>
         /// The cached session for the path's root, or a new one. A session is given the config

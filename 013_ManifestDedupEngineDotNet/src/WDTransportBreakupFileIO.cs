@@ -15,7 +15,12 @@ namespace ManifestDedupEngineDotNet
     /// </summary>
     public class WDTransportBreakupFileIO : WDTransportFileIO
     {
-        public static new FileIO FileIO { get; } = new WDTransportBreakupFileIO().Create();
+        private static readonly FileIO breakupFileIO = new WDTransportBreakupFileIO().Create();
+
+        public static new FileIO FileIO
+        {
+            get { return breakupFileIO; }
+        }
 
         protected static bool IsCloud(string path)
         {

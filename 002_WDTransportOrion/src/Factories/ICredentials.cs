@@ -5,12 +5,5 @@ namespace WDTransportOrion.Factories
 	/// </summary>
 	public interface ICredentials
 	{
-		string UserName { get; set; }
-
-		string Password { get; set; }
-
-		string IpAddress { get; set; }
-
-		string PortNumber { get; set; }
 	}
 }

@@ -221,7 +221,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
     /// <summary>
     /// Where the M-SEARCH is sent (the broadcast address, SSDP port 1900, unless set)
     /// </summary>
-    public IPEndPoint SearchEndPoint { get; set; } = new IPEndPoint(IPAddress.Broadcast, 1900);
+    public IPEndPoint SearchEndPoint { get; set; }
 
     /// <summary>
     /// Is device type included?
@@ -876,6 +876,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
     /// </summary>
     public UPnP()
     {        
+        SearchEndPoint = new IPEndPoint(IPAddress.Broadcast, 1900);
     }
     #endregion /* default constructor*/
 }

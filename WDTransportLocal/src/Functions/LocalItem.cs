@@ -60,11 +60,6 @@ namespace WDTransportLocal.Functions
             get { return Info.LastWriteTimeUtc; }
             set { Info.LastWriteTimeUtc = value; }
         }
-
-        public override string ToString()
-        {
-            return TransportPath;
-        }
     }
 
     public class LocalFolder : LocalItem, IFolder
