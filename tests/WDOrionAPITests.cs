@@ -146,6 +146,8 @@ namespace Tests
                 Assert.Equal(3, orion.GetRange("/Public/r.bin", 8, chunk, 8));
                 Assert.Equal("rld", Encoding.ASCII.GetString(chunk, 0, 3));
                 Assert.Equal(0, orion.GetRange("/Public/r.bin", 11, chunk, 8)); // past the end: the 416 means no more
+                Assert.Equal(1, orion.GetRange("/Public/r.bin", 0, chunk, 1)); // one byte is a range too, not the whole file
+                Assert.Equal((byte)'J', chunk[0]);
                 Assert.Equal(11ul, orion.GetFileInfo("/Public/r.bin").Size);
                 Assert.Equal("Jello world", File.ReadAllText(Path.Combine(_device.Folder, "Public", "r.bin")));
             }
@@ -191,12 +193,15 @@ namespace Tests
 
 namespace Tests
 {
-    // The stand-in on the fixed addresses: the device on http port 80 (a MyBookLive) and the central server on https port 443.
+    // The stand-in on the fixed addresses: the device on http port 80 (a MyBookLive) and the central server on https port 443,
+    // whose relay limits are not those the client falls back to.
     public class OrionDeviceOnFixedPorts : OrionDevice
     {
         public const string Email = "owner@mail.example", Password = "secret";
+        public const ulong DataRateLimit = 8000000, FileSizeLimit = 100000000;
 
-        public OrionDeviceOnFixedPorts() : base(80, "--central 443 --model MyBookLive --account " + Email + ":" + Password) { }
+        public OrionDeviceOnFixedPorts()
+            : base(80, "--central 443 --model MyBookLive --account " + Email + ":" + Password + " --relay " + DataRateLimit + ":" + FileSizeLimit) { }
     }
 
     // One test for each purpose of the API beyond files: through Orion.Create (OrionMBL here), Orion, OrionLite and OrionCentralServer.
@@ -275,12 +280,13 @@ namespace Tests
         {
             using (Orion orion = Orion.Create("127.0.0.1"))
             {
-                Assert.Equal(Orion.CreateOrRenameUserResult.Successful, orion.CreateUser("bob", "Bob"));
-                Assert.Equal(Orion.CreateOrRenameUserResult.FailedBecauseUsernameAlreadyExists, orion.CreateUser("bob", "Bob"));
-                Assert.Equal(Orion.CreateOrRenameUserResult.Successful, orion.UpdateUser("bob", "robert", "Robert"));
-                Assert.Equal(Orion.CreateOrRenameUserResult.FailedBecauseUsernameAlreadyExists, orion.UpdateUser("robert", "admin", "Robert"));
-                Assert.Equal("Robert", orion.GetUserInfo("robert").FullName);
-                Assert.Equal(new[] { "admin", "robert" }, orion.GetUsers().Select(u => u.UserName));
+                // Names with '#' go into the URL's path escaped.
+                Assert.Equal(Orion.CreateOrRenameUserResult.Successful, orion.CreateUser("ann#1", "Ann"));
+                Assert.Equal(Orion.CreateOrRenameUserResult.FailedBecauseUsernameAlreadyExists, orion.CreateUser("ann#1", "Ann"));
+                Assert.Equal(Orion.CreateOrRenameUserResult.Successful, orion.UpdateUser("ann#1", "ann#2", "Anne"));
+                Assert.Equal(Orion.CreateOrRenameUserResult.FailedBecauseUsernameAlreadyExists, orion.UpdateUser("ann#2", "admin", "Anne"));
+                Assert.Equal("Anne", orion.GetUserInfo("ann#2").FullName);
+                Assert.Equal(new[] { "admin", "ann#2" }, orion.GetUsers().Select(u => u.UserName));
             }
         }
 
@@ -361,7 +367,7 @@ namespace Tests
             }
             using (var central = new OrionCentralServer())
             {
-                Assert.Equal(250000000ul, central.GetClientCommunication().Relay.FileSizeLimit);
+                Assert.Equal(OrionDeviceOnFixedPorts.FileSizeLimit, central.GetClientCommunication().Relay.FileSizeLimit);
                 Assert.Equal(dac.DeviceUserId, central.ActivateDevice(dac.Dac).DeviceUserId);
                 Assert.Equal(serial, central.DeviceUser(dac.DeviceUserId, dac.DeviceUserAuth).Device.SerialNo);
                 Assert.Equal(serial, central.GetWD2goDeviceUsers(OrionDeviceOnFixedPorts.Email, OrionDeviceOnFixedPorts.Password).Single().Device.SerialNumber);

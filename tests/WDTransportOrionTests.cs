@@ -24,13 +24,13 @@ namespace Tests
             _device = device;
         }
 
-        // A session config file as the device's set-up leaves it: which device, where, and as whom.
+        // A session config file as the device's set-up leaves it: which device, where, and as whom (no auth code when null).
         static string ConfigFile(string path, Uri url, string authCode = OrionDevice.AuthCode)
         {
             File.WriteAllText(path, string.Format("<configuration><appSettings><add key=\"Url\" value=\"{0}\" />" +
-                "<add key=\"DeviceTypeUrn\" value=\"{1}\" /><add key=\"DeviceUser\" value=\"{2}\" />" +
-                "<add key=\"DeviceUserAuthCode\" value=\"{3}\" /></appSettings></configuration>",
-                url, OrionDevice.Urn, OrionDevice.User, authCode.ConvertToSecureString().ConvertToEncryptedString()));
+                "<add key=\"DeviceTypeUrn\" value=\"{1}\" /><add key=\"DeviceUser\" value=\"{2}\" />{3}</appSettings></configuration>",
+                url, OrionDevice.Urn, OrionDevice.User, authCode == null ? "" :
+                "<add key=\"DeviceUserAuthCode\" value=\"" + authCode.ConvertToSecureString().ConvertToEncryptedString() + "\" />"));
             return path;
         }
 
@@ -62,6 +62,19 @@ namespace Tests
             var wrong = (ISessionAuthentication)SessionFactory.GetSession("orion:u1/Public/", ConfigFile(config, _device.Url, "wrong"));
             var e = Assert.Throws<WebException>(() => wrong.Login());
             Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)e.Response).StatusCode);
+        }
+
+        [Fact]
+        public void AConfigThatNamesTheDeviceButHoldsNoAuthCodeYetGetsASessionThatAuthorizeCompletes()
+        {
+            string config = ConfigFile(Path.Combine(Run.TempFolder(), "s.config"), _device.Url, null);
+            using (var session = (ISessionAuthentication)SessionFactory.GetSession("orion:u1/Public/", config))
+            {
+                Assert.False(session.HasValidCredentials);
+                session.Authorize((s, user, secret) => { user("u1"); secret("a1".ConvertToSecureString()); return true; });
+                session.Login();
+                Assert.True(session.Folder.Exists);
+            }
         }
 
         [Fact]
@@ -102,6 +115,8 @@ namespace Tests
 
                 file.Delete();
                 Assert.False(sub.File("a.bin").Exists);
+                sub.Delete(); // its Create made it known to exist
+                Assert.False(Directory.Exists(disk));
                 session.Folder.Folder("orion:u1/Public/t/").Delete();
                 Assert.False(Directory.Exists(Path.GetDirectoryName(disk)));
             }
@@ -118,8 +133,8 @@ namespace Tests
                 var disk = new DriveInfo(_device.Folder);
                 Assert.Equal((ulong)disk.TotalSize, info.TotalCapacity);
                 Assert.True(info.FreeCapacity > 0 && info.FreeCapacity <= info.TotalCapacity);
-                Assert.Equal(250000000ul, session.FileSizeLimit);
-                Assert.Equal(5000000ul / 8, session.DataRateLimit);
+                Assert.Equal(OrionDeviceOnFixedPorts.FileSizeLimit, session.FileSizeLimit);
+                Assert.Equal(OrionDeviceOnFixedPorts.DataRateLimit / 8, session.DataRateLimit);
             }
         }
 
@@ -148,6 +163,25 @@ namespace Tests
                 changes.Clear();
                 journal.NotifyChanges((item, reasons) => changes.Add(item.Name + ":" + reasons), CancellationToken.None);
                 Assert.Contains("a.bin:FileDelete", changes);
+            }
+        }
+
+        [Fact]
+        public void AStaleJournalCursorListsAgainFromTheStartAndADeletedShareIsReported()
+        {
+            using (ISession device = LoggedIn("orion:u1/Public/stale/"))
+            using (ISession gone = LoggedIn("orion:u1/Gone/"))
+            {
+                device.Folder.CreateFullPath();
+                device.Folder.File("a.bin").OpenWrite().FinishWrite();
+                IJournal journal = ((dynamic)device).CreateJournal();
+                journal.Cursor = "1"; // older than the device's metadata
+                var changes = new List<string>();
+                journal.NotifyChanges((item, reasons) => changes.Add(item.Name + ":" + reasons), CancellationToken.None);
+                Assert.Equal(new[] { "a.bin:FileCreate" }, changes);
+
+                journal = ((dynamic)gone).CreateJournal();
+                Assert.Throws<ShareDeletedException>(() => journal.NotifyChanges((item, reasons) => { }, CancellationToken.None));
             }
         }
 

@@ -147,6 +147,10 @@ namespace Tests
                 var notFound = Assert.Throws<WebException>(() => request.GetResponse());
                 Assert.IsType<NotFoundException>(notFound.ToTransportException());
             }
+            var refused = WebRequest.Create("http://127.0.0.1:" + Run.FreePort() + "/");
+            refused.Proxy = null;
+            Assert.IsType<ConnectionException>(Assert.Throws<WebException>(() => refused.GetResponse()).ToTransportException());
+            Assert.All(new Exception[] { new DeviceFullException(), new DeviceNotFoundException(), new AccessDeniedException() }, e => Assert.NotEmpty(e.Message));
         }
 
         [Fact]

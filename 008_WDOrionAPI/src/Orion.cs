@@ -561,7 +561,7 @@ namespace WDOrionAPI
 
             try
             {
-                _httpHelper.GetResponseXmlDocument(request, null, null, false);
+                _httpHelper.GetResponseXmlDocument(request);
             }
             catch (Exception ex)
             {
@@ -1639,7 +1639,7 @@ namespace WDOrionAPI
                 }
                 parameters.Add("fullname", newFullName);
 
-                string methodWithParams = string.Format("users/{0}?{1}", currentUsername, _httpHelper.GetParameters(parameters));
+                string methodWithParams = string.Format("users/{0}?{1}", EscapeQueryValue(currentUsername), _httpHelper.GetParameters(parameters));
                 methodWithParams = GetAuthParams(methodWithParams);
                 HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, methodWithParams, "PUT", true);
                 _httpHelper.GetResponse(request, false, false);
@@ -1899,14 +1899,13 @@ namespace WDOrionAPI
         {
             long bytesRead = 0L;
             path = SetPath(path);
-            count = Math.Max(count - 1L, 0L);
             Dictionary<string, string> parameters = new Dictionary<string, string>();
             string method = string.Format("file_contents/{0}?{1}", Uri.EscapeDataString(path), _httpHelper.GetParameters(parameters));
             method = GetAuthParams(method);
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, method, null, true);
             if (count > 0L || range > 0L)
             {
-                request.AddRange("bytes", range, range + count);
+                request.AddRange("bytes", range, range + Math.Max(count - 1L, 0L));
             }
 
             Stopwatch stopwatch = null;
@@ -2116,7 +2115,7 @@ namespace WDOrionAPI
         public User GetUserInfo(string userID)
         {
             User userInfo = null;
-            string methodWithParams = string.Format("users/{0}", userID);
+            string methodWithParams = string.Format("users/{0}", EscapeQueryValue(userID));
             Users users = GetUsers(methodWithParams);
 
             if (users != null && 0 < users.Count)

@@ -115,7 +115,12 @@ namespace WDHttpHelper
         {
             try
             {
-                if (e.Error != null)
+                // A cancelled call carries an error as well, so it is told apart first.
+                if (e.Cancelled)
+                {
+                    _results = new T { Result = BaseRequestEventArgs.ResultType.Cancelled };
+                }
+                else if (e.Error != null)
                 {
                     if (e.Error is WebException)
                     {
@@ -141,10 +146,6 @@ namespace WDHttpHelper
                     }
                     else
                         _results = new T { Result = BaseRequestEventArgs.ResultType.NetworkError, Ex = e.Error };
-                }
-                else if (e.Cancelled)
-                {
-                    _results = new T { Result = BaseRequestEventArgs.ResultType.Cancelled };
                 }
                 else
                 {

@@ -24,6 +24,12 @@ namespace WDHttpHelper
         public const string REST_METHOD_PUT = "PUT";
         public const string REST_METHOD_POST = "POST";
 
+        /// <summary>
+        /// The key in a WebException's Data under which the body of its error reply is kept: the
+        /// reply's stream reads only once.
+        /// </summary>
+        public const string RESPONSE_BODY = "ResponseBody";
+
         public static char[] PathDelimiters = new[] { '/', '\\' };
 
         public bool ValidateWAN { get; set; }
@@ -591,12 +597,16 @@ namespace WDHttpHelper
 
             try
             {
+                // The body is kept with the exception, so it still reaches its reader after it is logged.
+                string body;
+                HttpStatusCode status;
+                GetWebExceptionResponse(wex, out body, out status);
                 if (logInfo)
                 {
                     string header = string.IsNullOrEmpty(msgHeader) ? string.Empty : msgHeader + " - ";
                     header = ignoreCode ? "Ignore: " + header : header;
                     WriteLog(string.Format("{0}{1} - {2}", header, error.StatusDescription, ex.Message), string.Empty, !ignoreCode);
-                    WriteLog(error.GetResponseStream(), string.Empty, !ignoreCode);
+                    WriteLog(new MemoryStream(Encoding.UTF8.GetBytes(body)), string.Empty, !ignoreCode);
                 }
             }
             catch
@@ -630,11 +640,15 @@ namespace WDHttpHelper
                         status = error.StatusCode;
 
                         // Get the HttpWebResponse object that is stored in the response
-                        // property of the WebException object.
-                        using (System.IO.StreamReader reader = new System.IO.StreamReader(error.GetResponseStream()))
+                        // property of the WebException object; its body is read once and kept.
+                        if (!wex.Data.Contains(RESPONSE_BODY))
                         {
-                            response = reader.ReadToEnd();
+                            using (System.IO.StreamReader reader = new System.IO.StreamReader(error.GetResponseStream()))
+                            {
+                                wex.Data[RESPONSE_BODY] = reader.ReadToEnd();
+                            }
                         }
+                        response = (string)wex.Data[RESPONSE_BODY];
                     }
                 }
             }

@@ -4,6 +4,7 @@ call) and, with --central, for the central server's endpoints that OrionCentralS
 
     python3 stubs/OrionDevice/orion_device.py PORT FOLDER DEVICE_USER_ID AUTH_CODE
             [--central HTTPS_PORT] [--model MODEL_NAME] [--account EMAIL:PASSWORD]
+            [--relay DATA_RATE_LIMIT:FILE_SIZE_LIMIT]
 
 It listens on 127.0.0.1:PORT (http, /api/1.0/rest/ and /api/2.1/rest/), prints "ready" and runs until it
 is killed. FOLDER holds the device's files: each top-level folder is a share. A request that names
@@ -12,7 +13,8 @@ device_user call made), else it gets 401; login, logout and the file calls (dir,
 metadb_info, storage_usage) need one. The rest (settings, users, shares, firmware, RAID, registration) is
 kept in memory and answers calls without a pair too, as the device does on its LAN. --central also serves
 the central server's endpoints over https on 127.0.0.1:HTTPS_PORT with a self-signed certificate made at
-start-up (openssl); its accounts are the one --account gives. --model sets the model_name it reports.
+start-up (openssl); its accounts are the one --account gives, and the relay limits it hands clients
+(client_communication) the ones --relay gives. --model sets the model_name it reports.
 """
 import base64
 import hashlib
@@ -77,9 +79,9 @@ class Request:
 
 
 class Device:
-    def __init__(self, folder, user, auth, model, port, account):
+    def __init__(self, folder, user, auth, model, port, account, relay):
         self.root = os.path.realpath(folder)
-        self.port, self.account = port, account
+        self.port, self.account, self.relay = port, account, relay
         self.started = int(time.time())
         self.lock = threading.RLock()
         self.secret = secrets.token_bytes(16)
@@ -626,8 +628,10 @@ class Device:
             raise HttpError(401, 'wrong email or password')
 
     def cs_client_communication(self, r):
+        if self.relay is None:
+            raise HttpError(404, 'no relay limits given')
         return xml('client_communication', fields(('update_period', 600), ('measurement_period', 60))
-                   + tag('relay', fields(('data_rate_limit', 5000000), ('file_size_limit', 250000000))))
+                   + tag('relay', fields(('data_rate_limit', self.relay[0]), ('file_size_limit', self.relay[1]))))
 
     def cs_device_user_activation(self, r):
         du = next((d for d in self.device_users.values() if d['dac'] and d['dac'] == r.path), None)
@@ -738,7 +742,7 @@ def serve(device, port, central):
 
 
 def main(argv):
-    options = {'--central': None, '--model': 'OrionDevice', '--account': None}
+    options = {'--central': None, '--model': 'OrionDevice', '--account': None, '--relay': None}
     args = []
     while argv:
         a = argv.pop(0)
@@ -750,7 +754,8 @@ def main(argv):
         sys.exit(__doc__)
     port, folder, user, auth = int(args[0]), args[1], args[2], args[3]
     account = tuple(options['--account'].split(':', 1)) if options['--account'] else None
-    device = Device(folder, user, auth, options['--model'], port, account)
+    relay = tuple(int(n) for n in options['--relay'].split(':', 1)) if options['--relay'] else None
+    device = Device(folder, user, auth, options['--model'], port, account, relay)
     serve(device, port, False)
     if options['--central']:
         serve(device, int(options['--central']), True)

@@ -279,12 +279,13 @@ namespace WDTransportOrion.Factories
 				return _url;
 			}
 			// Assigning a non-null Url replaces the API client (the old one is disposed by the
-			// Orion setter). DeviceUser and DeviceUserAuthCode must therefore already be set.
+			// Orion setter), built with the DeviceUser and DeviceUserAuthCode set by then: without
+			// an auth code it sends none until Authorize stores one and Login builds the client again.
 			set
 			{
 				_url = value;
 				if(_url != null)
-					Orion = WDOrionAPI.Orion.CreateInstanceById(DeviceTypeUrn, _url, DeviceUser, DeviceUserAuthCode.ConvertToUnsecureString(), 300000);
+					Orion = WDOrionAPI.Orion.CreateInstanceById(DeviceTypeUrn, _url, DeviceUser, DeviceUserAuthCode == null ? null : DeviceUserAuthCode.ConvertToUnsecureString(), 300000);
 			}
 		}
 

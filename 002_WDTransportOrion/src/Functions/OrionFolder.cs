@@ -185,10 +185,12 @@ namespace WDTransportOrion.Functions
         public void Create()
         {
             // Creation is skipped when the folder is known to exist; the cached Exists can make
-            // this skip a folder deleted since.
+            // this skip a folder deleted since. After creation it is known to exist, which Delete
+            // trusts.
             if (!Exists)
             {
                 OrionSession.Orion.CreateDirectory(FullName, OrionSession.Metrics);
+                Exists = true;
             }
         }
 

@@ -9,6 +9,7 @@ using System.Threading;
 using WDTransport.Extensions;
 using WDTransport.Functions;
 using WDOrionAPI;
+using WDHttpHelper;
 using System.Runtime.Serialization.Json;
 using System.Net;
 using WDOrionAPI.Serializable;
@@ -293,23 +294,20 @@ namespace WDTransportOrion.Functions
 
                         // An unreadable error body from a host named by DNS with a 404 is treated
                         // as a lost device. Any other parse failure falls through with root left
-                        // null and the original exception is rethrown.
+                        // null and the original exception is rethrown. HttpHelper has read the body
+                        // from the reply and kept it with the exception.
                         try
                         {
-                            using (var reader = new StreamReader(httpWebResponse.GetResponseStream(),
-                                System.Text.Encoding.UTF8))
+                            var response = ex.Data[HttpHelper.RESPONSE_BODY] as string;
+                            if (!string.IsNullOrEmpty(response))
                             {
-                                var response = reader.ReadToEnd();
-                                if (!string.IsNullOrEmpty(response))
-                                {
-                                    byte[] data = System.Text.Encoding.UTF8.GetBytes(response);
+                                byte[] data = System.Text.Encoding.UTF8.GetBytes(response);
 
-                                    using (System.IO.MemoryStream ms = new System.IO.MemoryStream(data))
-                                    {
-                                        var ser = new DataContractJsonSerializer(
-                                            typeof (MetaDbInfoRoot));
-                                        root = ser.ReadObject(ms) as MetaDbInfoRoot;
-                                    }
+                                using (System.IO.MemoryStream ms = new System.IO.MemoryStream(data))
+                                {
+                                    var ser = new DataContractJsonSerializer(
+                                        typeof (MetaDbInfoRoot));
+                                    root = ser.ReadObject(ms) as MetaDbInfoRoot;
                                 }
                             }
                         }

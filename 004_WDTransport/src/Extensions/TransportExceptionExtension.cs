@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -314,11 +315,12 @@ namespace WDTransport.Extensions
         public static Exception ToTransportException(this Exception ex)
         {
             // Mapping starts from the innermost exception, because wrappers hide the protocol
-            // error that caused them.
+            // error that caused them; a WebException on the way is mapped itself, because its
+            // status tells more than the socket error inside it.
             Exception innerException = ex;
             var inner = ex.InnerException;
 
-            while (inner != null)
+            while (inner != null && !(innerException is WebException))
             {
                 innerException = inner;
                 inner = innerException.InnerException;
@@ -376,9 +378,14 @@ namespace WDTransport.Extensions
         {
             try
             {
-                // The code is passed through as an HRESULT; GetExceptionForHR can return null or
-                // throw, and the catch turns either case into an empty message.
-                Exception e = Marshal.GetExceptionForHR(errorCode);
+                // A Win32 error number gets its text from Win32Exception. A runtime code (COR_E_)
+                // is the low word of an HRESULT of FACILITY_URT; GetExceptionForHR can return null
+                // or throw for it, and the catch turns either case into an empty message.
+                if (errorCode < COR_E_ARGUMENTOUTOFRANGE || errorCode > COR_E_HOSTPROTECTION)
+                {
+                    return new Win32Exception(errorCode).Message;
+                }
+                Exception e = Marshal.GetExceptionForHR(MAKE_HRESULT(SEVERITY_ERROR, FACILITY_URT, (uint)errorCode));
                 return e.Message;
             }
             catch

@@ -59,11 +59,11 @@ namespace WDTransport.Extensions
     public class DeviceFullException : Exception
     {
         /// <summary>
-        /// The default message comes from COR_E_INSUFFICIENTMEMORY while the code is DeviceFull,
-        /// the same runtime code FromURTError maps to this type.
+        /// The default message comes from ERROR_DISK_FULL, one of the Win32 errors FromWin32Error
+        /// maps to this type; the code is DeviceFull.
         /// </summary>
         public DeviceFullException()
-            : base(TransportExceptionExtension.GetErrorMessage(TransportExceptionExtension.COR_E_INSUFFICIENTMEMORY))
+            : base(TransportExceptionExtension.GetErrorMessage(TransportExceptionExtension.ERROR_DISK_FULL))
         {
             HResult = TransportExceptionExtension.MAKE_HRESULT(TransportExceptionExtension.SEVERITY_ERROR, TransportExceptionExtension.FACILITY_TRANSPORT,
                                (uint) TransportExceptionExtension.ErrorCodes.DeviceFull);
