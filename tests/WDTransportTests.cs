@@ -101,7 +101,7 @@ namespace Tests
             var catalog = new DirectoryCatalog(Path.Combine(Run.TestDir, "Plugins"));
             IPath dropbox = new CompositionContainer(catalog).GetExportedValues<IPath>().Single(p => p.IsAbstractPath(@"dropbox:id\a"));
             dropbox.AbstractRootPath = @"dropbox:id\";
-            dropbox.AbsoluteRootPath = "https://127.0.0.1/";
+            dropbox.AbsoluteRootPath = "https://127.0.0.1:8080/1/metadata/dropbox/";
 
             string path = @"dropbox:id\docs\report.txt";
             Assert.Equal(new[] { @"dropbox:id\", @"docs\", "report.txt" }, dropbox.Tokenize(path));
@@ -111,8 +111,10 @@ namespace Tests
             Assert.Equal("report.txt", dropbox.GetFileName(path));
             Assert.Equal(".txt", dropbox.GetFileExtension(path));
 
-            Assert.Equal("https://127.0.0.1/docs/2024/report.txt", dropbox.GetAbsolutePath(@"dropbox:id\docs/2024/report.txt"));
-            Assert.Equal(@"dropbox:id\docs/2024/report.txt", dropbox.GetAbstractPath("https://127.0.0.1/docs/2024/report.txt"));
+            // The https form (the session's metadata address) separates with '/' only, and converts back.
+            string https = "https://127.0.0.1:8080/1/metadata/dropbox/docs/2024/report.txt";
+            Assert.Equal(https, dropbox.GetAbsolutePath(@"dropbox:id\docs\2024/report.txt"));
+            Assert.Equal(@"dropbox:id\docs\2024\report.txt", dropbox.GetAbstractPath(https));
         }
 
         [Fact]

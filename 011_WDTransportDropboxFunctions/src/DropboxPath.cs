@@ -104,6 +104,27 @@ namespace WDTransportDropbox.Functions
         }
 
         /// <summary>
+        /// The https form separates with '/' only.
+        /// </summary>
+        public override string GetAbsolutePath(string path)
+        {
+            return base.GetAbsolutePath(path).Replace('\\', '/');
+        }
+
+        /// <summary>
+        /// A path under AbsoluteRootPath, the session's https root (which may hold folders), goes
+        /// under AbstractRootPath with '\' between its names.
+        /// </summary>
+        public override string GetAbstractPath(string path)
+        {
+            if (!string.IsNullOrEmpty(AbsoluteRootPath) && path.StartsWith(AbsoluteRootPath, StringComparison.OrdinalIgnoreCase))
+            {
+                return AbstractRootPath + path.Substring(AbsoluteRootPath.Length).Replace('/', '\\');
+            }
+            return base.GetAbstractPath(path);
+        }
+
+        /// <summary>
         /// Trailing separators are stripped first, so "dropbox:a\b\" yields "dropbox:a\" rather
         /// than itself. The returned parent keeps its trailing separator, and a path with no
         /// separator left gives null.
