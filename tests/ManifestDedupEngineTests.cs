@@ -10,7 +10,7 @@ using Status = ManifestDedupEngineDotNet.BackupRestoreStatus;
 
 namespace Tests
 {
-    // The engine with its native stand-in, over the local transport and the tests' cloud transport (tests/TestCloud),
+    // The engine with its native stand-in, over the local transport and the Dropbox transport (on its stand-in),
     // with plans kept by 012 under a temporary XDG_CONFIG_HOME. The status events go to Log.
     public class ManifestDedupEngineTests : IDisposable
     {
@@ -21,11 +21,11 @@ namespace Tests
         long progress;
         Action<string> fileStarted = name => { };
         Status.FileStartedDelegate onFileStarted;
+        DropboxServer dropbox;
 
         public ManifestDedupEngineTests()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(dir, "config"));
-            Environment.SetEnvironmentVariable("TESTCLOUD_ROOT", Directory.CreateDirectory(Path.Combine(dir, "cloud")).FullName);
             Write("src1/a.txt", 10);
             Write("src1/sub/b.txt", 20);
             Write("src2/c.bin", 100000);
@@ -47,6 +47,12 @@ namespace Tests
             Status.ProgressEvent -= OnProgress;
             Status.ErrorEvent -= OnError;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", savedConfigHome);
+            if (dropbox != null)
+            {
+                // Sessions that a BreakupFile made stay in the cache; the next test's stand-in has another port.
+                SessionCache.Cleanup();
+                dropbox.Dispose();
+            }
             Directory.Delete(dir, true);
         }
 
@@ -78,9 +84,22 @@ namespace Tests
             return plan;
         }
 
+        // Starts the Dropbox stand-in; the plan's target signs in to it, as 009's sign-in does.
+        BackupPlan OnDropbox(string target)
+        {
+            dropbox = new DropboxServer();
+            BackupPlan plan = SavedPlan(target);
+            DropboxServer.SignIn(plan.Target.Path, Path.Combine(BackupPlanService.PlanPath, plan.Target.ID + ".config"));
+            return plan;
+        }
+
         BackupPlan BackedUp(string target = null)
         {
-            BackupPlan plan = SavedPlan(target ?? dir + "/target/");
+            return BackedUp(SavedPlan(target ?? dir + "/target/"));
+        }
+
+        BackupPlan BackedUp(BackupPlan plan)
+        {
             using (var engine = new Engine())
                 engine.PerformBackup(plan.ID);
             return plan;
@@ -161,8 +180,8 @@ namespace Tests
         [Fact]
         public void ACloudTargetKeepsBlockFilesThatRestore()
         {
-            BackupPlan plan = BackedUp("cloud:store/");
-            Assert.True(File.Exists(Directory.GetDirectories(dir + "/cloud/cloud:store")[0] + "/1/.c.bin/metadata.json"));
+            BackupPlan plan = BackedUp(OnDropbox(@"dropbox:u1\store\"));
+            Assert.True(File.Exists(Directory.GetDirectories(dropbox.Folder + "/store")[0] + "/1/.c.bin/metadata.json"));
 
             using (var engine = new Engine())
                 engine.PerformRestore(plan, 0, dir + "/r");
@@ -173,7 +192,7 @@ namespace Tests
         [Fact]
         public void AMissingTargetReportsErrorTargetMissingAndCancelsTheJob()
         {
-            BackedUp("cloud:missing/store/");
+            BackedUp(OnDropbox(@"dropbox:u1\missing\store\"));
             Assert.Equal(new[] { "error " + Status.ErrorCode.ErrorTargetMissing }, Log);
         }
 
@@ -203,12 +222,13 @@ namespace Tests
         [Fact]
         public void BreakupFileWritesReadsSeeksRenamesAndRemoves()
         {
+            OnDropbox(@"dropbox:u1\");
             byte[] data = Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray(), read = new byte[data.Length];
-            using (var file = new BreakupFile("cloud:x.dat"))
+            using (var file = new BreakupFile(@"dropbox:u1\x.dat"))
                 file.Write(data, data.Length);
-            Assert.True(Directory.Exists(dir + "/cloud/.cloud:x.dat"));
+            Assert.True(Directory.Exists(dropbox.Folder + "/.x.dat"));
 
-            using (var file = new BreakupFile("cloud:x.dat"))
+            using (var file = new BreakupFile(@"dropbox:u1\x.dat"))
             {
                 Assert.Equal(data.Length, file.Read(read, read.Length + 10));
                 Assert.Equal(data, read);
@@ -217,10 +237,10 @@ namespace Tests
                 Assert.Equal(data.Skip(data.Length - 10), read.Take(10));
             }
 
-            BreakupFile.Rename("cloud:x.dat", "cloud:y.dat");
-            Assert.True(BreakupFile.Exists("cloud:y.dat") && !BreakupFile.Exists("cloud:x.dat"));
-            BreakupFile.Remove("cloud:y.dat");
-            Assert.False(BreakupFile.Exists("cloud:y.dat"));
+            BreakupFile.Rename(@"dropbox:u1\x.dat", @"dropbox:u1\y.dat");
+            Assert.True(BreakupFile.Exists(@"dropbox:u1\y.dat") && !BreakupFile.Exists(@"dropbox:u1\x.dat"));
+            BreakupFile.Remove(@"dropbox:u1\y.dat");
+            Assert.False(BreakupFile.Exists(@"dropbox:u1\y.dat"));
         }
     }
 }

@@ -76,6 +76,27 @@ namespace Tests
         }
 
         [Fact]
+        public void BacksUpToADropboxTargetOnceSignedInAndTheEngineRestoresIt()
+        {
+            using (var dropbox = new DropboxServer())
+            {
+                // With no token stored for the target, the check before the backup stops the run.
+                Assert.Equal(2, BackUp(@"dropbox:u1\\store\\", out _));
+                Assert.Equal((int)BackupRestoreStatus.ErrorCode.CredTargetDataIncomplete, BackupPlanService.LoadSchedule("plan1").ErrorCode);
+
+                DropboxServer.SignIn(@"dropbox:u1\", Path.Combine(PlanFolder, "target1.config"));
+                Assert.Equal(0, BackUp(@"dropbox:u1\\store\\", out _));
+                Assert.Equal(0, BackupPlanService.LoadSchedule("plan1").ErrorCode);
+                Assert.True(File.Exists(Directory.GetDirectories(dropbox.Folder + "/store")[0] + "/0/sub/.b.txt/metadata.json"));
+
+                using (var engine = new Engine())
+                    engine.PerformRestore(BackupPlanService.Load("plan1"), 0, dir + "/restored");
+                Assert.Equal("second", File.ReadAllText(dir + "/restored/src1/sub/b.txt"));
+                Assert.Equal("third", File.ReadAllText(dir + "/restored/src2/c.txt"));
+            }
+        }
+
+        [Fact]
         public void AnUnreadableSourceFileEndsInTheErrorsAndTheSchedule()
         {
             // A link to nothing is listed as a file that cannot be opened, even by root.
