@@ -160,6 +160,7 @@ namespace Tests
         [Fact]
         public void EachRestoreFormPutsTheFilesBack()
         {
+            Write("src1/a.txt2", 5);
             BackupPlan plan = BackedUp();
             using (var engine = new Engine())
             {
@@ -170,8 +171,9 @@ namespace Tests
                 var restorePlan = new RestorePlan { BackupStorePath = plan.Target.Path, Source = plan.Source, RestoreTo = dir + "/r2/" };
                 Log.Clear();
                 engine.PerformRestore(restorePlan);
-                Assert.Equal("started 100030", Log[0]);
+                Assert.Equal("started 100035", Log[0]);
                 AssertSame("src1/a.txt", dir + "/r2" + dir + "/src1/a.txt");
+                AssertSame("src1/a.txt2", dir + "/r2" + dir + "/src1/a.txt2");
 
                 File.Delete(dir + "/src1/sub/b.txt");
                 restorePlan.RestoreTo = "";

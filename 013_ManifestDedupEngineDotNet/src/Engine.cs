@@ -631,7 +631,7 @@ namespace ManifestDedupEngineDotNet
         /// <summary>
         /// Reads the static RestorePlan, so it must be set before this runs. Each plan path is
         /// replaced by the base folders whose names start with it. Paths that start with an earlier
-        /// kept path are then dropped. "C:\A\", "C:\A\B\" and "C:\C\" become "C:\A\" and "C:\C\".
+        /// kept folder path are then dropped. "C:\A\", "C:\A\B\" and "C:\C\" become "C:\A\" and "C:\C\".
         /// </summary>
         private static List<string> GetRestoreSourcePaths(List<FileData> baseFolders)
         {
@@ -665,7 +665,11 @@ namespace ManifestDedupEngineDotNet
                     if (lastFolderAdded == null || !restorePath.StartsWith(lastFolderAdded))
                     {
                         restorePathsNoSubSet.Add(restorePath);
-                        lastFolderAdded = restorePath;
+                        // Only a folder holds the paths after it: "C:\A\ab" does not hold "C:\A\ab.txt".
+                        if (restorePath.EndsWith(@"\"))
+                        {
+                            lastFolderAdded = restorePath;
+                        }
                     }
                 }
             }
