@@ -88,8 +88,8 @@ namespace Tests
         {
             using (var dropbox = new DropboxServer())
             {
-                // With no token stored for the target, the check before the backup stops the run.
-                Assert.Equal(2, BackUp(@"dropbox:u1\\store\\", out _));
+                // With no token stored for the target, the check before the backup stops the run (009 names it Dropbox:).
+                Assert.Equal(2, BackUp(@"Dropbox:u1\\store\\", out _));
                 Assert.Equal((int)BackupRestoreStatus.ErrorCode.CredTargetDataIncomplete, BackupPlanService.LoadSchedule("plan1").ErrorCode);
 
                 DropboxServer.SignIn(@"dropbox:u1\", Path.Combine(PlanFolder, "target1.config"));

@@ -397,7 +397,7 @@ namespace ObsaVio.Backup
             }
             catch (Exception exception) {
                 // Exceptions from other target types are swallowed here and the check passes.
-                if (plan.Target.Path.StartsWith("dropbox") || plan.Target.Path.StartsWith("baidu")) {
+                if (plan.Target.Path.StartsWith("dropbox", StringComparison.OrdinalIgnoreCase) || plan.Target.Path.StartsWith("baidu")) {
                     OnError(BackupRestoreStatus.ErrorCode.CredTargetDataIncomplete, "");
                     res = false;
                     Success = false;
