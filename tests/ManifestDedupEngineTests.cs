@@ -149,6 +149,7 @@ namespace Tests
             Write("src1/sub/keep.txt", 1);
             Write("src2/Thumbs.db", 1);
             Write("src2/~$c.docx", 1);
+            Write("src2/.local/share/Trash/files/old.txt", 1);
             BackedUp(null, new BackupFolder { Path = dir + "/src1/sub/", Included = false },
                 new BackupFile { Path = dir + "/src1/sub/", Name = "keep.txt", Included = true },
                 new BackupFile { Path = dir + "/src2/", Name = "c.bin", Included = false });

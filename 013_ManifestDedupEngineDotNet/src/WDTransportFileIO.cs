@@ -469,7 +469,7 @@ namespace ManifestDedupEngineDotNet
         /// <summary>
         /// In a source folder of the running backup, an entry that the plan excludes or the
         /// blacklist names is not backed up; anything else (the store, a restore, a listing) is.
-        /// The plan is asked with its own form of the path: the source folder's separator.
+        /// The plan and the blacklist are asked with the path in the source folder's own form.
         /// </summary>
         private static bool IsBackedUp(string folderPath, IItem item)
         {
@@ -483,7 +483,7 @@ namespace ManifestDedupEngineDotNet
             string separator = source[source.LastIndexOfAny(new[] { '\\', '/' })].ToString();
             string path = source + Regex.Replace(folderPath.Substring(source.Length), @"[\\/]", separator);
 
-            return !item.IsBlacklisted && (item is IFolder ? plan.IsIncluded(path + item.Name + separator, null) : plan.IsIncluded(path, item.Name));
+            return !BlacklistFactory.IsBlacklisted(path + item.Name, item.Attributes) && (item is IFolder ? plan.IsIncluded(path + item.Name + separator, null) : plan.IsIncluded(path, item.Name));
         }
 
         /// <summary>
