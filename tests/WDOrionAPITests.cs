@@ -374,6 +374,9 @@ namespace Tests
                 central.AuthenticateWD2goAccount(OrionDeviceOnFixedPorts.Email, OrionDeviceOnFixedPorts.Password);
                 Assert.Throws<WebException>(() => central.AuthenticateWD2goAccount(OrionDeviceOnFixedPorts.Email, "wrong"));
             }
+            // A helper made with the defaults checks certificates: the stand-in's self-signed one is refused.
+            var strict = new WDHttpHelper.HttpHelper();
+            Assert.Equal(WebExceptionStatus.TrustFailure, Assert.Throws<WebException>(() => strict.GetResponseString(strict.GetRequest(new Uri("https://localhost/"), ""))).Status);
         }
     }
 }

@@ -5,11 +5,15 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
+using System.Xml;
 using WDTransport;
 using WDTransport.Extensions;
 using WDTransport.Factories;
 using WDTransport.Functions;
+using WDTransport.Helpers;
 using Xunit;
 
 namespace Tests
@@ -128,6 +132,12 @@ namespace Tests
             Assert.True(BlacklistFactory.IsBlacklisted("/home/u/pictures/Thumbs.db"));
             Assert.False(BlacklistFactory.IsBlacklisted("/home/u/pictures/a~$.db"));
             Assert.False(BlacklistFactory.IsBlacklisted("nowhere:a.tmp"));
+
+            // Saved rules load again, attribute rules among them.
+            string saved = Path.Combine(Run.TempFolder(), "rules.xml");
+            using (var writer = XmlWriter.Create(saved))
+                new BaseBlacklist(Path.Combine(Run.TestDir, "Plugins", "BaseBlacklist.xml")).WriteXml(writer);
+            Assert.True(new BaseBlacklist(saved).IsBlacklisted("/home/u/a.txt", ItemAttributes.Temporary));
         }
 
         [Fact]
@@ -152,6 +162,10 @@ namespace Tests
             var refused = WebRequest.Create("http://127.0.0.1:" + Run.FreePort() + "/");
             refused.Proxy = null;
             Assert.IsType<ConnectionException>(Assert.Throws<WebException>(() => refused.GetResponse()).ToTransportException());
+            // No Dropbox stand-in runs now: the last try's socket error reaches the caller.
+            string config = Path.Combine(Run.TempFolder(), "s.config");
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"RetryCount\" value=\"2\" /><add key=\"SleepTime\" value=\"1\" /></appSettings></configuration>");
+            Assert.IsType<WebException>(Assert.Throws<AggregateException>(() => SessionFactory.GetSession(@"dropbox:u1\", config).Folder.Exists).InnerException);
             Assert.All(new Exception[] { new DeviceFullException(), new DeviceNotFoundException(), new AccessDeniedException() }, e => Assert.NotEmpty(e.Message));
         }
 
@@ -163,6 +177,11 @@ namespace Tests
             string stored = secret.ConvertToEncryptedString();
             Assert.DoesNotContain("pa55", stored);
             Assert.Equal("pa55 wörd", stored.ConvertToEncryptedSecureString().ConvertToUnsecureString());
+            // Only this user's account reads it; a string stored in the machine's scope before still reads.
+            byte[] entropy = { 0x01, 0x02, 0x03, 0x04 };
+            Assert.Throws<CryptographicException>(() => ProtectedData.Unprotect(Convert.FromBase64String(stored), entropy, DataProtectionScope.LocalMachine));
+            string old = Convert.ToBase64String(ProtectedData.Protect(Encoding.Unicode.GetBytes("old"), entropy, DataProtectionScope.LocalMachine));
+            Assert.Equal("old", old.ConvertToEncryptedSecureString().ConvertToUnsecureString());
         }
     }
 }

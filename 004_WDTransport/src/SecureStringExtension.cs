@@ -73,17 +73,26 @@ namespace WDTransport
             // same way; both sides must keep the same encoding.
             byte[] bytes = Encoding.Unicode.GetBytes(securePassword.ConvertToUnsecureString());
 
-            // LocalMachine scope ties the ciphertext to this computer, so it can only be decrypted
-            // on the machine that encrypted it.
-            string encrypt = Convert.ToBase64String(ProtectedData.Protect(bytes, entropy, DataProtectionScope.LocalMachine));
+            // CurrentUser scope ties the ciphertext to this user's account, so no other account on
+            // this computer can decrypt it.
+            string encrypt = Convert.ToBase64String(ProtectedData.Protect(bytes, entropy, DataProtectionScope.CurrentUser));
             return encrypt;
         }
 
         public static SecureString ConvertToEncryptedSecureString(this string password)
         {
             // Expects the Base64 output of ConvertToEncryptedString; text that is not Base64 makes
-            // FromBase64String throw a FormatException.
-            byte[] decrypt = ProtectedData.Unprotect(Convert.FromBase64String(password), entropy, DataProtectionScope.LocalMachine);
+            // FromBase64String throw a FormatException. A string stored before in LocalMachine scope
+            // still reads.
+            byte[] decrypt;
+            try
+            {
+                decrypt = ProtectedData.Unprotect(Convert.FromBase64String(password), entropy, DataProtectionScope.CurrentUser);
+            }
+            catch (CryptographicException)
+            {
+                decrypt = ProtectedData.Unprotect(Convert.FromBase64String(password), entropy, DataProtectionScope.LocalMachine);
+            }
             return Encoding.Unicode.GetString(decrypt).ConvertToSecureString();
         }
     }

@@ -64,10 +64,12 @@ namespace Dropbox
 
             try
             {
-                var ping = new Ping();
-                // A ping that completes without success returns false with no dialog; only an
-                // exception shows the error.
-                result = ping.Send("www.dropbox.com").Status == IPStatus.Success;
+                using (var ping = new Ping())
+                {
+                    // A ping that completes without success returns false with no dialog; only an
+                    // exception shows the error.
+                    result = ping.Send("www.dropbox.com").Status == IPStatus.Success;
+                }
             }
             catch 
             {
@@ -90,8 +92,10 @@ namespace Dropbox
                 this.AuthorizedEvent.WaitOne();
 
                 this.SignInInitiated = false;
-                // Each later sign-in waits on a fresh, unsignalled event.
+                // Each later sign-in waits on a fresh, unsignalled event; the one waited on is released.
+                var authorized = this.AuthorizedEvent;
                 this.AuthorizedEvent = new AutoResetEvent(false);
+                authorized.Dispose();
 
                 //set the link acccount code on the session
                 session.Tag = this.AuthorizationCode;

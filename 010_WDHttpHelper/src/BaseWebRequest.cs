@@ -33,12 +33,17 @@ namespace WDHttpHelper
 
         public void BeginAsync(object userToken = null, CompletedCallback callback = null)
         {
+            // Checked on the caller's thread, under a lock, so a second call throws to its caller.
+            lock (_waitHandle)
+            {
+                if (_started)
+                    throw new InvalidOperationException("Request already started");
+
+                _started = true;
+            }
+
             ThreadPool.QueueUserWorkItem(o =>
                 {
-                    if (_started)
-                        throw new InvalidOperationException("Request already started");
-
-                    _started = true;
                     _callback = callback;
 
                     _webClient = new WebClient();
@@ -155,9 +160,9 @@ namespace WDHttpHelper
                 if (_results != null)
                     _results.UserToken = e.UserState;
             }
-            catch
+            catch (Exception ex)
             {
-                _results = new T { Result = BaseRequestEventArgs.ResultType.NetworkError };
+                _results = new T { Result = BaseRequestEventArgs.ResultType.NetworkError, Ex = ex, UserToken = e.UserState };
             }
             finally
             {
@@ -176,7 +181,7 @@ namespace WDHttpHelper
 
         public void CancelRequest()
         {
-            if (_webClient.IsBusy)
+            if (_webClient != null && _webClient.IsBusy)
                 _webClient.CancelAsync();
         }
     }

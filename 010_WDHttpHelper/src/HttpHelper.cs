@@ -181,7 +181,7 @@ namespace WDHttpHelper
         }
         #endregion
 
-        public HttpHelper(KeyValueConfigurationCollection config = null, string rootFolder = null, X509Certificate2 certificate = null, bool validateWAN = false, bool validateLAN = false)
+        public HttpHelper(KeyValueConfigurationCollection config = null, string rootFolder = null, X509Certificate2 certificate = null, bool validateWAN = true, bool validateLAN = true)
         {
             this.Config = config;
             this.RootFolder = rootFolder;
@@ -411,7 +411,7 @@ namespace WDHttpHelper
             {
                 using (WebResponse response = request.GetResponse())
                 {
-                    SaveHttpStatus(response);
+                    SaveHttpStatus(response, logStatus);
 
                     t = GetResponseXmlDocument(response, logInfo);
                 }
@@ -782,7 +782,8 @@ namespace WDHttpHelper
                     // Check to make sure we haven't just got a self signed certificate error
                     bool result = false;
 
-                    if (certificate != null)
+                    // A certificate for another host is refused, whatever other error comes with it.
+                    if (certificate != null && (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0)
                     {
                         try
                         {

@@ -197,7 +197,12 @@ namespace WDTransport.Factories
         /// <returns></returns>
         public static string GetAbstractRootExpression(string path)
         {
-            // Throws if SessionPath has not been composed yet, because it is still null.
+            // Before SessionPath has been composed there is no root, as in JoinAbstractRootExpressions.
+            if (Factory.SessionPath == null)
+            {
+                return string.Empty;
+            }
+
             var pathImplementaion =
                 Factory.SessionPath.FirstOrDefault(x => x.IsAbstractPath(path));
 

@@ -100,7 +100,8 @@ namespace WDTransport.Helpers
     {
       writer.WriteStartDocument(true);
       writer.WriteStartElement("blacklist");
-      WriteList(writer, _attributes, "attribute");
+      // Attributes are written by name, the form AddToAttributes reads back.
+      WriteList(writer, _attributes.Select(a => Enum.Parse(typeof(ItemAttributes), a).ToString().ToLower()).ToList(), "attribute");
       WriteList(writer, _extensions, "extension");
       WriteList(writer, _contains, "contain");
       WriteList(writer, _starts, "start");
@@ -132,12 +133,12 @@ namespace WDTransport.Helpers
     {
       try
       {
-        StreamReader stream = new System.IO.StreamReader(_configPath, Encoding.UTF8);
-        XmlTextReader xmlReader = new XmlTextReader(stream);
+        using (StreamReader stream = new System.IO.StreamReader(_configPath, Encoding.UTF8))
+        {
+          XmlTextReader xmlReader = new XmlTextReader(stream);
 
-        ReadXml(xmlReader);
-
-        stream.Close();
+          ReadXml(xmlReader);
+        }
       }
       catch { }
     }

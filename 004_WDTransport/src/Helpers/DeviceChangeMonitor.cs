@@ -88,6 +88,8 @@ namespace WDTransport.Helpers
     static extern bool DestroyWindow(IntPtr hWnd);
 
     delegate IntPtr WndProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+    static WndProc wndProc;
     #endregion
 
     static DeviceChangeMonitor()
@@ -96,9 +98,9 @@ namespace WDTransport.Helpers
 
       WNDCLASS wind_class;
       wind_class.style = 0;
-      // The delegate is held only by this local struct, so it can be collected while the window
-      // still calls it.
-      wind_class.lpfnWndProc = (hWnd, message, wParam, lParam) =>
+      // The delegate is kept in a static field, so it is not collected while the window still
+      // calls it.
+      wind_class.lpfnWndProc = wndProc = (hWnd, message, wParam, lParam) =>
       {
         try
         {

@@ -17,7 +17,7 @@ namespace WDTransport.Helpers
   {
     private object _syncRoot = new object();
 
-    public TransportHttpHelper(KeyValueConfigurationCollection config, string rootFolder) : base(config, rootFolder, null, false, false) { }
+    public TransportHttpHelper(KeyValueConfigurationCollection config, string rootFolder) : base(config, rootFolder) { }
 
     public HttpWebRequest GetRequest(ISession session, Uri url, string method)
     {
@@ -32,8 +32,8 @@ namespace WDTransport.Helpers
 
     /// <summary>
     /// Retries only on socket-level failures or 503 responses, sleeping SleepTime between attempts;
-    /// any other WebException is rethrown. RetryCount counts all attempts, so zero or less makes no
-    /// request and returns null. A request is re-signed on each try, under a lock, so only one
+    /// any other WebException, and the last attempt's, is rethrown. RetryCount counts all attempts,
+    /// so zero or less makes no request and returns null. A request is re-signed on each try, under a lock, so only one
     /// request per helper is in flight at a time.
     /// </summary>
     private Func<TransportHttpHelper, ISession, Uri, string, Type, HttpStatusCode[], object> asyncSendRequestGetResponseObject =
@@ -75,14 +75,13 @@ namespace WDTransport.Helpers
               }
             }
 
-            if (retry)
+            if (retry && 0 < count)
             {
               Thread.Sleep(helper.SleepTime);
             }
             else
             {
-              // When the last allowed attempt also fails with a retryable error, the loop ends
-              // without rethrowing and null is returned.
+              // The last allowed attempt's error is rethrown, retryable or not.
               throw;
             }
           }
@@ -130,7 +129,7 @@ namespace WDTransport.Helpers
               }
             }
 
-            if (retry)
+            if (retry && 0 < count)
             {
               Thread.Sleep(helper.SleepTime);
             }
@@ -201,7 +200,7 @@ namespace WDTransport.Helpers
               }
             }
 
-            if (retry)
+            if (retry && 0 < count)
             {
               Thread.Sleep(helper.SleepTime);
             }
@@ -254,7 +253,7 @@ namespace WDTransport.Helpers
               }
             }
 
-            if (retry)
+            if (retry && 0 < count)
             {
               Thread.Sleep(helper.SleepTime);
             }
@@ -293,7 +292,7 @@ namespace WDTransport.Helpers
     {
       var temp = path.Trim(PathDelimiters);
       temp = temp.Replace('\\', '/');
-      if (temp.StartsWith(rootFolder))
+      if (temp == rootFolder || temp.StartsWith(rootFolder + "/"))
       {
         temp = temp.Substring(rootFolder.Length);
       }
