@@ -88,7 +88,7 @@ namespace Tests
         }
 
         [Fact]
-        public void MonitorBroadcastRaisesDeviceRemovedForAByeBye()
+        public void MonitorBroadcastRaisesDeviceAddedForAnAliveAndDeviceRemovedForAByeBye()
         {
             // MonitorBroadcast joins the SSDP group on every non-loopback interface: only where none is up.
             Assert.All(NetworkInterface.GetAllNetworkInterfaces(), nic => Assert.True(nic.NetworkInterfaceType == NetworkInterfaceType.Loopback || nic.OperationalStatus != OperationalStatus.Up, "run inside a network namespace with only loopback up"));
@@ -96,7 +96,29 @@ namespace Tests
             var removed = new BlockingCollection<object>();
             upnp.DeviceRemoved += d => removed.Add(d);
             upnp.DeviceMacAddressRemoved += mac => removed.Add(mac);
+            var added = new BlockingCollection<Device>();
+            upnp.DeviceAdded += d => added.Add(d);
             upnp.MonitorBroadcast();
+
+            // An alive whose LOCATION follows NT and NTS: the device is read from its description there.
+            var http = new HttpListener();
+            int port = Run.FreePort();
+            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            http.Start();
+            http.BeginGetContext(r =>
+            {
+                HttpListenerContext context = http.EndGetContext(r);
+                byte[] description = File.ReadAllBytes(Path.Combine(Run.RepoRoot, "stubs", "SsdpDevice", "description.xml"));
+                context.Response.OutputStream.Write(description, 0, description.Length);
+                context.Response.Close();
+            }, null);
+            byte[] alive = Encoding.ASCII.GetBytes("NOTIFY * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nNT: upnp:rootdevice\r\nNTS: ssdp:alive\r\n" +
+                "LOCATION: http://127.0.0.1:" + port + "/description.xml\r\nUSN: uuid:5f6a7b80-1dd2-11b2-8000-0011223344aa::upnp:rootdevice\r\n\r\n");
+            using (var udp = new UdpClient())
+                udp.Send(alive, alive.Length, "127.0.0.1", 1900);
+            Assert.True(added.TryTake(out Device found, 10000));
+            Assert.Equal("uuid:5f6a7b80-1dd2-11b2-8000-0011223344aa", found.UDN);
+            http.Stop();
 
             byte[] byebye = Encoding.ASCII.GetBytes("NOTIFY * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nNT: upnp:rootdevice\r\nNTS: ssdp:byebye\r\n" +
                 "USN: uuid:5f6a7b80-1dd2-11b2-8000-0011223344aa::upnp:rootdevice\r\n\r\n");

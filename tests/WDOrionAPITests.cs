@@ -5,8 +5,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using WDLog;
 using WDOrionAPI;
 using WDOrionAPI.Serializable;
@@ -151,6 +153,25 @@ namespace Tests
                 Assert.Equal(11ul, orion.GetFileInfo("/Public/r.bin").Size);
                 Assert.Equal("Jello world", File.ReadAllText(Path.Combine(_device.Folder, "Public", "r.bin")));
             }
+
+            // A device whose reply ends before its announced length: the read fails.
+            var cut = new TcpListener(IPAddress.Loopback, 0);
+            cut.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient client = cut.AcceptTcpClient())
+                {
+                    client.GetStream().Read(new byte[4096], 0, 4096);
+                    byte[] reply = Bytes("HTTP/1.1 206 Partial Content\r\nContent-Length: 10\r\n\r\nabc");
+                    client.GetStream().Write(reply, 0, reply.Length);
+                }
+            });
+            using (Orion orion = Orion.CreateInstanceById("default", new Uri("http://127.0.0.1:" + ((IPEndPoint)cut.LocalEndpoint).Port + "/"), OrionDevice.User, OrionDevice.AuthCode))
+            {
+                Task<long> read = Task.Run(() => orion.GetRange("/Public/r.bin", 0, new byte[10], 10));
+                Assert.IsType<IOException>(Assert.Throws<AggregateException>(() => read.Wait(10000)).InnerException);
+            }
+            cut.Stop();
         }
 
         [Fact]
@@ -204,6 +225,19 @@ namespace Tests
             : base(80, "--central 443 --model MyBookLive --account " + Email + ":" + Password + " --relay " + DataRateLimit + ":" + FileSizeLimit) { }
     }
 
+    // Makes each request as the default does, and keeps its address.
+    class UrlRecorder : IWebRequestCreate
+    {
+        public static readonly List<Uri> Seen = new List<Uri>();
+
+        public WebRequest Create(Uri uri)
+        {
+            lock (Seen)
+                Seen.Add(uri);
+            return WebRequest.CreateDefault(uri);
+        }
+    }
+
     // One test for each purpose of the API beyond files: through Orion.Create (OrionMBL here), Orion, OrionLite and OrionCentralServer.
     public class WDOrionAPIPurposeTests : IClassFixture<OrionDeviceOnFixedPorts>
     {
@@ -226,6 +260,8 @@ namespace Tests
                 SystemInformation info = orion.GetSystemInformation();
                 Assert.Equal(info.SerialNumber, new OrionLiteFactory { RestCallTimeout = 10000 }.Create("127.0.0.1").GetSystemInformation().SerialNumber);
                 Assert.Equal(info.Uuid, orion.GetDeviceID(Device));
+                using (Orion byAddress = Orion.CreateInstanceById("default", "127.0.0.1"))
+                    Assert.Equal(info.SerialNumber, byAddress.GetSystemInformation().SerialNumber);
                 Assert.Equal("admin", orion.GetOwnerConfiguration().OwnerName);
                 Assert.False(orion.GetInternetAccess()); // the tests' network namespace has no route out
 
@@ -357,6 +393,7 @@ namespace Tests
         [Fact]
         public void TheCentralServerActivatesAndListsDeviceUsers()
         {
+            WebRequest.RegisterPrefix("https://127.0.0.1/api/", new UrlRecorder());
             string serial;
             DeviceUserDAC dac;
             using (Orion orion = DeviceUser())
@@ -374,6 +411,12 @@ namespace Tests
                 central.AuthenticateWD2goAccount(OrionDeviceOnFixedPorts.Email, OrionDeviceOnFixedPorts.Password);
                 Assert.Throws<WebException>(() => central.AuthenticateWD2goAccount(OrionDeviceOnFixedPorts.Email, "wrong"));
             }
+            // The password travels in the requests' bodies, never in their addresses.
+            Assert.Contains(UrlRecorder.Seen, u => u.AbsolutePath.EndsWith("/user_auth"));
+            Assert.DoesNotContain(UrlRecorder.Seen, u => u.Query.Contains(OrionDeviceOnFixedPorts.Password));
+            // A server reached by its name has its certificate checked: the stand-in's self-signed one is refused.
+            using (var byName = new OrionCentralServer("localhost"))
+                Assert.Equal(WebExceptionStatus.TrustFailure, Assert.Throws<WebException>(() => byName.GetClientCommunication()).Status);
             // A helper made with the defaults checks certificates: the stand-in's self-signed one is refused.
             var strict = new WDHttpHelper.HttpHelper();
             Assert.Equal(WebExceptionStatus.TrustFailure, Assert.Throws<WebException>(() => strict.GetResponseString(strict.GetRequest(new Uri("https://localhost/"), ""))).Status);

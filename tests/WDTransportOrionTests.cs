@@ -104,6 +104,8 @@ namespace Tests
                 Assert.Equal(new[] { "b.bin" }, WDTransportTests.Names(sub.Items(FilterBy.Files, "b*")));
 
                 copy.Move("orion:u1/Public/t/moved.bin", false);
+                Assert.Equal(new[] { "sub" }, WDTransportTests.Names(((IFolder2)folder).ItemsFromCursor(null, FilterBy.Folder).Items(null, CancellationToken.None)));
+                Assert.Equal(new[] { "moved.bin" }, WDTransportTests.Names(((IFolder2)folder).ItemsFromCursor(null, FilterBy.Files).Items(null, CancellationToken.None)));
                 var buffer = new byte[4000];
                 using (IStream stream = session.Folder.File("orion:u1/Public/t/moved.bin").OpenRead())
                 {
@@ -113,10 +115,14 @@ namespace Tests
                 Assert.Equal(bytes.Skip(1000), buffer.Take(2000));
                 Assert.False(File.Exists(Path.Combine(disk, "b.bin")));
 
+                Assert.True(file.Exists);
                 file.Delete();
+                Assert.False(file.Exists);
                 Assert.False(sub.File("a.bin").Exists);
                 sub.Delete(); // its Create made it known to exist
                 Assert.False(Directory.Exists(disk));
+                sub.Create();
+                Assert.True(Directory.Exists(disk));
                 session.Folder.Folder("orion:u1/Public/t/").Delete();
                 Assert.False(Directory.Exists(Path.GetDirectoryName(disk)));
             }

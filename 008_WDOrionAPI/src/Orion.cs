@@ -57,7 +57,7 @@ namespace WDOrionAPI
 
         public static Orion CreateInstanceById(string id, string ipAddress, int timeout = 300000)
         {
-            return CreateInstanceById(id, new Uri(ipAddress), null, null, timeout);
+            return CreateInstanceById(id, new UriBuilder("http", ipAddress, 80).Uri, null, null, timeout);
         }
 
         public static Orion CreateInstanceById(string id, Uri url, string deviceUser = null, string deviceUserAuthCode = null, int timeout = 300000)
@@ -1110,7 +1110,7 @@ namespace WDOrionAPI
                 }
 
                 Dir response = _httpHelper.GetResponseObject(request, typeof(Dir)) as Dir;
-                if (response != null && !IsSuccess(response.Status))
+                if (response == null || !IsSuccess(response.Status))
                 {
                     throw new Exception();
                 }
@@ -1864,9 +1864,9 @@ namespace WDOrionAPI
                         {
                             return;
                         }
+                        updateExisting = true;
                     }
                 }
-                updateExisting = true;
             }
 
             Dictionary<string, string> parameters = new Dictionary<string, string>();
@@ -1932,6 +1932,10 @@ namespace WDOrionAPI
                                 do
                                 {
                                     l = responseStream.Read(chunk, addr, remaining);
+                                    if (l == 0)
+                                    {
+                                        throw new IOException("The connection closed before the announced content length was read.");
+                                    }
                                     remaining -= l;
                                     bytesRead += l;
                                     addr += l;
@@ -2376,7 +2380,7 @@ namespace WDOrionAPI
         static Orion()
         {
             ValidateLAN = false;
-            ValidateWAN = false;
+            ValidateWAN = true;
             try
             {
                 IsLogging = Convert.ToBoolean(ConfigurationManager.AppSettings["LogOrion"]);
@@ -2441,7 +2445,7 @@ namespace WDOrionAPI
                     try
                     {
                         inStream.CopyTo(memoryStream);
-                        string str = Encoding.UTF8.GetString(memoryStream.GetBuffer());
+                        string str = Encoding.UTF8.GetString(memoryStream.ToArray());
 
                         // Don't log device user auth code or password
                         if (str.Contains("device_user_auth_code") || str.Contains("password"))
@@ -2595,7 +2599,7 @@ namespace WDOrionAPI
             return base64Text;
         }
 
-        protected static void AddRequestContent(HttpWebRequest request, string data)
+        protected internal static void AddRequestContent(HttpWebRequest request, string data)
         {
             request.ContentType = "application/x-www-form-urlencoded";
             byte[] byteArray = Encoding.UTF8.GetBytes(data);

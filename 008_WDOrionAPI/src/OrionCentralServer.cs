@@ -261,18 +261,22 @@ namespace WDOrionAPI
 		{
 			WD2GoDeviceUser[] retValue					= null;
 			Dictionary<string, string> parameters		= new Dictionary<string, string>();
-			parameters.Add("email", email);
-			// Password is trimmed, and a null password becomes empty; email is sent unchanged.
-			parameters.Add("password", GetString(password));
+			Dictionary<string, string> credentials		= new Dictionary<string, string>();
+			credentials.Add("email", email);
+			// Password is trimmed, and a null password becomes empty; email is sent unchanged. Both
+			// go in a POST body, never in the URL; rest_method=GET keeps the call a read.
+			credentials.Add("password", GetString(password));
+			parameters.Add("rest_method", HttpHelper.REST_METHOD_GET);
 			parameters.Add("format", "json");
             if (!String.IsNullOrEmpty(_brand))
                 parameters.Add("brand", _brand);
 
 			String url									= String.Format("{0}?{1}", "device_users", _httpHelper.GetParameters(parameters));
-			HttpWebRequest request						= _httpHelper.GetRequest(GetOrionServer(CENTRAL_SERVER_API_VERSION_2), url);
+			HttpWebRequest request						= _httpHelper.GetRequest(GetOrionServer(CENTRAL_SERVER_API_VERSION_2), url, HttpHelper.REST_METHOD_POST);
+			Orion.AddRequestContent(request, _httpHelper.GetParameters(credentials));
 			WD2GoDeviceUserList parentObject			= _httpHelper.GetResponseJsonObject(request, typeof(WD2GoDeviceUserList)) as WD2GoDeviceUserList;
-			if (parentObject != null)
-				retValue = parentObject.WD2GoDeviceUsers.OrderByDescending(x => x.Device.UserSubDomain).Distinct(new WD2GoDeviceUserComparer()).ToArray();
+			if (parentObject != null && parentObject.WD2GoDeviceUsers != null)
+				retValue = parentObject.WD2GoDeviceUsers.OrderByDescending(x => x.Device == null ? null : x.Device.UserSubDomain).Distinct(new WD2GoDeviceUserComparer()).ToArray();
 
 			return retValue;
 		}
@@ -347,13 +351,16 @@ namespace WDOrionAPI
         public void AuthenticateWD2goAccount(string email, string password)
         {
             Dictionary<string, string> parameters = new Dictionary<string, string>();
-            parameters.Add("email", email);
-            parameters.Add("password", GetString(password));
+            Dictionary<string, string> credentials = new Dictionary<string, string>();
+            credentials.Add("email", email);
+            credentials.Add("password", GetString(password));
+            parameters.Add("rest_method", HttpHelper.REST_METHOD_GET);
             if (!String.IsNullOrEmpty(_brand))
                 parameters.Add("brand", _brand);
 
             String url = String.Format("{0}?{1}", "user_auth", _httpHelper.GetParameters(parameters));
-            HttpWebRequest request = _httpHelper.GetRequest(GetOrionServer(CENTRAL_SERVER_API_VERSION), url);
+            HttpWebRequest request = _httpHelper.GetRequest(GetOrionServer(CENTRAL_SERVER_API_VERSION), url, HttpHelper.REST_METHOD_POST);
+            Orion.AddRequestContent(request, _httpHelper.GetParameters(credentials));
             _httpHelper.GetResponseObject(request, null);
         }
 	}

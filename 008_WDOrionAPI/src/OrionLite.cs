@@ -120,6 +120,7 @@ namespace WDOrionAPI
             }
             catch
             {
+                exception = true;
                 Log("Threw an exception", "WDOrionAPI.OrionLite.DoWebRequest");
             }
             finally

@@ -29,13 +29,13 @@ namespace WDOrionAPI
 
         /// <summary>
         /// Builds the request from the base class, then sends the new name and description as form
-        /// content; the values go into the body without escaping.
+        /// content; the values go into the body form-escaped.
         /// </summary>
         public override void RenameHostname(string userName, string password, string newName, string newDescription)
         {
             HttpWebRequest request = GetRenameHostnameRequest(userName, password, newName, newDescription);
 
-            string contentToUpload = string.Format("machine_name={0}&machine_desc={1}", newName, newDescription);
+            string contentToUpload = _httpHelper.GetParameters(new Dictionary<string, string> { { "machine_name", newName }, { "machine_desc", newDescription } });
             AddRequestContent(request, contentToUpload);
 
             // The reply body is not read into any type; failures surface only as whatever

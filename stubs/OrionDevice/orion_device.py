@@ -549,6 +549,8 @@ class Device:
                 raise HttpError(404, 'no such user')
             if r.method == 'POST' and user in acl:
                 raise HttpError(403, 'share access already exists')
+            if r.method == 'PUT' and user not in acl:
+                raise HttpError(404, 'no such share access')
             acl[user] = r.q.get('access', 'RW')
             self.counts['share'] += 1
             return xml('share_access', fields(('status', 'success')), 201 if r.method == 'POST' else 200)

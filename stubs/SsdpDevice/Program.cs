@@ -39,8 +39,8 @@ namespace SsdpDevice
                     string st = HeaderOf(request, "ST");
                     if (request.StartsWith("M-SEARCH * ", StringComparison.OrdinalIgnoreCase) && (st == "ssdp:all" || st == deviceType))
                     {
-                        byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\nLOCATION: " + location +
-                            "\r\nSERVER: Linux UPnP/1.0 SsdpDevice/1.0\r\nST: " + deviceType + "\r\nUSN: " + udn + "::" + deviceType + "\r\n\r\n");
+                        byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\nSERVER: Linux UPnP/1.0 SsdpDevice/1.0\r\nST: " +
+                            deviceType + "\r\nUSN: " + udn + "::" + deviceType + "\r\nLOCATION: " + location + "\r\n\r\n");
                         ssdp.Send(response, response.Length, from);
                     }
                 }

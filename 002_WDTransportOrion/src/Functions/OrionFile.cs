@@ -396,6 +396,7 @@ namespace WDTransportOrion.Functions
         public override void Delete()
         {
             OrionSession.Orion.DeleteFile(FullName, OrionSession.Metrics);
+            _exists = null;
         }
 
         /// <summary>
@@ -432,7 +433,7 @@ namespace WDTransportOrion.Functions
             get
             {
                 // Existence is queried once and cached; later changes on the device are not seen
-                // until the setter resets it.
+                // until the setter or Delete resets it.
                 if (_exists == null)
                 {
                     _exists = GetExists(OrionSession.Orion, FullName, PathHelper, OrionSession.Metrics);

@@ -257,11 +257,11 @@ namespace WDTransportOrion.Functions
 
         public Task<IItems<IItem>> ItemsAsync(CancellationToken cancellationToken, FilterBy by = FilterBy.FilesAndDirectories, string find = "*")
         {
-            // The token is not passed here, so cancellation neither stops nor skips the listing.
+            // The token is passed to StartNew, so a token cancelled before the task starts skips the listing.
             return Task.Factory.StartNew(() =>
             {
                 return asyncItems(this, by, find);
-            });
+            }, cancellationToken);
         }
         #endregion
 
@@ -306,6 +306,7 @@ namespace WDTransportOrion.Functions
             if (Exists)
             {
                 OrionSession.Orion.DeleteDirectory(FullName, OrionSession.Metrics);
+                Exists = false;
             }
         }
 

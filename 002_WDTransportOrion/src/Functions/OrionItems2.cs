@@ -111,9 +111,7 @@ namespace WDTransportOrion.Functions
             while (_enumerator.MoveNext())
             {
                 var item = _enumerator.Current;
-                // Every entry is tested as a file, so the Folder flag in FilterBy never decides
-                // which entries are kept here.
-                if (MatchFilter(item.Name, false, 0))
+                if (MatchFilter(item.Name, !(item is MetaDbInfoFile), 0))
                 {
                     Item = item is MetaDbInfoFile
                         ? (IItem) new OrionFile(OrionSession, item as MetaDbInfoFile)
@@ -396,10 +394,9 @@ namespace WDTransportOrion.Functions
             // The first pass fills _files and _folders and returns the cursor time it used, or 0
             // when no cursor was set or it failed to parse.
             GetMetaDbInfo(cancellationToken, out lastUpdatedTime);
-            // These two hashes serialize the list enumerators, while the second pass hashes the
-            // lists themselves, so both passes may hash differently for the same items.
-            var currentFilesHash = ComputeHash(_files.GetEnumerator());
-            var currentFoldersHash = ComputeHash(_folders.GetEnumerator());
+            // Both passes hash the items alone (as arrays), so the same listing hashes the same.
+            var currentFilesHash = ComputeHash(_files.ToArray());
+            var currentFoldersHash = ComputeHash(_folders.ToArray());
             // A repeat of the previous listing with entries present means the cursor returned data
             // already seen, so the cursor is moved one second past it and the listing is fetched
             // again.
@@ -415,8 +412,8 @@ namespace WDTransportOrion.Functions
                     Context = new MetaDbInfoContext((int) FilterBy.File == ((int) By & (int) FilterBy.File) ? 10000 : 0,
                         (int) FilterBy.Folder == ((int) By & (int) FilterBy.Folder) ? 1000 : 0);
                     GetMetaDbInfo(cancellationToken, out lastUpdatedTime);
-                    currentFilesHash = ComputeHash(_files);
-                    currentFoldersHash = ComputeHash(_folders);
+                    currentFilesHash = ComputeHash(_files.ToArray());
+                    currentFoldersHash = ComputeHash(_folders.ToArray());
                 }
             }
 

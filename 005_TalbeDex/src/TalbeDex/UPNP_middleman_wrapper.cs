@@ -173,7 +173,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
 
         get
         {
-            return IncludeDeviceTypes.ToArray();
+            return IncludeDeviceTypes == null ? new string[0] : IncludeDeviceTypes.ToArray();
         }
     }
 
@@ -485,7 +485,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
                     Device device = null;
                     bool IsAlive = true;
                     bool IsMatch = false;
-                    for (int i = 0; !IsMatch && i < header.Count(); ++i)
+                    for (int i = 0; i < header.Count(); ++i)
                     {
                         string line = header[i];
 
@@ -713,7 +713,6 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
                                             break;
                                         }
                                         ReceivedProperMatch = true;
-                                        break;
                                     }
                                 }
                             }

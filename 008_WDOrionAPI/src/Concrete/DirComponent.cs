@@ -46,6 +46,7 @@ namespace WDOrionAPI.Concrete
         {
             Path = path;
             Name = name;
+            CreationTime = created;
             ModifiedTime = modified;
             FullPath = Path + "/" + Name + "/";
         }

@@ -32,8 +32,8 @@ namespace WDOrionAPI.Concrete
             Modified = (uint) (dir.Modified < 0 ? 0 : dir.Modified);
             IsDeleted = dir.IsDeleted;
             // dir.Path already returns parent plus "/" plus name. With parent "/a" and name "b",
-            // this gives "/a/b/b".
-            Path = dir.Path + "/" + dir.Name;
+            // this gives "/a/b".
+            Path = dir.Path;
             Files = new List<MetaFileInfo>();
         }
 
@@ -100,14 +100,13 @@ namespace WDOrionAPI.Concrete
         }
         public MetaFileInfo(MetaDbInfoFile file)
         {
-            // file.Path already includes the name. Only FullPath is rebuilt from the parts, so
-            // Path and FullPath hold the same text here.
-            Path = file.Path;
+            // file.Path already includes the name, so Path takes the parent and FullPath the whole.
+            Path = file.ParentPath;
             Name = file.Name;
             Size = file.Size;
             Modified = (uint)(file.Modified < 0 ? 0 : file.Modified);
             IsDeleted = file.IsDeleted;
-            FullPath = file.Path + "/" + file.Name;
+            FullPath = file.Path;
         }
 
         public MetaFileInfo(OrionFileInfo file)
