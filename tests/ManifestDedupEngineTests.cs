@@ -272,6 +272,16 @@ namespace Tests
                 Assert.Equal(10, file.Read(read, 100));
                 Assert.Equal(data.Skip(data.Length - 10), read.Take(10));
             }
+            // Where nothing was written yet a block reads as zeros, not as the block read before it.
+            using (var file = new BreakupFile(@"dropbox:u1\z.dat"))
+            {
+                file.Write(data, 10);
+                file.Seek(262144 + 5, 0);
+                file.Write(data, 1);
+                file.Seek(262144, 0);
+                Assert.Equal(5, file.Read(read, 5));
+                Assert.Equal(new byte[5], read.Take(5));
+            }
 
             BreakupFile.Rename(@"dropbox:u1\x.dat", @"dropbox:u1\y.dat");
             Assert.True(BreakupFile.Exists(@"dropbox:u1\y.dat") && !BreakupFile.Exists(@"dropbox:u1\x.dat"));

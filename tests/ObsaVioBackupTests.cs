@@ -121,6 +121,10 @@ namespace Tests
             Assert.True(source.IsIncluded("/home/u/tmp/", "keep.txt"));
             Assert.False(source.IsIncluded("/home/u/tmp/", "other.txt"));
             Assert.True(source.IsIncluded("/srv/music/a/"));
+            // A folder set to its parent's state takes that state whole: what was set below it goes.
+            source.Set(new BackupFolder { Path = "/home/u/docs/old/", Included = false });
+            source.Set(new BackupFolder { Path = "/home/u/docs/", Included = true });
+            Assert.True(source.IsIncluded("/home/u/docs/old/"));
             Assert.Equal(4, source.BackupItems.Count());
 
             // A folder set again governs everything under it.

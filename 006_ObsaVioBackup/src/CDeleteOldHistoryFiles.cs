@@ -135,9 +135,9 @@ namespace ObsaVio.Backup
 				// The device ID runs to the '}' plus one more character, the trailing backslash.
 				string szDeviceID = szCurPath.Substring(0, szTargetPath.IndexOf("}")+2);
 
-				ManagementObjectSearcher oSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_Volume");
-	
-				foreach (ManagementObject oReturn in oSearcher.Get())
+				using (ManagementObjectSearcher oSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_Volume"))
+				using (ManagementObjectCollection oVolumes = oSearcher.Get())
+				foreach (ManagementObject oReturn in oVolumes)
 				{
 					string szTempDeviceID = oReturn["DeviceID"].ToString();
 

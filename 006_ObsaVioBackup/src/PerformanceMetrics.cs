@@ -36,10 +36,17 @@ namespace ObsaVio.Backup {
         }
 
         public void Finish() {
-            // Finish assumes Start got as far as creating the timer; if Start failed before that,
-            // Timer is null here.
-            Timer.Elapsed -= Timer_Elapsed;
-            Timer.Dispose();
+            // If Start failed before it made the timer or a counter, that one is null here.
+            if (Timer != null) {
+                Timer.Elapsed -= Timer_Elapsed;
+                Timer.Dispose();
+            }
+            if (MemoryPerformanceCounter != null) {
+                MemoryPerformanceCounter.Dispose();
+            }
+            if (CpuPerformanceCounter != null) {
+                CpuPerformanceCounter.Dispose();
+            }
         }
 
         protected PerformanceCounter MemoryPerformanceCounter { get; set; }

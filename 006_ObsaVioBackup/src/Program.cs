@@ -480,7 +480,7 @@ namespace ObsaVio.Backup
                                     engine.PerformBackup(Plan.ID);
                                 }
                                 catch (Exception exception) {
-
+                                    Success = false;
                                     WriteError(exception);
                                 }
                                 finally {

@@ -319,8 +319,8 @@ namespace ObsaVio.Backup
                     // An auto-reset named event, scoped by the user's SID, wakes one waiting
                     // settings UI so it reloads the schedule. It is set only after the file is in
                     // place.
-                    EventWaitHandle refreshSettingsUIEvent = new EventWaitHandle(false, EventResetMode.AutoReset, String.Format("ZaldeLix-refresh-settings-ui-event-{0}", userIdentity.User.ToString()));
-                    refreshSettingsUIEvent.Set();
+                    using (EventWaitHandle refreshSettingsUIEvent = new EventWaitHandle(false, EventResetMode.AutoReset, String.Format("ZaldeLix-refresh-settings-ui-event-{0}", userIdentity.User.ToString())))
+                        refreshSettingsUIEvent.Set();
                 }
                 catch (Exception ex)
                 {
@@ -543,11 +543,12 @@ namespace ObsaVio.Backup
 
                     procStartInfo.Arguments = "-guestrestore " + planID;
 
-                    System.Diagnostics.Process.Start(procStartInfo);
+                    System.Diagnostics.Process.Start(procStartInfo).Dispose();
                     // Waits up to 5 seconds for the tool to signal that it started, then returns
                     // either way; the result of the wait is not checked.
                     startedEvent.WaitOne(5000);
                 }
+                startedEvent.Dispose();
             }
             catch (Exception ex)
             {

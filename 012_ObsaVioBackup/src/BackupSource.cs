@@ -139,21 +139,21 @@ namespace ObsaVio.Backup
                         Items.Insert(~idx, item);
                     else
                         Items[idx] = item;
-
-                    // This collects every stored folder below the new folder's path, and every
-                    // file under it, but not the folder itself. Those entries are discarded
-                    // because the new folder's state now governs them.
-                    IEnumerable<IBackupFolder> p = Items.OfType<IBackupFolder>()
-                        .Where(x => x is IBackupFile
-                          ? x.Path.StartsWith(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase)
-                          : x.Path.StartsWith(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase)
-                          && !x.Path.Equals(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase));
-
-                    IEnumerable<IBackupItem> r = Items.Except(p);
-                    // A new list is built here, so arrays that were earlier taken through
-                    // BackupItems stay unchanged.
-                    Items = new List<IBackupItem>(r);
                 }
+
+                // This collects every stored folder below the new folder's path, and every
+                // file under it, but not the folder itself. Those entries are discarded
+                // because the new folder's state now governs them, stored or not.
+                IEnumerable<IBackupFolder> p = Items.OfType<IBackupFolder>()
+                    .Where(x => x is IBackupFile
+                      ? x.Path.StartsWith(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase)
+                      : x.Path.StartsWith(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase)
+                      && !x.Path.Equals(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase));
+
+                IEnumerable<IBackupItem> r = Items.Except(p);
+                // A new list is built here, so arrays that were earlier taken through
+                // BackupItems stay unchanged.
+                Items = new List<IBackupItem>(r);
             }
         }
 

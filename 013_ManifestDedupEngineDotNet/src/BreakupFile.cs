@@ -398,6 +398,11 @@ namespace ManifestDedupEngineDotNet
                     stream.Read(Block, Block.Length);
                 }
             }
+            else
+            {
+                // A block not written yet holds zeros, not the bytes of the block read before.
+                Array.Clear(Block, 0, Block.Length);
+            }
         }
 
         /// <summary>

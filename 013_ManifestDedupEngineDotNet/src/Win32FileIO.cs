@@ -34,12 +34,13 @@ namespace ManifestDedupEngineDotNet
         {
             FileMode fileMode = FileMode.Open;
 
-            // The first matching bit wins: 256 outranks 1024, which outranks 512, which outranks
-            // 8; no match opens an existing file.
-            if ((openFlag & 256) != 0) { fileMode = FileMode.Create; }
-            else if ((openFlag & 1024) != 0) { fileMode = FileMode.CreateNew; }
+            // The first matching bit wins: 1024 (exclusive) outranks 256, which outranks 512, which
+            // outranks 8; no match opens an existing file. Append opens it, and OpenM moves to its
+            // end.
+            if ((openFlag & 1024) != 0) { fileMode = FileMode.CreateNew; }
+            else if ((openFlag & 256) != 0) { fileMode = FileMode.Create; }
             else if ((openFlag & 512) != 0) { fileMode = FileMode.Truncate; }
-            else if ((openFlag & 8) != 0) { fileMode = FileMode.Append; }
+            else if ((openFlag & 8) != 0) { fileMode = FileMode.Open; }
 
             return fileMode;
         }
@@ -59,16 +60,22 @@ namespace ManifestDedupEngineDotNet
             _wfinddata64_t wfindData64 = new _wfinddata64_t()
             {
                 attrib = wfindData.dwFileAttributes,
-                time_create = wfindData.ftCreationTime.dwLowDateTime,
-                time_access = wfindData.ftLastAccessTime.dwLowDateTime,
-                time_write = wfindData.ftLastWriteTime.dwLowDateTime,
-                size = (wfindData.nFileSizeHigh * 65536u) + wfindData.nFileSizeLow,
+                time_create = ToPosixTime(wfindData.ftCreationTime),
+                time_access = ToPosixTime(wfindData.ftLastAccessTime),
+                time_write = ToPosixTime(wfindData.ftLastWriteTime),
+                size = ((long)wfindData.nFileSizeHigh << 32) | wfindData.nFileSizeLow,
                 name = wfindData.cFileName
             };
 
             // fDeleteOld is false, so nothing already held in the target buffer is released before
             // it is overwritten.
             System.Runtime.InteropServices.Marshal.StructureToPtr(wfindData64, fileInfo, false);
+        }
+
+        // A file time (100-nanosecond steps since 1601) as POSIX seconds.
+        private static long ToPosixTime(System.Runtime.InteropServices.ComTypes.FILETIME fileTime)
+        {
+            return ((((long)fileTime.dwHighDateTime << 32) | (uint)fileTime.dwLowDateTime) - 116444736000000000L) / 10000000L;
         }
 
         /// <summary>
@@ -78,10 +85,8 @@ namespace ManifestDedupEngineDotNet
         protected static void SetLSeekError()
         {
             uint errNum = WinApi.GetLastError();
-            // TryGetValue sets errNum to zero when the key is missing, so an unmapped error is
-            // stored as 0, not the OS code.
-            LSeekErrorMap.TryGetValue(errNum, out errNum);
-            ErrorNumber = errNum;
+            uint mapped;
+            ErrorNumber = LSeekErrorMap.TryGetValue(errNum, out mapped) ? mapped : errNum;
         }
 
         /// <summary>
@@ -93,9 +98,8 @@ namespace ManifestDedupEngineDotNet
             if (!succeeded)
             {
                 uint errNum = WinApi.GetLastError();
-                // As with LSeek, an unmapped error leaves errNum at zero after TryGetValue.
-                ChModErrorMap.TryGetValue(errNum, out errNum);
-                ErrorNumber = errNum;
+                uint mapped;
+                ErrorNumber = ChModErrorMap.TryGetValue(errNum, out mapped) ? mapped : errNum;
             }
         }
 
@@ -135,8 +139,7 @@ namespace ManifestDedupEngineDotNet
             Stat64 stat64Instance = new Stat64();
             // 32768 and 16384 are the regular-file and directory mode bits.
             stat64Instance.st_mode = (wfileAttributeData.dwFileAttributes & FileAttributes.Directory) == 0 ? (ushort)32768 : (ushort)16384;
-            // Same 65536 scaling as the find data size.
-            stat64Instance.st_size = ((wfileAttributeData.nFileSizeHigh * 65536u) + wfileAttributeData.nFileSizeLow);
+            stat64Instance.st_size = ((long)wfileAttributeData.nFileSizeHigh << 32) | wfileAttributeData.nFileSizeLow;
 
             // The filled Stat64 is never copied into the buffer, so callers receive only the
             // return code.
@@ -177,9 +180,12 @@ namespace ManifestDedupEngineDotNet
                 return -1;
             }
 
-            // The SafeFileHandle is not kept, so the native handle is returned as an int; the
-            // caller must pass it to Close.
-            return hFile.DangerousGetHandle().ToInt32();
+            // The native handle is returned as an int, and the SafeFileHandle lets go of it, so it
+            // stays open until the caller passes it to Close.
+            int handle = hFile.DangerousGetHandle().ToInt32();
+            hFile.SetHandleAsInvalid();
+            if ((oflag & 8) != 0) { LSeek(handle, 0, 2); }
+            return handle;
         }
 
         public static int ChMod(string filename, int pmode)
@@ -258,11 +264,12 @@ namespace ManifestDedupEngineDotNet
 
         public static int Truncate(int handle, int size)
         {
-            // The handle passed here is a Win32 handle, while _chsize_s expects a C-runtime
-            // descriptor.
-            int ret = WinApi._chsize_s(handle, size);
+            // The handle is a Win32 handle, so the file's end is set there and the position kept.
+            long position = Tell(handle);
+            if (LSeek(handle, size, 0) < 0 || !WinApi.SetEndOfFile(new System.IntPtr(handle))) { return -1; }
+            LSeek(handle, position, 0);
 
-            return ret;
+            return 0;
         }
 
         public static int MkDir(string dirname)
@@ -291,8 +298,9 @@ namespace ManifestDedupEngineDotNet
             }
 
             // Returned even when invalid, and the caller must check it and pass a valid one to
-            // EndTraverse.
+            // EndTraverse, which alone closes it: the SafeFileHandle lets go of it.
             System.IntPtr findHandle = windowsFindHandle.DangerousGetHandle();
+            windowsFindHandle.SetHandleAsInvalid();
             return findHandle;
         }
 

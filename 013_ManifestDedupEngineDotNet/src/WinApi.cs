@@ -112,6 +112,9 @@ namespace ManifestDedupEngineDotNet
         [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern int _chsize_s(int fd, long size);
 
+        [DllImport("kernel32.dll")]
+        public static extern bool SetEndOfFile(IntPtr hFile);
+
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         public static extern bool CreateDirectory(string lpPathName, IntPtr lpSecurityAttributes);
 
