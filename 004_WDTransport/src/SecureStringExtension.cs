@@ -84,14 +84,14 @@ namespace WDTransport
             // Expects the Base64 output of ConvertToEncryptedString; text that is not Base64 makes
             // FromBase64String throw a FormatException. A string stored before in LocalMachine scope
             // still reads.
-            byte[] decrypt;
+            byte[] encrypted = Convert.FromBase64String(password), decrypt;
             try
             {
-                decrypt = ProtectedData.Unprotect(Convert.FromBase64String(password), entropy, DataProtectionScope.CurrentUser);
+                decrypt = ProtectedData.Unprotect(encrypted, entropy, DataProtectionScope.CurrentUser);
             }
             catch (CryptographicException)
             {
-                decrypt = ProtectedData.Unprotect(Convert.FromBase64String(password), entropy, DataProtectionScope.LocalMachine);
+                decrypt = ProtectedData.Unprotect(encrypted, entropy, DataProtectionScope.LocalMachine);
             }
             return Encoding.Unicode.GetString(decrypt).ConvertToSecureString();
         }

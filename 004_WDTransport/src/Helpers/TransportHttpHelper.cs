@@ -33,8 +33,8 @@ namespace WDTransport.Helpers
     /// <summary>
     /// Retries only on socket-level failures or 503 responses, sleeping SleepTime between attempts;
     /// any other WebException, and the last attempt's, is rethrown. RetryCount counts all attempts,
-    /// so zero or less makes no request and returns null. A request is re-signed on each try, under a lock, so only one
-    /// request per helper is in flight at a time.
+    /// so zero or less makes no request and returns null. A request is re-signed on each try, under
+    /// a lock, so only one request per helper is in flight at a time.
     /// </summary>
     private Func<TransportHttpHelper, ISession, Uri, string, Type, HttpStatusCode[], object> asyncSendRequestGetResponseObject =
       new Func<TransportHttpHelper, ISession, Uri, string, Type, HttpStatusCode[], object>((helper, session, url, method, type, ignoreCodes) =>
