@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the Dropbox service: the OAuth 1 generation of its REST API (what the dropbox: transport in
-011_WDTransportDropboxFunctions calls) and the sign-in page a user opens to link an application.
+WDTransportDropboxFunctions calls) and the sign-in page a user opens to link an application.
 
     python3 stubs/DropboxServer/dropbox_server.py PORT FOLDER APP_KEY APP_SECRET QUOTA_BYTES
 
