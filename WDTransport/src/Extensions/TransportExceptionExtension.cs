@@ -58,7 +58,7 @@ namespace WDTransport.Extensions
         //macro to build HRESULT from facility, severity and status code
         // copied from winerror.h
         public static int MAKE_HRESULT(uint sev, uint fac, uint code)
-        { return (int)((((uint)(sev) << 31) | ((uint)(fac) << 16) | ((uint)(code))) ); }
+        { return (int)((sev << 31) | (fac << 16) | code); }
 
         //
         // Win32 Error code base values.
