@@ -75,8 +75,7 @@ namespace WDTransport
 
             // CurrentUser scope ties the ciphertext to this user's account, so no other account on
             // this computer can decrypt it.
-            string encrypt = Convert.ToBase64String(ProtectedData.Protect(bytes, entropy, DataProtectionScope.CurrentUser));
-            return encrypt;
+            return Convert.ToBase64String(ProtectedData.Protect(bytes, entropy, DataProtectionScope.CurrentUser));
         }
 
         public static SecureString ConvertToEncryptedSecureString(this string password)

@@ -122,9 +122,7 @@ namespace WDTransport.Factories
             Type sessionType = session.GetType();
             // Only types recorded by CheckIfCloudSession count; a type that has not yet been
             // created through GetSession2 gives false.
-            var isCloudDevice = CloudDeviceSessionTypeList.Any(t => t == sessionType);
-
-            return isCloudDevice;
+            return CloudDeviceSessionTypeList.Any(t => t == sessionType);
         }
 
         /// <summary>

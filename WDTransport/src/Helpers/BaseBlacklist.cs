@@ -345,8 +345,7 @@ namespace WDTransport.Helpers
     /// </summary>
     public static string[] SplitPath(string path)
     {
-      var result = path.Split(new[] { Path.DirectorySeparatorChar, '?' }, StringSplitOptions.RemoveEmptyEntries);
-      return result;
+      return path.Split(new[] { Path.DirectorySeparatorChar, '?' }, StringSplitOptions.RemoveEmptyEntries);
     }
 
     /// <summary>
@@ -542,14 +541,11 @@ namespace WDTransport.Helpers
       }
 
       // The checks run in order and stop at the first match.
-      var result = IsBlacklistedAttribute(path, attributes)
+      return IsBlacklistedAttribute(path, attributes)
         || IsBlacklistedExtension(path)
         || IsBlacklistedContain(path)
         || IsBlacklistedStart(path)
-        || IsBlacklistedEnd(path)
-        ;
-
-      return result;
+        || IsBlacklistedEnd(path);
     }
   }
 }
