@@ -56,16 +56,16 @@ namespace WDTransport.Factories
         {
             // The first BlacklistType pattern that matches wins; null is returned when none
             // matches.
-            foreach (var factory in Factory.Blacklists)
+            foreach (var blacklist in Factory.Blacklists)
             {
-                if (factory.Metadata.ContainsKey("BlacklistType"))
+                if (blacklist.Metadata.ContainsKey("BlacklistType"))
                 {
-                    var transportRegex = (string) factory.Metadata["BlacklistType"];
-                    var regex = new Regex(transportRegex);
+                    var blacklistRegex = (string) blacklist.Metadata["BlacklistType"];
+                    var regex = new Regex(blacklistRegex);
 
                     if (regex.IsMatch(path))
                     {
-                        return factory.Value;
+                        return blacklist.Value;
                     }
                 }
             }
@@ -93,18 +93,18 @@ namespace WDTransport.Factories
         public static bool IsBlacklisted(string path, ItemAttributes attributes)
         {
             bool isBlacklisted = false;
-            foreach (var factory in Factory.Blacklists)
+            foreach (var blacklist in Factory.Blacklists)
             {
-                if (factory.Metadata.ContainsKey("BlacklistType"))
+                if (blacklist.Metadata.ContainsKey("BlacklistType"))
                 {
-                    var transportRegex = (string) factory.Metadata["BlacklistType"];
-                    var regex = new Regex(transportRegex);
+                    var blacklistRegex = (string) blacklist.Metadata["BlacklistType"];
+                    var regex = new Regex(blacklistRegex);
 
                     if (regex.IsMatch(path))
                     {
                         // Only the first matching plugin is asked; a path that no pattern matches
                         // is never blacklisted.
-                        isBlacklisted = factory.Value.IsBlacklisted(path, attributes);
+                        isBlacklisted = blacklist.Value.IsBlacklisted(path, attributes);
                         break;
                     }
                 }
