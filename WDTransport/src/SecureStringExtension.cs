@@ -52,9 +52,9 @@ namespace WDTransport
 
             var chars = password.ToCharArray();
             SecureString securePassword = new SecureString();
-            foreach (char o in chars)
+            foreach (char c in chars)
             {
-                securePassword.AppendChar(o);
+                securePassword.AppendChar(c);
             }
             // Made read-only, so callers cannot append to or change the result.
             securePassword.MakeReadOnly();

@@ -446,9 +446,9 @@ namespace WDTransport.Helpers
           // in it.
           if (item.StartsWith("[]"))
           {
-            var temp = item.Replace("[]", string.Empty);
+            var prefix = item.Replace("[]", string.Empty);
             var find = path.Replace(root, string.Empty);
-            if (find.StartsWith(temp))
+            if (find.StartsWith(prefix))
             {
               result = true;
               break;
@@ -479,9 +479,9 @@ namespace WDTransport.Helpers
         var item = _starts[i];
         if (item.StartsWith("[]"))
         {
-          var temp = item.Replace("[]", string.Empty);
+          var prefix = item.Replace("[]", string.Empty);
           var find = path.Replace(root, string.Empty);
-          if (find.StartsWith(temp))
+          if (find.StartsWith(prefix))
           {
             result = true;
             break;

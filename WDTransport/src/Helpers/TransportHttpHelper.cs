@@ -290,14 +290,14 @@ namespace WDTransport.Helpers
     /// </summary>
     public static string GetRelativePath(string rootFolder, string path)
     {
-      var temp = path.Trim(PathDelimiters);
-      temp = temp.Replace('\\', '/');
-      if (temp == rootFolder || temp.StartsWith(rootFolder + "/"))
+      var relativePath = path.Trim(PathDelimiters);
+      relativePath = relativePath.Replace('\\', '/');
+      if (relativePath == rootFolder || relativePath.StartsWith(rootFolder + "/"))
       {
-        temp = temp.Substring(rootFolder.Length);
+        relativePath = relativePath.Substring(rootFolder.Length);
       }
 
-      return OAuthBase.UrlEncode(temp);
+      return OAuthBase.UrlEncode(relativePath);
     }
 
     public static string GetUriEscapeDataString(string value)
