@@ -13,11 +13,11 @@ namespace WDMenu.Functions
     public class MenuStatus : MenuOption, IMenuStatus
     {
 		private short _recentlyChangedMax;
-		private List<IRecentlyChanged> _limit;
+		private List<IRecentlyChanged> _recentlyChanged;
 
         public MenuStatus(string text, IEnumerable<IMenuItem> children = null) : base(text, children)
         {
-			_limit = new List<IRecentlyChanged>();
+			_recentlyChanged = new List<IRecentlyChanged>();
 			IsExpanded = true;
 			_recentlyChangedMax = 3;
 		}
@@ -40,25 +40,25 @@ namespace WDMenu.Functions
 			{
 				// Hands back a copy taken under the lock, so callers never enumerate the live list
 				// while another thread pushes.
-				lock(_limit)
-				return _limit.Take(RecentlyChangedMax).ToArray();
+				lock(_recentlyChanged)
+				return _recentlyChanged.Take(RecentlyChangedMax).ToArray();
 			}
 		}		
         public void PushRecentlyChanged(IRecentlyChanged item)
         {
-			lock (_limit)
+			lock (_recentlyChanged)
 			{
 				// Items already present with the same CommandOpenParameter, compared as
 				// culture-insensitive case-insensitive strings, are ignored instead of moved to
 				// the top.
-				if (_limit.Any(x => StringComparer.CurrentCultureIgnoreCase.Equals(x.CommandOpenParameter, item.CommandOpenParameter))) return;
+				if (_recentlyChanged.Any(x => StringComparer.CurrentCultureIgnoreCase.Equals(x.CommandOpenParameter, item.CommandOpenParameter))) return;
 				
-				_limit.Insert(0, item);
+				_recentlyChanged.Insert(0, item);
 				// Trims the oldest entries from the end; with a cap of 3 and four items, the
 				// fourth is dropped. Lowering the cap only hides extras until the next push.
-				while (_limit.Count > RecentlyChangedMax) 
+				while (_recentlyChanged.Count > RecentlyChangedMax) 
 				{ 
-					_limit.RemoveAt(_limit.Count - 1); 
+					_recentlyChanged.RemoveAt(_recentlyChanged.Count - 1); 
 				}
 			}
 			// Raised outside the lock, so no handler runs while the lock is held.
