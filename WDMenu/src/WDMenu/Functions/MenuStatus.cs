@@ -49,7 +49,7 @@ namespace WDMenu.Functions
 			lock (_recentlyChanged)
 			{
 				// Items already present with the same CommandOpenParameter, compared as
-				// culture-insensitive case-insensitive strings, are ignored instead of moved to
+				// case-insensitive strings in the current culture, are ignored instead of moved to
 				// the top.
 				if (_recentlyChanged.Any(x => StringComparer.CurrentCultureIgnoreCase.Equals(x.CommandOpenParameter, item.CommandOpenParameter))) return;
 				
