@@ -12,9 +12,7 @@ namespace WDHttpHelper
             {
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T));
 
-                T obj = (T)serializer.ReadObject(memStream);
-
-                return obj;
+                return (T)serializer.ReadObject(memStream);
             }
         }
 
