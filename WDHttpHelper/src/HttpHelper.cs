@@ -682,11 +682,11 @@ namespace WDHttpHelper
         {
             var parameters = new NameValueCollection();
 
-            string[] splivalue = dataWithQuery.Split('?');
+            string[] splitValue = dataWithQuery.Split('?');
 
-            if (splivalue.Length > 0)
+            if (splitValue.Length > 0)
             {
-                string stringQuery = splivalue.Length > 1 ? splivalue[1] : splivalue[0];
+                string stringQuery = splitValue.Length > 1 ? splitValue[1] : splitValue[0];
 
                 if (!string.IsNullOrEmpty(stringQuery))
                 {
