@@ -324,7 +324,7 @@ namespace WDHttpHelper
 
         public object GetResponseObject(System.Net.HttpWebRequest request, Type type = null, HttpStatusCode[] ignoreCodes = null, string msgHeader = null, bool logInfo = true, bool logStatus = false)
         {
-            object t = null;
+            object result = null;
 
             try
             {
@@ -333,7 +333,7 @@ namespace WDHttpHelper
                     SaveHttpStatus(response, logStatus);
 
                     if (null != type)
-                        t = GetResponseObject(response, type, logInfo);
+                        result = GetResponseObject(response, type, logInfo);
                 }
             }
             catch (Exception e)
@@ -341,7 +341,7 @@ namespace WDHttpHelper
                 HandleException(e, ignoreCodes, msgHeader, logInfo);
             }
 
-            return t;
+            return result;
         }
 
         public object GetResponseObject(System.Net.WebResponse response, Type type, bool logInfo = true)
@@ -362,9 +362,9 @@ namespace WDHttpHelper
             return result;
         }
 
-        public object GetResponseJsonObject(System.Net.HttpWebRequest request, Type t, HttpStatusCode[] ignoreCodes = null, string msgHeader = null, bool logInfo = true, bool logStatus = false)
+        public object GetResponseJsonObject(System.Net.HttpWebRequest request, Type type, HttpStatusCode[] ignoreCodes = null, string msgHeader = null, bool logInfo = true, bool logStatus = false)
         {
-            object o = null;
+            object result = null;
 
             try
             {
@@ -372,7 +372,7 @@ namespace WDHttpHelper
                 {
                     SaveHttpStatus(response, logStatus);
 
-                    o = GetResponseJsonObject(response, t, logInfo);
+                    result = GetResponseJsonObject(response, type, logInfo);
                 }
             }
             catch (System.Exception ex)
@@ -380,7 +380,7 @@ namespace WDHttpHelper
                 HandleException(ex, ignoreCodes, msgHeader, logInfo);
             }
 
-            return o;
+            return result;
         }
 
         public object GetResponseJsonObject(System.Net.WebResponse response, Type type, bool logInfo = true)
@@ -405,7 +405,7 @@ namespace WDHttpHelper
 
         public XmlDocument GetResponseXmlDocument(System.Net.HttpWebRequest request, HttpStatusCode[] ignoreCodes = null, string msgHeader = null, bool logInfo = true, bool logStatus = false)
         {
-            XmlDocument t = null;
+            XmlDocument result = null;
 
             try
             {
@@ -413,7 +413,7 @@ namespace WDHttpHelper
                 {
                     SaveHttpStatus(response, logStatus);
 
-                    t = GetResponseXmlDocument(response, logInfo);
+                    result = GetResponseXmlDocument(response, logInfo);
                 }
             }
             catch (Exception e)
@@ -421,7 +421,7 @@ namespace WDHttpHelper
                 HandleException(e, ignoreCodes, msgHeader, logInfo);
             }
 
-            return t;
+            return result;
         }
 
         public XmlDocument GetResponseXmlDocument(System.Net.WebResponse response, bool logInfo = true)
@@ -448,7 +448,7 @@ namespace WDHttpHelper
 
         public string GetResponseString(System.Net.HttpWebRequest request, HttpStatusCode[] ignoreCodes = null, string msgHeader = null, bool logInfo = true, bool logStatus = false)
         {
-            string t = string.Empty;
+            string result = string.Empty;
 
             try
             {
@@ -456,7 +456,7 @@ namespace WDHttpHelper
                 {
                     SaveHttpStatus(response, logStatus);
 
-                    t = GetResponseString(response, logInfo);
+                    result = GetResponseString(response, logInfo);
                 }
             }
             catch (Exception e)
@@ -464,7 +464,7 @@ namespace WDHttpHelper
                 HandleException(e, ignoreCodes, msgHeader, logInfo);
             }
 
-            return t;
+            return result;
         }
 
         public string GetResponseString(System.Net.WebResponse response, bool logInfo = true)
@@ -493,7 +493,7 @@ namespace WDHttpHelper
 
         public Stream GetResponseStream(System.Net.HttpWebRequest request, HttpStatusCode[] ignoreCodes = null, string msgHeader = null, bool logInfo = true, bool logStatus = false)
         {
-            Stream t = null;
+            Stream result = null;
 
             try
             {
@@ -501,20 +501,20 @@ namespace WDHttpHelper
 
                 SaveHttpStatus(response, logStatus);
 
-                t = response.GetResponseStream();
+                result = response.GetResponseStream();
             }
             catch (Exception e)
             {
                 HandleException(e, ignoreCodes, msgHeader, logInfo);
             }
 
-            return t;
+            return result;
         }
 
         public MemoryStream GetResponseMemoryStream(System.Net.HttpWebRequest request, HttpStatusCode[] ignoreCodes = null, string msgHeader = null, bool logInfo = true, bool logStatus = false)
         {
             // Copies the response into an in memory stream that can be worked with more reliably.
-            MemoryStream t = null;
+            MemoryStream result = null;
 
             try
             {
@@ -522,12 +522,12 @@ namespace WDHttpHelper
 
                 SaveHttpStatus(response, logStatus);
 
-                t = GetResponseMemoryStream(response);
+                result = GetResponseMemoryStream(response);
 
                 if (logInfo)
                 {
                     WriteLog(response.ResponseUri);
-                    WriteLog(t);
+                    WriteLog(result);
                 }
             }
             catch (Exception e)
@@ -535,7 +535,7 @@ namespace WDHttpHelper
                 HandleException(e, ignoreCodes, msgHeader, logInfo);
             }
 
-            return t;
+            return result;
         }
 
         public MemoryStream GetResponseMemoryStream(System.Net.WebResponse response)
