@@ -50,10 +50,10 @@ namespace WDHttpHelper
             }
         }
 
+        private object _syncRoot = new object();
         /// <summary>
         /// Timeout in milliseconds for WebRequest (default of 30 minutes)
         /// </summary>
-        private object _syncRoot = new object();
         private int _WebRequestTimeout = 1800000;
         public int WebRequestTimeout
         {
