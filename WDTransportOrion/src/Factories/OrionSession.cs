@@ -341,8 +341,7 @@ namespace WDTransportOrion.Factories
 		{
 			get
 			{
-				Version version = Orion.GetFirmwareVersion();
-				return version;
+				return Orion.GetFirmwareVersion();
 			}
 		}
 
@@ -351,8 +350,7 @@ namespace WDTransportOrion.Factories
 			get
 			{
 				WDOrionAPI.Serializable.StorageUsage usage = Orion.GetStorageUsage();
-				IStorageInfo storageInfo = new Functions.OrionStorageInfo(usage, FriendlyName, BasePath);
-				return storageInfo;
+				return new Functions.OrionStorageInfo(usage, FriendlyName, BasePath);
 			}
 		}
 
@@ -616,8 +614,7 @@ namespace WDTransportOrion.Factories
 		/// </summary>
 		public string GetRootedPath(string path)
 		{
-			string rootedPath = PathHelper.GetAbsolutePath(PathHelper.Combine(BasePath, path, '\\'));
-			return rootedPath;
+			return PathHelper.GetAbsolutePath(PathHelper.Combine(BasePath, path, '\\'));
 		}
 	}
 }

@@ -162,8 +162,7 @@ namespace WDTransportOrion.Functions
                 Delete();
             }
             // Reading and writing share one stream type, whose offset starts at 0.
-            IStream stream = new OrionFileStream(this);
-            return stream;
+            return new OrionFileStream(this);
         }
 
         /// <summary>
@@ -172,8 +171,7 @@ namespace WDTransportOrion.Functions
         /// <returns>File data reader stream.</returns>
         public IStream OpenRead()
         {
-            IStream stream = new OrionFileStream(this);
-            return stream;
+            return new OrionFileStream(this);
         }
 
         /// <summary>

@@ -201,8 +201,7 @@ namespace WDTransportOrion.Functions
         /// <returns>OrionFile object.</returns>
         public IFile File(string name)
         {
-           IFile file = new OrionFile(this, name);
-           return file;
+           return new OrionFile(this, name);
         }
 
         /// <summary>
@@ -212,8 +211,7 @@ namespace WDTransportOrion.Functions
         /// <returns>OrionFolder object.</returns>
         public IFolder Folder(string name)
         {
-            IFolder folder = new OrionFolder(this, name);
-            return folder;
+            return new OrionFolder(this, name);
         }
 
         /// <summary>
@@ -242,8 +240,7 @@ namespace WDTransportOrion.Functions
         /// <returns>Directory items.</returns>
         public IItems<IItem> Items(FilterBy by = FilterBy.FilesAndDirectories, string find = "*")
         {
-            IItems<IItem> items = new OrionItems(this, by, find);
-            return items;
+            return new OrionItems(this, by, find);
         }
 
         /// <summary>

@@ -121,14 +121,12 @@ namespace WDTransportOrion.Functions
 
         protected override IItem CreateFolderItem(string name)
         {
-            IFolder folder = new OrionFolder(Folder, name);
-            return folder;
+            return new OrionFolder(Folder, name);
         }
 
         protected override IItem CreateFileItem(string name, ulong size)
         {
-            IFile file = new OrionFile(Folder, name, size);
-            return file;
+            return new OrionFile(Folder, name, size);
         }
 
         /// <summary>

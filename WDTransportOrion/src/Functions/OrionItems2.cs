@@ -129,14 +129,12 @@ namespace WDTransportOrion.Functions
 
         protected override IItem CreateFolderItem(string name)
         {
-            IFolder folder = new OrionFolder(Folder, name);
-            return folder;
+            return new OrionFolder(Folder, name);
         }
 
         protected override IItem CreateFileItem(string name, ulong size)
         {
-            IFile file = new OrionFile(Folder, name, size);
-            return file;
+            return new OrionFile(Folder, name, size);
         }
 
         protected OrionFolder OrionFolder
@@ -377,7 +375,7 @@ namespace WDTransportOrion.Functions
                     .Replace('\\', '/')
                     .TrimEnd('/');
             string name = Path.GetFileName(file.ParentPath);
-            var item = new MetaDbInfoDir
+            return new MetaDbInfoDir
             {
                 ParentPath = parentPath,
                 Name = name,
@@ -385,7 +383,6 @@ namespace WDTransportOrion.Functions
                 LastUpdated = (int)(uint)now,
                 Modified = (int)(uint)now,
             };
-            return item;
         }
 
         private void GetMetaDbInfo(CancellationToken cancellationToken)
