@@ -192,7 +192,7 @@ namespace WDTransportOrion.Functions
 
 
 
-        #region OrionDataStream Public API
+        #region OrionFileStream Public API
 
         internal IFile File
         {
