@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace AppManagerLauncher
 {
-    class Test
+    class Program
     {
         private static int MILLISECOND = 1;
         private static int ONE_SECOND = (1000*MILLISECOND);
