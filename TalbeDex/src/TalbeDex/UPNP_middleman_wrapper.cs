@@ -328,7 +328,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
     /// <summary>
     /// End point for Async UDP callback
     /// </summary>
-    private EndPoint R_Ep;
+    private EndPoint RemoteEndPoint;
 
 
     // Used Only For M-Search Response
@@ -474,7 +474,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
 
             try
             {
-                int size = socket.EndReceiveFrom(result, ref R_Ep);
+                int size = socket.EndReceiveFrom(result, ref RemoteEndPoint);
                 string response = Encoding.ASCII.GetString(MainBuffer, 0, size);
 
                 if (!response.ToLower().StartsWith("m-search *"))
@@ -497,12 +497,12 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
                             {
                                 for (int j = 0; !IsMatch && j < header.Count(); ++j)
                                 {
-                                    string line1 = header[j];
+                                    string innerLine = header[j];
 
                                     // device type...
-                                    if (line1.ToLower().StartsWith("nts:"))
+                                    if (innerLine.ToLower().StartsWith("nts:"))
                                     {
-                                        if (line1.ToLower().Contains(SsdpAliveNts))
+                                        if (innerLine.ToLower().Contains(SsdpAliveNts))
                                         {
                                             device = ParseDevice(response);
                                             if (device != null)
@@ -511,7 +511,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
                                                 IsMatch = true;
                                             }
                                         }
-                                        if (line1.ToLower().Contains(SsdpByeByeNts))
+                                        if (innerLine.ToLower().Contains(SsdpByeByeNts))
                                         {
                                             device = ParseDevice(response);
                                             if (device != null)
@@ -564,7 +564,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
             }
             finally
             {
-                socket.BeginReceiveFrom(MainBuffer, 0, MainBuffer.Length, SocketFlags.None, ref R_Ep,
+                socket.BeginReceiveFrom(MainBuffer, 0, MainBuffer.Length, SocketFlags.None, ref RemoteEndPoint,
                     new AsyncCallback(HandleReceive), state);
             }
         }
@@ -630,10 +630,10 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
         IPEndPoint endpoint = new IPEndPoint(IPAddress.Any, 1900);
         socket.Bind(endpoint);
 
-        R_Ep = new IPEndPoint(0, 1900);
+        RemoteEndPoint = new IPEndPoint(0, 1900);
         
         
-        socket.BeginReceiveFrom(MainBuffer, 0, MainBuffer.Length, SocketFlags.None, ref R_Ep,
+        socket.BeginReceiveFrom(MainBuffer, 0, MainBuffer.Length, SocketFlags.None, ref RemoteEndPoint,
             new AsyncCallback(HandleReceive), new object[] { socket });
     }
 
@@ -816,23 +816,23 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
 
             if (devices != null)
             {
-                foreach (UPnPDevice device in devices)
+                foreach (UPnPDevice comDevice in devices)
                 {
                     if (IsCancelRequestPending)
                     {
                         break;
                     }
 
-                    if (IsMatchingDevice(device.Type))
+                    if (IsMatchingDevice(comDevice.Type))
                     {
-                        Device Device = new Device(device);
+                        Device device = new Device(comDevice);
 
-                        string address = Device.IP;
-                        string type = Device.Type;
+                        string address = device.IP;
+                        string type = device.Type;
 
                         if (!AddToWorkingSet(address, type))
                         {
-                                OnDeviceAdded(Device);
+                                OnDeviceAdded(device);
                         }
                     }
                 }
@@ -854,14 +854,14 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
     /// <returns>Device instance, or null when no USN header is present</returns>
     private Device ParseDevice(string resp)
     {
-        string[] buff = resp.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+        string[] lines = resp.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
 
-        foreach ( string b in buff )
+        foreach ( string line in lines )
         {
-            if ( b.ToLower().StartsWith("usn:") )
+            if ( line.ToLower().StartsWith("usn:") )
             {
-                string address = b.Substring(4).Trim();
-                Device NewDevice = new Device(address);
+                string usn = line.Substring(4).Trim();
+                Device NewDevice = new Device(usn);
                 return NewDevice;
             }
         }
