@@ -309,8 +309,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
     /// <returns></returns>
     private string MakeWorkingSetKey(string address, string type)
     {
-        string item = address + "," + type;
-        return item;
+        return address + "," + type;
     }
 
     /// <summary>
@@ -861,8 +860,7 @@ public event DiscoveryFinishedDelegate DiscoveryFinished
             if ( line.ToLower().StartsWith("usn:") )
             {
                 string usn = line.Substring(4).Trim();
-                Device NewDevice = new Device(usn);
-                return NewDevice;
+                return new Device(usn);
             }
         }
 
