@@ -100,14 +100,14 @@ namespace ObsaVio.DeviceDiscoveryModel
         /// A factory matches only when both VID and PID metadata equal the given IDs; Equals on the
         /// boxed value means a non-string metadata value never matches a string ID.
         /// </summary>
-        private static bool IsKnownDAS(Lazy<IDeviceViewModelFactory, IDictionary<string, object>> x, string vendorID, string productID)
+        private static bool IsKnownDAS(Lazy<IDeviceViewModelFactory, IDictionary<string, object>> factory, string vendorID, string productID)
         {
-            return x.Metadata != null &&
-                    x.Metadata.Count > 0 &&
-                    x.Metadata.ContainsKey("VID") &&
-                    x.Metadata["VID"].Equals(vendorID) &&
-                    x.Metadata.ContainsKey("PID") &&
-                    x.Metadata["PID"].Equals(productID);
+            return factory.Metadata != null &&
+                    factory.Metadata.Count > 0 &&
+                    factory.Metadata.ContainsKey("VID") &&
+                    factory.Metadata["VID"].Equals(vendorID) &&
+                    factory.Metadata.ContainsKey("PID") &&
+                    factory.Metadata["PID"].Equals(productID);
         }
 
         #endregion Private Methods
@@ -148,12 +148,12 @@ namespace ObsaVio.DeviceDiscoveryModel
         /// Operator precedence groups this as (non-null, non-empty and UDN matches) OR
         /// (OrionModelNumber matches), so the second test runs without the null check.
         /// </summary>
-        private static bool IsKnownNAS(Lazy<IDeviceViewModelFactory, IDictionary<string, object>> x, string productID)
+        private static bool IsKnownNAS(Lazy<IDeviceViewModelFactory, IDictionary<string, object>> factory, string productID)
         {
-            return x.Metadata != null &&
-                    x.Metadata.Count > 0 &&
-                    x.Metadata.ContainsKey("UDN") && x.Metadata["UDN"].Equals(productID) ||
-                    (x.Metadata.ContainsKey("OrionModelNumber") && x.Metadata["OrionModelNumber"].Equals(productID));
+            return factory.Metadata != null &&
+                    factory.Metadata.Count > 0 &&
+                    factory.Metadata.ContainsKey("UDN") && factory.Metadata["UDN"].Equals(productID) ||
+                    (factory.Metadata.ContainsKey("OrionModelNumber") && factory.Metadata["OrionModelNumber"].Equals(productID));
         }
 
         public static IDeviceViewModel CreateNasDeviceViewModel(IDeviceModel model, string vendorID, string productID)
@@ -203,12 +203,12 @@ namespace ObsaVio.DeviceDiscoveryModel
             }
         }
 
-        private static bool IsKnownWDTV(Lazy<IDeviceViewModelFactory, IDictionary<string, object>> x, string modelName)
+        private static bool IsKnownWDTV(Lazy<IDeviceViewModelFactory, IDictionary<string, object>> factory, string modelName)
         {
-            return x.Metadata != null &&
-                    x.Metadata.Count > 0 &&
-                    x.Metadata.ContainsKey("ModelName") &&
-                    x.Metadata["ModelName"].Equals(modelName);
+            return factory.Metadata != null &&
+                    factory.Metadata.Count > 0 &&
+                    factory.Metadata.ContainsKey("ModelName") &&
+                    factory.Metadata["ModelName"].Equals(modelName);
         }
 
         /// <summary>
