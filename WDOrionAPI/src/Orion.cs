@@ -1440,12 +1440,12 @@ namespace WDOrionAPI
 
                 if (!info.LastDbUpdateTime.HasValue)
                 {
-                    info.LastDbUpdateTime = new int?(info.GeneratedTime);
+                    info.LastDbUpdateTime = info.GeneratedTime;
                 }
 
                 if (!info.LastPurgeTime.HasValue || info.LastPurgeTime.Value < 0)
                 {
-                    info.LastPurgeTime = new int?(0);
+                    info.LastPurgeTime = 0;
                 }
 
                 LastPollTime = (uint)info.GeneratedTime;
@@ -1990,7 +1990,7 @@ namespace WDOrionAPI
 
                 request.AllowWriteStreamBuffering = false;
                 request.ContentType = "multipart/octet-stream";
-                request.ContentLength = (long)count;
+                request.ContentLength = count;
 
                 using (Stream writeStream = request.GetRequestStream())
                 {
@@ -2603,7 +2603,7 @@ namespace WDOrionAPI
         {
             request.ContentType = "application/x-www-form-urlencoded";
             byte[] byteArray = Encoding.UTF8.GetBytes(data);
-            request.ContentLength = (long)byteArray.Length;
+            request.ContentLength = byteArray.Length;
             using (Stream stream = request.GetRequestStream())
             {
                 stream.Write(byteArray, 0, byteArray.Length);
