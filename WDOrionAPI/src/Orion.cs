@@ -194,13 +194,10 @@ namespace WDOrionAPI
 
         public FirmwareUpdateInformation GetCachedFirmwareUpdateInformation()
         {
-            FirmwareUpdateInformation result = null;
             string method = "firmware_info";
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, method, null, true);
 
-            result = _httpHelper.GetResponseObject(request, typeof(FirmwareUpdateInformation)) as FirmwareUpdateInformation;
-
-            return result;
+            return _httpHelper.GetResponseObject(request, typeof(FirmwareUpdateInformation)) as FirmwareUpdateInformation;
         }
 
         public bool StartFirmwareUpdate(string urlToFirmwareImage)
@@ -224,14 +221,11 @@ namespace WDOrionAPI
 
         public FirmwareUpdateProgress GetFirmwareUpdateProgress()
         {
-            FirmwareUpdateProgress result = null;
             string method = "firmware_update";
             method = GetAuthParams(method);
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, method, null, true);
 
-            result = _httpHelper.GetResponseObject(request, typeof(FirmwareUpdateProgress)) as FirmwareUpdateProgress;
-
-            return result;
+            return _httpHelper.GetResponseObject(request, typeof(FirmwareUpdateProgress)) as FirmwareUpdateProgress;
         }
 
         public SystemInformation GetSystemInformation()
@@ -267,11 +261,9 @@ namespace WDOrionAPI
 
         public SystemState GetSystemState()
         {
-            SystemState result = null;
             string method = "system_state";
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, method, null, true);
-            result = _httpHelper.GetResponseObject(request, typeof(SystemState)) as SystemState;
-            return result;
+            return _httpHelper.GetResponseObject(request, typeof(SystemState)) as SystemState;
         }
 
         public bool GetInternetAccess(string destination = "")
@@ -296,11 +288,9 @@ namespace WDOrionAPI
 
         public OwnerConfiguration GetOwnerConfiguration()
         {
-            OwnerConfiguration result = null;
             string method = "owner_configuration";
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, method, null, true);
-            result = _httpHelper.GetResponseObject(request, typeof(OwnerConfiguration)) as OwnerConfiguration;
-            return result;
+            return _httpHelper.GetResponseObject(request, typeof(OwnerConfiguration)) as OwnerConfiguration;
         }
 
         public void Shutdown(string adminUserName, string adminPassword)
@@ -362,22 +352,18 @@ namespace WDOrionAPI
 
         public StorageUsage GetStorageUsage()
         {
-            StorageUsage result = null;
             string method = "storage_usage";
             method = GetAuthParams(method);
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV2, method, null, true);
-            result = _httpHelper.GetResponseObject(request, typeof(StorageUsage)) as StorageUsage;
-            return result;
+            return _httpHelper.GetResponseObject(request, typeof(StorageUsage)) as StorageUsage;
         }
 
         public FirmwareUpdateConfig GetAutoUpdateFirmware()
         {
-            FirmwareUpdateConfig result = null;
             string method = "firmware_update_configuration";
             method = GetAuthParams(method);
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, method, null, true);
-            result = _httpHelper.GetResponseObject(request, typeof(FirmwareUpdateConfig)) as FirmwareUpdateConfig;
-            return result;
+            return _httpHelper.GetResponseObject(request, typeof(FirmwareUpdateConfig)) as FirmwareUpdateConfig;
         }
 
         public virtual void SetAutoUpdateFirmware(bool enabled, string adminUserName, string adminPassword, string day, string hour)
@@ -403,8 +389,7 @@ namespace WDOrionAPI
             method = GetAuthParams(method);
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, method, null, true);
             DeviceInfo result = _httpHelper.GetResponseObject(request, typeof(DeviceInfo)) as DeviceInfo;
-            bool isEnabled = result != null && IsTrue(result.RemoteAccess);
-            return isEnabled;
+            return result != null && IsTrue(result.RemoteAccess);
         }
 
         public void SetRemoteAccess(bool allow)
@@ -763,7 +748,6 @@ namespace WDOrionAPI
 
         public uint UpdateFileModifiedTime(string path, uint modifiedTime, TextWriter metrics = null)
         {
-            uint result = modifiedTime;
             Dictionary<string, string> parameters = new Dictionary<string, string>();
             parameters.Add("mtime", modifiedTime.ToString());
             path = SetPath(path);
@@ -786,8 +770,7 @@ namespace WDOrionAPI
                 {
                     throw new Exception();
                 }
-                result = responseObject.MTime;
-                return result;
+                return responseObject.MTime;
             }
             finally
             {
@@ -1091,7 +1074,6 @@ namespace WDOrionAPI
 
         public uint UpdateDirectoryModifiedTime(string path, uint modifiedTime, TextWriter metrics = null)
         {
-            uint result = modifiedTime;
             Dictionary<string, string> parameters = new Dictionary<string, string>();
             parameters.Add("mtime", modifiedTime.ToString());
             path = SetPath(path);
@@ -1114,8 +1096,7 @@ namespace WDOrionAPI
                 {
                     throw new Exception();
                 }
-                result = response.MTime;
-                return result;
+                return response.MTime;
             }
             finally
             {
@@ -1500,8 +1481,7 @@ namespace WDOrionAPI
                     stopwatch.Start();
                 }
 
-                OrionFileInfo result = _httpHelper.GetResponseObject(request, typeof(OrionFileInfo), new HttpStatusCode[] { HttpStatusCode.NotFound }) as OrionFileInfo;
-                return result;
+                return _httpHelper.GetResponseObject(request, typeof(OrionFileInfo), new HttpStatusCode[] { HttpStatusCode.NotFound }) as OrionFileInfo;
             }
             finally
             {
@@ -1542,8 +1522,7 @@ namespace WDOrionAPI
                     stopwatch.Start();
                 }
 
-                OrionFileInfo result = _httpHelper.GetResponseObject(request, typeof(OrionFileInfo)) as OrionFileInfo;
-                return result;
+                return _httpHelper.GetResponseObject(request, typeof(OrionFileInfo)) as OrionFileInfo;
             }
             finally
             {
@@ -1669,13 +1648,11 @@ namespace WDOrionAPI
 
         public ShareNamesShare[] GetShareNames()
         {
-            ShareNamesShare[] shareNames = null;
             string method = "share_names";
             method = GetAuthParams(method);
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, method, null, true);
             ShareNames shares = _httpHelper.GetResponseObject(request, typeof(ShareNames)) as ShareNames;
-            shareNames = shares.ToArray();
-            return shareNames;
+            return shares.ToArray();
         }
 
         public Share[] GetShares()
@@ -1886,13 +1863,11 @@ namespace WDOrionAPI
 
         public string GetDeviceID(Uri url)
         {
-            string deviceID = string.Empty;
             Uri newUrl = new Uri(url, API_VERSION_1_0);
             string method = "port_test";
             HttpWebRequest request = _httpHelper.GetRequest(newUrl, method, null, true);
             PortTest result = _httpHelper.GetResponseObject(request, typeof(PortTest)) as PortTest;
-            deviceID = result.DeviceId;
-            return deviceID;
+            return result.DeviceId;
         }
 
         public long GetRange(string path, long range, byte[] chunk, long count, TextWriter metrics = null)
@@ -2016,12 +1991,10 @@ namespace WDOrionAPI
 
         public RaidConfiguration GetRaidConfiguration()
         {
-            RaidConfiguration raidConfig = null;
             string method = "raid_configuration";
             method = GetAuthParams(method);
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, method, null, true);
-            raidConfig = _httpHelper.GetResponseObject(request, typeof(RaidConfiguration)) as RaidConfiguration;
-            return raidConfig;
+            return _httpHelper.GetResponseObject(request, typeof(RaidConfiguration)) as RaidConfiguration;
         }
 
         public bool SetRaidConfiguration(int raidMode = -1)
@@ -2108,12 +2081,10 @@ namespace WDOrionAPI
 
         public UserRaidStatus GetUserRaidStatus()
         {
-            UserRaidStatus userRaidStatus = null;
             string method = "user_raid_status";
             method = GetAuthParams(method);
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, method, null, true);
-            userRaidStatus = _httpHelper.GetResponseObject(request, typeof(UserRaidStatus)) as UserRaidStatus;
-            return userRaidStatus;
+            return _httpHelper.GetResponseObject(request, typeof(UserRaidStatus)) as UserRaidStatus;
         }
 
         public User GetUserInfo(string userID)
@@ -2595,8 +2566,7 @@ namespace WDOrionAPI
         protected string EncodeToBase64(string plainText)
         {
             byte[] plainTextBytes = Encoding.ASCII.GetBytes(plainText);
-            string base64Text = Convert.ToBase64String(plainTextBytes);
-            return base64Text;
+            return Convert.ToBase64String(plainTextBytes);
         }
 
         protected internal static void AddRequestContent(HttpWebRequest request, string data)
@@ -2695,8 +2665,7 @@ namespace WDOrionAPI
             string methodWithParams = string.Format("device_description?{0}", _httpHelper.GetParameters(parameters));
             methodWithParams = GetAuthParams(methodWithParams);
 
-            HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, methodWithParams, "PUT", true);
-            return request;
+            return _httpHelper.GetRequest(URLToUseV1, methodWithParams, "PUT", true);
         }
 
         protected string GetFieldData(XmlNode parentnode, string path)
