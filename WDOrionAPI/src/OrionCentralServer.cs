@@ -183,7 +183,6 @@ namespace WDOrionAPI
 		/// <returns></returns>
 		public ClientCommunication GetClientCommunication()
 		{
-			ClientCommunication retValue			= null;
 			Dictionary<string, string> parameters	= new Dictionary<string, string>();
 			// Fixed values sent with every client_communication request.
 			parameters.Add("client_type", "7");
@@ -195,9 +194,7 @@ namespace WDOrionAPI
 
 			String url				= String.Format("{0}?{1}", "client_communication", _httpHelper.GetParameters(parameters));
 			HttpWebRequest request	= _httpHelper.GetRequest(GetOrionServer(CENTRAL_SERVER_API_VERSION), url);
-			retValue				= _httpHelper.GetResponseObject(request, typeof(ClientCommunication)) as ClientCommunication;
-
-			return retValue;
+			return _httpHelper.GetResponseObject(request, typeof(ClientCommunication)) as ClientCommunication;
 		}
 
 		/// <summary>

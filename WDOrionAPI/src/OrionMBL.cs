@@ -67,7 +67,7 @@ namespace WDOrionAPI
             urlLastPart = _httpHelper.GetParameters(parametersToReplace);
             AddRequestContent(request, urlLastPart);
 
-            HttpWebResponse httpResponse = _httpHelper.GetResponse(request, true) as HttpWebResponse;
+            _httpHelper.GetResponse(request, true);
 
             // The check uses the helper's last status code, so it reflects only this request if no
             // other call runs on the same helper in between.
@@ -194,7 +194,7 @@ namespace WDOrionAPI
             urlLastPart = _httpHelper.GetParameters(parametersToReplace);
             AddRequestContent(request, urlLastPart);
 
-            HttpWebResponse httpResponse = _httpHelper.GetResponse(request, true) as HttpWebResponse;
+            _httpHelper.GetResponse(request, true);
         }
 
         /// <summary>
@@ -211,8 +211,7 @@ namespace WDOrionAPI
             string urlLastPart = string.Format("time_zones?{0}", _httpHelper.GetParameters(parametersToReplace));
             urlLastPart = GetAuthParams(urlLastPart, false);
             HttpWebRequest request = _httpHelper.GetRequest(URLToUseV1, urlLastPart, null, true);
-            Serializable.TimeZones response = _httpHelper.GetResponseObject(request, typeof(Serializable.TimeZones)) as Serializable.TimeZones;
-            return response;
+            return _httpHelper.GetResponseObject(request, typeof(Serializable.TimeZones)) as Serializable.TimeZones;
         }
 
 
