@@ -1901,19 +1901,19 @@ namespace WDOrionAPI
                         {
                             if (response.ContentLength > 0L)
                             {
-                                int l = 0;
-                                int addr = 0;
+                                int read = 0;
+                                int offset = 0;
                                 int remaining = (int)response.ContentLength;
                                 do
                                 {
-                                    l = responseStream.Read(chunk, addr, remaining);
-                                    if (l == 0)
+                                    read = responseStream.Read(chunk, offset, remaining);
+                                    if (read == 0)
                                     {
                                         throw new IOException("The connection closed before the announced content length was read.");
                                     }
-                                    remaining -= l;
-                                    bytesRead += l;
-                                    addr += l;
+                                    remaining -= read;
+                                    bytesRead += read;
+                                    offset += read;
                                 } while (remaining > 0);
                             }
                         }
@@ -2396,8 +2396,8 @@ namespace WDOrionAPI
         public static string ComputeHash(string value)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(value);
-            HashAlgorithm hashstring = new SHA256Managed();
-            byte[] hash = hashstring.ComputeHash(bytes);
+            HashAlgorithm hashAlgorithm = new SHA256Managed();
+            byte[] hash = hashAlgorithm.ComputeHash(bytes);
             string result = BitConverter.ToString(hash).Replace("-", string.Empty);
             return result.ToLower();
         }
@@ -2701,11 +2701,11 @@ namespace WDOrionAPI
         {
             try
             {
-                int n = path.LastIndexOf("/");
-                if (n > -1)
+                int lastSlash = path.LastIndexOf("/");
+                if (lastSlash > -1)
                 {
-                    string s = path.Substring(0, n);
-                    CreateDirectory(s, null);
+                    string parentPath = path.Substring(0, lastSlash);
+                    CreateDirectory(parentPath, null);
                 }
             }
             catch (Exception ex)

@@ -67,7 +67,7 @@ namespace WDOrionAPI
         #region helper methods
         SystemInformation GetResponseAsSystemInformation(string response)
         {
-            SystemInformation val = null;
+            SystemInformation systemInformation = null;
             // Only text containing the system_information element is parsed; anything else returns
             // null without throwing.
             if (response.Contains("<system_information>"))
@@ -79,14 +79,14 @@ namespace WDOrionAPI
                     using (XmlReader xmlReader = new XmlTextReader(sr) { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null })
                     {
                         DataContractSerializer dataContract = new DataContractSerializer(typeof(SystemInformation));
-                        val = dataContract.ReadObject(xmlReader) as SystemInformation;
+                        systemInformation = dataContract.ReadObject(xmlReader) as SystemInformation;
                         xmlReader.Close();
                         sr.Close();
                     }
                 }
             }
 
-            return val;
+            return systemInformation;
         }
 
         /// <summary>
@@ -112,10 +112,10 @@ namespace WDOrionAPI
                 // successful response.
                 httpResponse = (HttpWebResponse)request.GetResponse();
                 status = httpResponse.StatusCode;
-                using (System.IO.StreamReader s = new System.IO.StreamReader(httpResponse.GetResponseStream()))
+                using (System.IO.StreamReader reader = new System.IO.StreamReader(httpResponse.GetResponseStream()))
                 {
-                    response = s.ReadToEnd();
-                    s.Close();
+                    response = reader.ReadToEnd();
+                    reader.Close();
                 }
             }
             catch
