@@ -1458,10 +1458,10 @@ namespace WDOrionAPI
             context.FileRowOffset += numFilesFetched;
             context.DirectoryRowOffset += numDirsFetched;
 
-            bool moreFiles = numFilesFetched != 0 && !(numFilesFetched < context.FileRowCount);
-            bool moreDirs = numDirsFetched != 0 && !(numDirsFetched < context.DirectoryRowCount);
+            bool moreFiles = numFilesFetched != 0 && numFilesFetched >= context.FileRowCount;
+            bool moreDirs = numDirsFetched != 0 && numDirsFetched >= context.DirectoryRowCount;
 
-            context.MoreMetaDbInfo = moreFiles ? true : moreDirs;
+            context.MoreMetaDbInfo = moreFiles || moreDirs;
         }
 
         public OrionFileInfo GetOrionFileInfo(string path, TextWriter metrics = null)
