@@ -154,8 +154,8 @@ namespace ManifestDedupEngineDotNet
         public long Seek(long offset, int origin)
         {
             const Int32 SeekBeginning = 0x0;
-            const Int32 SeekForward = 0x1;
-            const Int32 SeekBackward = 0x2;
+            const Int32 SeekCurrent = 0x1;
+            const Int32 SeekEnd = 0x2;
 
             switch (origin)
             {
@@ -163,11 +163,11 @@ namespace ManifestDedupEngineDotNet
                     Position = offset;
                     break;
 
-                case (SeekForward):
+                case (SeekCurrent):
                     Position = Position + offset;
                     break;
 
-                case (SeekBackward):
+                case (SeekEnd):
                     Position = Size + offset;
                     break;
 

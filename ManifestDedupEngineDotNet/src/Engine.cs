@@ -221,15 +221,15 @@ namespace ManifestDedupEngineDotNet
                     // The dates must be copied out before Cleanup disposes InData.
                     if (InData.InData.datelistsize > 0)
                     {
-                        long[] lifetimes = new long[InData.InData.datelistsize];
+                        long[] posixTimes = new long[InData.InData.datelistsize];
 
-                        Marshal.Copy(InData.InData.pdatelist, lifetimes, 0, InData.InData.datelistsize);
+                        Marshal.Copy(InData.InData.pdatelist, posixTimes, 0, InData.InData.datelistsize);
 
-                        foreach (long lifetime in lifetimes)
+                        foreach (long posixTime in posixTimes)
                         {
                             // Each value is taken as 32-bit POSIX seconds and returned in local
                             // time.
-                            DateTime posix = new PosixDateTime((uint)lifetime);
+                            DateTime posix = new PosixDateTime((uint)posixTime);
                             DateTime utcTime = posix.ToLocalTime();
 
                             dates.Add(utcTime);
