@@ -232,25 +232,20 @@ namespace ManifestDedupEngineDotNet
         protected static string GetContainingFolderName(string filename)
         {
             IFile file = GetFile(filename);
-            string folderName = GetFolderName(file);
-
-            return folderName;
+            return GetFolderName(file);
         }
 
         protected static IFile GetFile(string filename)
         {
             ISession session = SessionCache.Instance.GetSession(filename);
-            IFile file = session.Folder.File(filename);
-            return file;
+            return session.Folder.File(filename);
         }
 
         protected static IFolder GetContainingFolder(string filename)
         {
             IFile file = GetFile(filename);
             string folderName = GetFolderName(file);
-            IFolder containingFolder = file.Parent.Folder(folderName);
-
-            return containingFolder;
+            return file.Parent.Folder(folderName);
         }
 
         /// <summary>

@@ -230,9 +230,7 @@ namespace ManifestDedupEngineDotNet
                             // Each value is taken as 32-bit POSIX seconds and returned in local
                             // time.
                             DateTime posix = new PosixDateTime((uint)posixTime);
-                            DateTime utcTime = posix.ToLocalTime();
-
-                            dates.Add(utcTime);
+                            dates.Add(posix.ToLocalTime());
                         }
                     }
                 }

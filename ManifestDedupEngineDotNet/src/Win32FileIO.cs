@@ -148,8 +148,7 @@ namespace ManifestDedupEngineDotNet
 
         public static int Open(string filename, int oflag)
         {
-            int ret = Win32FileIO.OpenM(filename, oflag, 0);
-            return ret;
+            return Win32FileIO.OpenM(filename, oflag, 0);
         }
 
         public static int OpenM(string filename, int oflag, int pmode)
@@ -248,8 +247,7 @@ namespace ManifestDedupEngineDotNet
         public static long Tell(int handle)
         {
             // Origin 1 is the current position, so seeking by zero reports the offset.
-            long offset = LSeek(handle, 0, 1);
-            return offset;
+            return LSeek(handle, 0, 1);
         }
 
         public static int Close(int handle)
