@@ -12,12 +12,12 @@ namespace ManifestDedupEngineDotNet
         public const uint ENOENT = 0x2;
         public const uint EBADF = 0x9;
         public const uint EEXIST = 0x11;
-        public const uint EINVAL = unchecked((uint)0x16);
+        public const uint EINVAL = 0x16;
 
         /// <summary>
         /// 0x70 is 112, the Win32 ERROR_DISK_FULL code.
         /// </summary>
-        public const uint ENOSPC = unchecked ((uint)0x70);
+        public const uint ENOSPC = 0x70;
 
         #endregion
     }
