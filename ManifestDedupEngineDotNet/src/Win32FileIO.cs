@@ -107,16 +107,16 @@ namespace ManifestDedupEngineDotNet
         protected static System.Collections.Generic.Dictionary<uint, uint> LSeekErrorMap = 
             new System.Collections.Generic.Dictionary<uint, uint>()
             {
-                { 0u,                            0u },
-                { 6u,                            9u }
+                { 0u,                            ErrNo.NOERROR },
+                { 6u,                            ErrNo.EBADF }
             };
 
         // map of Win32 error to C-runtime error for ChMod
         protected static System.Collections.Generic.Dictionary<uint, uint> ChModErrorMap =
             new System.Collections.Generic.Dictionary<uint, uint>()
             {
-                { 0u,                            0u },
-                { 6u,                            2u }
+                { 0u,                            ErrNo.NOERROR },
+                { 6u,                            ErrNo.ENOENT }
             };
 
         #endregion
