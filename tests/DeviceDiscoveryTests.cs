@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Tests
 {
-    // SSDP discovery (005) against the stand-in device, the device models and the plug-in lookup (001)
+    // SSDP discovery (TalbeDex) against the stand-in device, the device models and the plug-in lookup (ObsaVio.DeviceDiscoveryModel)
     // with the factories of tests/TestDevices in tests/bin/Devices.
     public class DeviceDiscoveryTests
     {

@@ -11,7 +11,7 @@ using Status = ManifestDedupEngineDotNet.BackupRestoreStatus;
 namespace Tests
 {
     // The engine with its native stand-in, over the local transport and the Dropbox transport (on its stand-in),
-    // with plans kept by 012 under a temporary XDG_CONFIG_HOME. The status events go to Log.
+    // with plans kept by ObsaVio.Backup under a temporary XDG_CONFIG_HOME. The status events go to Log.
     public class ManifestDedupEngineTests : IDisposable
     {
         static readonly ObsaVio.Backup.BackupPlanService BackupPlanService = ObsaVio.Backup.BackupPlanService.Instance;
@@ -84,7 +84,7 @@ namespace Tests
             return plan;
         }
 
-        // Starts the Dropbox stand-in; the plan's target signs in to it, as 009's sign-in does.
+        // Starts the Dropbox stand-in; the plan's target signs in to it, as the Dropbox part's sign-in does.
         BackupPlan OnDropbox(string target)
         {
             dropbox = new DropboxServer();

@@ -28,7 +28,7 @@ namespace Tests
                 string.Format("{0} \"{1}\" standin-key standin-secret {2}", port, Folder, Quota));
         }
 
-        // As 009's sign-in: its handler opens the page at the session's Tag and hands back the code the user reads there.
+        // As the Dropbox part's sign-in: its handler opens the page at the session's Tag and hands back the code the user reads there.
         public static void Authorize(ISessionAuthentication session)
         {
             session.Authorize((s, user, secret) =>
@@ -69,7 +69,7 @@ namespace Tests
         public void SignInStoresATokenThatANewSessionUses()
         {
             string config = Path.Combine(Run.TempFolder(), "dropbox.config");
-            // As 009's DropboxSignInViewModel.InitSession opens it, for the identifier its view model names.
+            // As the Dropbox part's DropboxSignInViewModel.InitSession opens it, for the identifier its view model names.
             var signIn = (ISessionAuthentication)SessionFactory.GetSession2(@"Dropbox:username\", config, Path.Combine(Run.Out, "Plugins"));
             Assert.True(SessionFactory.IsCloudDeviceSesion(signIn));
             Assert.False(signIn.HasValidCredentials);

@@ -88,7 +88,7 @@ namespace Tests
         {
             using (var dropbox = new DropboxServer())
             {
-                // With no token stored for the target, the check before the backup stops the run (009 names it Dropbox:).
+                // With no token stored for the target, the check before the backup stops the run (the Dropbox part names it Dropbox:).
                 Assert.Equal(2, BackUp(@"Dropbox:u1\\store\\", out _));
                 Assert.Equal((int)BackupRestoreStatus.ErrorCode.CredTargetDataIncomplete, BackupPlanService.LoadSchedule("plan1").ErrorCode);
 
