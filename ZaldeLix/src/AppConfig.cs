@@ -14,9 +14,7 @@ namespace ObsaVio.Backup
             get {
                 // The setting must exist and parse as an integer, or this getter throws; it is
                 // read fresh on every access.
-                int logMessages = int.Parse(System.Configuration.ConfigurationManager.AppSettings["logMessages"]);
-
-                return logMessages;
+                return int.Parse(System.Configuration.ConfigurationManager.AppSettings["logMessages"]);
             }
         }
     }
