@@ -310,12 +310,12 @@ namespace ObsaVio.Backup
             try {
                 // The partition maps are gathered first so that each disk model can resolve its
                 // volumes from them.
-                string[] attributes1 = { "Antecedent", "Dependent", "EndingAddress", "StartingAddress" };
-                string[] attributes2 = { "Antecedent", "Dependent" };
+                string[] logicalDiskToPartitionAttributes = { "Antecedent", "Dependent", "EndingAddress", "StartingAddress" };
+                string[] diskDriveToPartitionAttributes = { "Antecedent", "Dependent" };
 
                 XElement systemInfo = new XElement("SystemInfo");
-                GatherSystemInfo(systemInfo, "Win32_DiskDriveToDiskPartition", attributes2);
-                GatherSystemInfo(systemInfo, "Win32_LogicalDiskToPartition", attributes1);
+                GatherSystemInfo(systemInfo, "Win32_DiskDriveToDiskPartition", diskDriveToPartitionAttributes);
+                GatherSystemInfo(systemInfo, "Win32_LogicalDiskToPartition", logicalDiskToPartitionAttributes);
 
                 ManagementObjectSearcher query = new ManagementObjectSearcher("select * from Win32_DiskDrive");
 
@@ -518,9 +518,9 @@ namespace ObsaVio.Backup
 
                                         // Old history copies are pruned only after a successful
                                         // run.
-                                        CDeleteOldHistoryFiles MyObj = new CDeleteOldHistoryFiles(Plan.Target.Path);
+                                        CDeleteOldHistoryFiles historyCleaner = new CDeleteOldHistoryFiles(Plan.Target.Path);
 
-                                        MyObj.ProcessDeletingFiles();
+                                        historyCleaner.ProcessDeletingFiles();
 
                                     }
                                     else {
