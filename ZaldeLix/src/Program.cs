@@ -463,12 +463,12 @@ namespace ObsaVio.Backup
                                 EventWaitHandle handle = new EventWaitHandle(false, EventResetMode.ManualReset, string.Format("Backups-{0}-Stop", identity.User.ToString()));
                                 // Three stop sources share one handler: a per-user stop event, a
                                 // per-plan stop event for this mode, and a stop-all signal.
-                                ThreadPool.RegisterWaitForSingleObject(handle, OnStopBackup, null, -1, executeOnlyOnce: true);
+                                ThreadPool.RegisterWaitForSingleObject(handle, OnStopBackup, null, Timeout.Infinite, executeOnlyOnce: true);
                                 stopEventName = Regex.Replace(string.Format("ZaldeLixs-{0}-Stop-{1}", Plan.ID, args[1]), @"\W|_", "");
                                 EventWaitHandle waitHandle = new EventWaitHandle(false, EventResetMode.ManualReset, stopEventName);
-                                ThreadPool.RegisterWaitForSingleObject(waitHandle, OnStopBackup, null, -1, executeOnlyOnce: true);
+                                ThreadPool.RegisterWaitForSingleObject(waitHandle, OnStopBackup, null, Timeout.Infinite, executeOnlyOnce: true);
                                 StopAllBackups stopAll = new StopAllBackups();
-                                ThreadPool.RegisterWaitForSingleObject(stopAll, OnStopBackup, null, -1, executeOnlyOnce: true);
+                                ThreadPool.RegisterWaitForSingleObject(stopAll, OnStopBackup, null, Timeout.Infinite, executeOnlyOnce: true);
                                 startTime = DateTime.Now;
 
                                 try {
