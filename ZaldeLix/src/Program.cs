@@ -349,9 +349,6 @@ namespace ObsaVio.Backup
         static bool PreBackupCheck(IBackupPlan plan) {
             bool res = true;
 
-            string strBaseDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            string strBasePath = Path.Combine(strBaseDirectory, "ObsaVio\\WD Backup\\");
-
             try {
                 // Logging in first lets authentication failures surface before the engine starts.
                 ISession session = SessionCache.Instance.CreateSession(plan.Target.Path);
