@@ -683,8 +683,7 @@ namespace ObsaVio.Backup
 
         public string GetBackupFilePath(IBackupPlan plan, string suffix)
         {
-            string backupFile = Path.Combine(PlanPath, plan.ID + suffix);
-            return backupFile;
+            return Path.Combine(PlanPath, plan.ID + suffix);
         }
         #endregion
 
