@@ -129,7 +129,7 @@ namespace ObsaVio.Backup
 
                 // The folder's own existing entry must not count as its parent, or re-setting a
                 // folder to a new state would be ignored.
-                if (parent is IBackupFolder && ((IBackupFolder)parent).Path.Equals(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase))
+                if (parent is IBackupFolder && parent.Path.Equals(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase))
                     parent = null;
 
                 if (parent == null || parent.Included != item.Included)
@@ -199,8 +199,7 @@ namespace ObsaVio.Backup
             IEnumerable<IBackupFolder> folders = Items.OfType<IBackupFolder>().Where(x => !(x is IBackupFile));
 
             IBackupItem parent =
-                folders.OfType<IBackupFolder>()
-                    .LastOrDefault(x => !(x is IBackupFile) && path.StartsWith(x.Path, StringComparison.InvariantCultureIgnoreCase));
+                folders.LastOrDefault(x => !(x is IBackupFile) && path.StartsWith(x.Path, StringComparison.InvariantCultureIgnoreCase));
 
             bool result = false;
 
