@@ -144,16 +144,16 @@ namespace ObsaVio.Backup
                 // This collects every stored folder below the new folder's path, and every
                 // file under it, but not the folder itself. Those entries are discarded
                 // because the new folder's state now governs them, stored or not.
-                IEnumerable<IBackupFolder> p = Items.OfType<IBackupFolder>()
+                IEnumerable<IBackupFolder> descendants = Items.OfType<IBackupFolder>()
                     .Where(x => x is IBackupFile
                       ? x.Path.StartsWith(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase)
                       : x.Path.StartsWith(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase)
                       && !x.Path.Equals(((IBackupFolder)item).Path, StringComparison.InvariantCultureIgnoreCase));
 
-                IEnumerable<IBackupItem> r = Items.Except(p);
+                IEnumerable<IBackupItem> remaining = Items.Except(descendants);
                 // A new list is built here, so arrays that were earlier taken through
                 // BackupItems stay unchanged.
-                Items = new List<IBackupItem>(r);
+                Items = new List<IBackupItem>(remaining);
             }
         }
 
@@ -166,15 +166,15 @@ namespace ObsaVio.Backup
         {
             get
             {
-                IEnumerable<string> p = Items.OfType<IBackupLibrary>()
+                IEnumerable<string> libraryPaths = Items.OfType<IBackupLibrary>()
                     .Where(x => x.Included)
                     .SelectMany(x => x.TryGetIncludedPaths);
 
-                IEnumerable<string> r = Items.OfType<IBackupFolder>()
+                IEnumerable<string> folderPaths = Items.OfType<IBackupFolder>()
                     .Where(x => x.Included)
                     .Select(x => x.Path);
 
-                return r.Union(p);
+                return folderPaths.Union(libraryPaths);
             }
         }
 
@@ -209,9 +209,9 @@ namespace ObsaVio.Backup
             if (!result)
             {
                 IEnumerable<IBackupLibrary> libs = Items.OfType<IBackupLibrary>().Where(x => x.Included);
-                IEnumerable<string> r = libs.SelectMany(x => x.IncludedPaths);
+                IEnumerable<string> libraryPaths = libs.SelectMany(x => x.IncludedPaths);
                 // Prefix match, case-insensitive: "C:\Docs" also matches "C:\Docs2\x".
-                result = r.FirstOrDefault(x => path.StartsWith(x, StringComparison.InvariantCultureIgnoreCase)) != null;
+                result = libraryPaths.FirstOrDefault(x => path.StartsWith(x, StringComparison.InvariantCultureIgnoreCase)) != null;
             }
 
             return result;
