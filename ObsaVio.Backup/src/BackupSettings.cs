@@ -37,8 +37,8 @@ namespace ObsaVio.Backup
         }
 
         /// <summary>
-        /// The data member name "planID" is part of the serialized form; renaming it would drop
-        /// IsPaused when older data is read.
+        /// Stored as "IsPaused": the class has no [DataContract], so the serializer keeps the
+        /// property names and not the data member names such as "planID".
         /// </summary>
         [DataMember(Name="planID")]
         public bool IsPaused { get; set; }
