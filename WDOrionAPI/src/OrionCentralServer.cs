@@ -162,7 +162,7 @@ namespace WDOrionAPI
 		}
 		#endregion
 
-		#region " Methodss "
+		#region " Methods "
 		/// <summary>
 		/// 
 		/// </summary>
